@@ -163,3 +163,6 @@ public sealed record ParameterSanityReport(
         return value.ToString("F" + places);
     }
 }
+
+/// <summary>一条合理性问题：代码与中文说明。</summary>
+public sealed record ParameterSanityIssue(string Code, string MessageZh);

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Threading;
+using LANSARIA.Rs485;
 
 namespace LANSARIA.Core;
 

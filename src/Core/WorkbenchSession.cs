@@ -12,6 +12,7 @@
 using System.Diagnostics;
 using LANSARIA.Protocol;
 using LANSARIA.Transport;
+using LANSARIA.Rs485;
 
 namespace LANSARIA.Core;
 
