@@ -45,6 +45,7 @@ internal static partial class CliTools
         if (!TryCommonOptions(options, out var settings, out _, out var error))
         {
             Console.WriteLine("[FAIL] " + error);
+            PrintFactoryResetUsage();
             return 2;
         }
 
@@ -132,6 +133,7 @@ internal static partial class CliTools
         if (!TryCommonOptions(options, out var settings, out var channel, out var error))
         {
             Console.WriteLine("[FAIL] " + error);
+            PrintActionUsage();
             return 2;
         }
 
@@ -231,6 +233,162 @@ internal static partial class CliTools
         {
             TryClose(device);
         }
+    }
+
+    // ---------- --set-params：单通道参数下发 ----------
+
+    public static int RunSetParams(string[] args)
+    {
+        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        Dictionary<string, string> options;
+        try
+        {
+            options = ParseOptions(args, 1);
+        }
+        catch (Exception ex) when (ex is ArgumentException or FormatException)
+        {
+            Console.WriteLine("参数错误：" + ex.Message);
+            PrintSetParamsUsage();
+            return 2;
+        }
+
+        if (!TryCommonOptions(options, out var settings, out var channel, out var error))
+        {
+            Console.WriteLine("[FAIL] " + error);
+            PrintSetParamsUsage();
+            return 2;
+        }
+
+        var parameterOptions = options.Where(option => !CommonOptionNames.Contains(option.Key)).ToList();
+        if (parameterOptions.Count == 0)
+        {
+            Console.WriteLine("[FAIL] 未给出任何参数");
+            PrintSetParamsUsage();
+            return 2;
+        }
+
+        using var device = new ModbusDevice(
+            settings,
+            s => new Win32SerialTransport(s));
+        if (!TryOpen(device, out error))
+        {
+            Console.WriteLine("[FAIL] 打开串口失败：" + error);
+            return 1;
+        }
+
+        try
+        {
+            var identity = DeviceIdentity.Read(device, CancellationToken.None);
+            if (channel < 0 || channel >= identity.Channels)
+            {
+                Console.WriteLine(
+                    $"[FAIL] --channel {channel} 超出设备实际路数 {identity.Channels}");
+                return 2;
+            }
+
+            var service = new ChannelService(device, identity.Channels);
+            var current = service.ReadParameters(channel, CancellationToken.None);
+            ChannelParameters target;
+            try
+            {
+                // Options are folded over the device's current values, so the others keep them.
+                target = parameterOptions.Aggregate(current, (next, option) => ApplyOption(next, option.Key, option.Value));
+                target.Validate();
+            }
+            catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException or ParameterValidationException)
+            {
+                Console.WriteLine("[FAIL] 参数非法，未写入：" + ex.Message);
+                return 2;
+            }
+
+            Console.WriteLine(
+                $"=== --set-params：{identity.ModelName} 固件 {identity.FirmwareText} CH{channel}（{settings}）===");
+            var result = service.WriteParameters(channel, target, CancellationToken.None);
+            Console.WriteLine("    " + result.Summary +
+                (result.ChangedFields.Count > 0 ? "：" + string.Join("，", result.ChangedFields) : ""));
+
+            // The 22 words are read back once more and compared one by one with the target.
+            var expected = target.EncodeParameterBlock();
+            var readback = device.Read(RegisterMap.ChannelParameterBase(channel), 22, CancellationToken.None, TransactionKind.Command);
+            var allMatch = true;
+            foreach (var (offset, name) in ParameterWordNames)
+            {
+                var match = readback[offset] == expected[offset];
+                allMatch &= match;
+                Console.WriteLine(
+                    $"    [{(match ? "PASS" : "FAIL")}] +0x{0x10 + offset:X2} {name}：回读 {readback[offset]}，期望 {expected[offset]}");
+            }
+
+            Console.WriteLine("回读：" + DescribeParameters(ChannelParameters.Decode(readback), target));
+            var (status, saveError, unsaved) = WaitSaveStatus(device, channel);
+            Console.WriteLine(
+                $"保存状态：{SaveStatusText(status)}（H000A={status}，H000B={saveError}），未保存掩码 H0007=0x{unsaved:X4}");
+            var ok = allMatch && status != 3;
+            Console.WriteLine("结论：" + (ok ? "成功" : "失败"));
+            return ok ? 0 : 1;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("[FAIL] --set-params 中断：" + ex.GetType().Name + "：" + ex.Message);
+            return 1;
+        }
+        finally
+        {
+            TryClose(device);
+        }
+    }
+
+    private static readonly HashSet<string> CommonOptionNames = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "--port", "--station", "--baud", "--channel",
+    };
+
+    /// <summary>
+    /// --port and --station are required; --baud defaults to 115200 and --channel to 0. The frame
+    /// format is always 8N1.
+    /// </summary>
+    private static bool TryCommonOptions(
+        Dictionary<string, string> options,
+        out SerialPortSettings settings,
+        out int channel,
+        out string error)
+    {
+        settings = null!;
+        channel = 0;
+        if (!options.TryGetValue("--port", out var port) || string.IsNullOrWhiteSpace(port))
+        {
+            error = "缺少 --port";
+            return false;
+        }
+
+        if (!options.TryGetValue("--station", out var stationText)
+            || !byte.TryParse(stationText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var station)
+            || station is < 1 or > 247)
+        {
+            error = "--station 必须是 1～247";
+            return false;
+        }
+
+        var baud = 115200;
+        if (options.TryGetValue("--baud", out var baudText)
+            && (!int.TryParse(baudText, NumberStyles.Integer, CultureInfo.InvariantCulture, out baud)
+                || new SerialPortSettings(port, baud, SerialFormat.EightNoneOne, station).BaudCode < 0))
+        {
+            error = $"--baud {baudText} 非法（9600/19200/38400/57600/115200）";
+            return false;
+        }
+
+        if (options.TryGetValue("--channel", out var channelText)
+            && (!int.TryParse(channelText, NumberStyles.Integer, CultureInfo.InvariantCulture, out channel)
+                || channel is < 0 or > 7))
+        {
+            error = $"--channel {channelText} 非法（0～7）";
+            return false;
+        }
+
+        settings = new SerialPortSettings(port, baud, SerialFormat.EightNoneOne, station);
+        error = "";
+        return true;
     }
 
     // ---------- 参数装配与格式化 ----------

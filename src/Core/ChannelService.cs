@@ -50,10 +50,10 @@ public sealed class ChannelService
         // one atomic sample. rawWords keeps the undecoded 22 words alongside the decoded
         // parameters.
         return new ChannelSnapshot(
-            channel: channel,
-            parameters: ChannelParameters.Decode(words),
-            status: ReadOperationStatus(channel, cancellationToken),
-            rawWords: words);
+            Channel: channel,
+            Parameters: ChannelParameters.Decode(words),
+            Operation: ReadOperationStatus(channel, cancellationToken),
+            RawWords: words);
     }
 
     /// <summary>单独读取通道参数（22 字整块）。</summary>
@@ -97,12 +97,11 @@ public sealed class ChannelService
             return new ParameterWriteResult(
                 Previous: previous,
                 Current: previous,
-                Changes: [],
-                PersistenceRequired: false,
-                Saved: false,
-                StoreError: false,
-                Message: "参数无变化，未发送任何写入",
-                BaselineChanged: false);
+                ChangedFields: [],
+                MainGroupWritten: false,
+                AdvancedGroupWritten: false,
+                RewroteUnchangedFields: false,
+                Summary: "参数无变化，未发送任何写入");
         }
 
         WriteGroupAndVerify(baseAddress, afterWords, "通道参数（+0x10 起 22 字）", cancellationToken);
@@ -121,12 +120,11 @@ public sealed class ChannelService
         return new ParameterWriteResult(
             Previous: previous,
             Current: current,
-            Changes: changes,
-            PersistenceRequired: true,
-            Saved: true,
-            StoreError: false,
-            Message: "通道参数已按 22 字整块写入并回读一致",
-            BaselineChanged: false);
+            ChangedFields: changes,
+            MainGroupWritten: true,
+            AdvancedGroupWritten: false,
+            RewroteUnchangedFields: false,
+            Summary: "通道参数已按 22 字整块写入并回读一致");
     }
 
     /// <summary>跳过“无变化不写”的比较，把目标 22 字参数块原样写回并回读确认。</summary>
@@ -154,12 +152,11 @@ public sealed class ChannelService
         return new ParameterWriteResult(
             Previous: previous,
             Current: current,
-            Changes: previous.DescribeChanges(target),
-            PersistenceRequired: true,
-            Saved: true,
-            StoreError: false,
-            Message: "已强制回写 22 字参数块并回读一致",
-            BaselineChanged: false);
+            ChangedFields: previous.DescribeChanges(target),
+            MainGroupWritten: true,
+            AdvancedGroupWritten: false,
+            RewroteUnchangedFields: true,
+            Summary: "已强制回写 22 字参数块并回读一致");
     }
 
     /// <summary>

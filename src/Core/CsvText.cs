@@ -10,6 +10,6 @@ public static class CsvText
     {
         ArgumentNullException.ThrowIfNull(value);
         if (value.IndexOfAny([',', '"', '\r', '\n']) < 0) return value;
-        return '"' + value.Replace("\"", "\"\"", StringComparison.Ordinal) + '"';
+        return '"' + value.Replace("\"", "\"\"") + '"';
     }
 }

@@ -76,7 +76,7 @@ public sealed record ParameterSanityReport(
             int suggestedDivision = SuggestDivision(parameters.RatedLoad);
             // This alternative rated load keeps the current division at 10,000 divisions. With
             // Division 1 and Decimals 2, it prints as 100.00.
-            long factor = Math.Max(1, parameters.Division) * 10_000L;
+            long factor = Math.Max(1, (int)parameters.Division) * 10_000L;
             issues.Add(new ParameterSanityIssue(
                 "RESOLUTION_TOO_FINE",
                 $"分辨率过细（1:{divisions}），预计无法判稳：建议分度值改为 {suggestedDivision} 或额定载荷改为 {FormatWeight(factor, parameters.Decimals)}"));
@@ -117,7 +117,7 @@ public sealed record ParameterSanityReport(
             {
                 Average = (ushort)suggestedAverage,
                 StableRange = (ushort)suggestedRange,
-                StableTime = (ushort)Math.Max(parameters.StableTime, 500)
+                StableTime = (ushort)Math.Max((int)parameters.StableTime, 500)
             };
             changes.Add($"平均次数→{suggestedAverage}、稳定范围→{suggestedRange}");
         }

@@ -204,12 +204,12 @@ public sealed class SamplingRateService
             : "暂未测得实际速率";
         string message;
         SamplingRateCheckState state;
-        // Branches run from best to worst: within the 5% band (NeedsSave when the flag is set),
+        // Branches run from best to worst: within the 5% band (EffectiveUnsaved when the flag is set),
         // within the 10% band (always Ok), measured but outside both, no rate with the channel not
         // producing, and no rate otherwise.
         if (actualRate is > 0 && inTolerance)
         {
-            state = unsavedMark ? SamplingRateCheckState.NeedsSave : SamplingRateCheckState.Ok;
+            state = unsavedMark ? SamplingRateCheckState.EffectiveUnsaved : SamplingRateCheckState.Ok;
             message =
                 $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}{pendengMessage}";
             if (measured)

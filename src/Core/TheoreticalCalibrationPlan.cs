@@ -74,14 +74,14 @@ public sealed record TheoreticalCalibrationPlan(
 		var ratedLoad = parameters?.RatedLoad ?? 0;
 		var sensitivity = parameters?.Sensitivity ?? (ushort)0;
 
-		var zeroCalibrated = (status & ChannelStatus.ZeroCalibrated) != 0;
+		var zeroCalibrated = (status & ChannelStatus.ZeroValidBit) != 0;
 		// The value is stored in the plan for information only. What actually gates the plan is
 		// outputStable, computed below.
 		var stable = ChannelStatus.IsStable(status, age);
 
-		var hasFreshInput = (status & ChannelStatus.InputValid) != 0;
-		var conversionOk = (status & ChannelStatus.Fault) == 0;
-		var overRange = (status & ChannelStatus.Overrange) != 0;
+		var hasFreshInput = (status & ChannelStatus.SamplingValidBit) != 0;
+		var conversionOk = (status & ChannelStatus.SamplingFaultBit) == 0;
+		var overRange = (status & ChannelStatus.OverloadBit) != 0;
 		// The limit of 2000 ms here matches the data-age check that adds an entry to Missing
 		// further down.
 		var outputStable = hasFreshInput && conversionOk && !overRange && age <= 2000;
@@ -101,7 +101,7 @@ public sealed record TheoreticalCalibrationPlan(
 		{
 			missing.Add("通道未启用");
 		}
-		else if ((status & ChannelStatus.Disabled) != 0)
+		else if ((status & ChannelStatus.ClosedBit) != 0)
 		{
 			missing.Add("通道已关闭");
 		}

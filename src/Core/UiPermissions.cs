@@ -1,6 +1,6 @@
 /*
- * Maps the device access level to what the UI may do. Identity and diagnostics are always
- * readable. Realtime data is readable unless access is DeniedIdentityMismatch. Reading or writing
+ * Maps the device access level to what the UI may do. Identity, realtime data and diagnostics are
+ * always readable. Reading or writing
  * parameters, actions, saving, communication changes and recording all require Full.
  */
 namespace LANSARIA.Core;
@@ -8,7 +8,7 @@ namespace LANSARIA.Core;
 public static class UiPermissions
 {
     public static bool CanReadIdentity(BusinessAccess access) => true;
-    public static bool CanReadRealtime(BusinessAccess access) => access != BusinessAccess.DeniedIdentityMismatch;
+    public static bool CanReadRealtime(BusinessAccess access) => true;
     public static bool CanReadParameters(BusinessAccess access) => access == BusinessAccess.Full;
     public static bool CanWriteParameters(BusinessAccess access) => access == BusinessAccess.Full;
     public static bool CanRunActions(BusinessAccess access) => access == BusinessAccess.Full;

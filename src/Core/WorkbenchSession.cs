@@ -615,6 +615,61 @@ public sealed class WorkbenchSession : IDisposable
     }
 
     /// <summary>
+    /// 连接：检测端口占用 → 打开串口 → 读设备身份 → 启动轮询。失败时释放端口并回到断开状态。
+    /// </summary>
+    public void Connect(SerialPortSettings settings, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        lock (_gate)
+        {
+            if (_state != SessionConnectionState.Disconnected || _device is not null)
+            {
+                throw new SessionConflictException("会话未空闲，不能重复连接", BridgeCodes.ConnectBusy);
+            }
+
+            _state = SessionConnectionState.Connecting;
+        }
+
+        ModbusDevice? device = null;
+        try
+        {
+            var probe = _portProbe(settings.PortName);
+            if (probe.Status == PortAvailability.Occupied) throw new PortOccupiedException(probe.Message);
+            if (probe.Status != PortAvailability.Available) throw new IOException(probe.Message);
+
+            device = new ModbusDevice(settings, _transportFactory) { TimeoutOverrideMs = _transactionTimeoutOverrideMs };
+            device.FrameLogged += OnFrameLogged;
+            device.Open();
+            var identity = DeviceIdentity.Read(device, cancellationToken);
+            Array.Clear(_parameters, 0, _parameters.Length);
+            lock (_gate)
+            {
+                _device = device;
+                _identity = identity;
+                _state = SessionConnectionState.Connected;
+                _consecutiveFailures = 0;
+                _snapshotMode = 0;
+            }
+
+            LogMessage?.Invoke($"已连接：{settings}；{identity.ModelName}，{identity.Channels} 路");
+            StateChanged?.Invoke(identity);
+            StartPolling();
+        }
+        catch
+        {
+            device?.Dispose();
+            lock (_gate)
+            {
+                _device = null;
+                _identity = null;
+                _state = SessionConnectionState.Disconnected;
+            }
+
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Manual/validation disconnect. Idempotent: a concurrent or repeated call joins the
     /// disconnect already in flight (or returns the last record once everything is gone).
     /// </summary>
@@ -1050,10 +1105,10 @@ public sealed class WorkbenchSession : IDisposable
             // 标定类动作在设备内部生效后，等待自动保存确认写入 Flash（H0007 未保存掩码清零）。
             SaveResult? autoSave = null;
             string? autoSaveError = null;
-            // Only these four calibration actions wait for the autosave to flash; every other
+            // Only these three calibration actions wait for the autosave to flash; every other
             // action returns without that wait.
-            if (action is ChannelAction.CalibrateRange or ChannelAction.CalibrateRangeAndZero
-                or ChannelAction.ZeroCalibrate or ChannelAction.TheoreticalCalibrate)
+            if (action is ChannelAction.SpanCalibration
+                or ChannelAction.ZeroCalibration or ChannelAction.TheoreticalCalibration)
             {
                 try
                 {
@@ -1245,9 +1300,9 @@ public sealed class WorkbenchSession : IDisposable
         EnterOperation();
         try
         {
-            // A baud-rate probe timeout of 25 ms, and the applied settings are read back for up to
-            // 4000 ms in 100 ms steps.
-            var service = new CommunicationService(RequireDevice(), baudrateProbeTimeoutMs: 25, applyReadbackTimeoutMs: 4000, applyReadbackStepMs: 100);
+            // The apply status is polled every 25 ms for up to 4000 ms, with 100 ms of grace
+            // before an unconfirmed result.
+            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
             // Staged, current and progress are read in that order within one gate hold, so no
             // other command runs between them.
             return (service.ReadStaged(cancellationToken), service.ReadCurrent(cancellationToken), service.ReadProgress(cancellationToken));
@@ -1266,7 +1321,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // Same service settings as ReadCommunication; Apply does the write and readback
             // itself, and its message is logged.
-            var service = new CommunicationService(RequireDevice(), baudrateProbeTimeoutMs: 25, applyReadbackTimeoutMs: 4000, applyReadbackStepMs: 100);
+            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
             var result = service.Apply(target, cancellationToken);
             LogMessage?.Invoke(result.Message);
             return result;
@@ -1757,17 +1812,17 @@ public sealed class WorkbenchSession : IDisposable
                 var flags = frame[6];
                 return new ServiceInfoRead(
                     Supported: true,
-                    BoardTemperature: boardTemp,
-                    ServiceTick: serviceTick,
-                    ValueViewGate: valueGate,
-                    ValueViewAvailable: true,
-                    CalibrationGain: rawGain,
-                    RawWorkValue: rawWork,
-                    DivideValue: divideValue,
-                    ValueViewUpdateId: flags & 0xFF,
-                    Frozen: (flags & 0x100) != 0,
-                    MoreChecksumError: (flags & 0x200) != 0,
-                    ErrorZh: null);
+                    FrameErrors: boardTemp,
+                    StartupCount: serviceTick,
+                    ResetCause: valueGate,
+                    CalibrationViewSupported: true,
+                    ZeroCode: rawGain,
+                    SpanCode: rawWork,
+                    SpanReference: divideValue,
+                    CalibrationMode: flags & 0xFF,
+                    ZeroValid: (flags & 0x100) != 0,
+                    SpanValid: (flags & 0x200) != 0,
+                    MessageZh: null);
             }
             catch (ModbusException ex) when (ex.Code == 0x02)
             {
@@ -1775,7 +1830,7 @@ public sealed class WorkbenchSession : IDisposable
                 // so Supported stays true.
                 return new ServiceInfoRead(
                     Supported: true, boardTemp, serviceTick, valueGate,
-                    ValueViewAvailable: false, null, null, null, 0, false, false, "该固件无标定值视图");
+                    CalibrationViewSupported: false, null, null, null, 0, false, false, "该固件无标定值视图");
             }
         }
         finally

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("LANSARIA.Configurator")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f38c8b79489b13bde8a55c6c6d99db15c4a324b2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+9852ccba5d8d8fec1cb76800d0f16d7eda15ca48")]
 [assembly: System.Reflection.AssemblyProductAttribute("LANSARIA.Configurator")]
 [assembly: System.Reflection.AssemblyTitleAttribute("LANSARIA.Configurator")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
