@@ -22,7 +22,6 @@ internal static class LegacyUiSelfTest
         try
         {
             Directory.CreateDirectory(outputDirectory);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using MainForm form = new();

@@ -219,7 +219,7 @@ public sealed class TrendChartControl : Control
             string label = value.ToString("0.###", CultureInfo.InvariantCulture);
             float y = plot.Top + plot.Height * index / 4f;
             graphics.DrawString(label, font, brush, new PointF(plot.Left - 8 - graphics.MeasureString(label, font).Width, y - 6));
-            DateTimeOffset time = windowStart + (windowEnd - windowStart) * (index / 4.0);
+            DateTimeOffset time = windowStart + TimeSpan.FromTicks((long)((windowEnd - windowStart).Ticks * (index / 4.0)));
             string text = time.LocalDateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             float x = plot.Left + plot.Width * index / 4f;
             graphics.DrawString(text, font, brush, new PointF(x - graphics.MeasureString(text, font).Width / 2, plot.Bottom + 4));
