@@ -18,6 +18,13 @@ internal static class Program
                 return CliTools.RunAction(args);
             case "--set-params":
                 return CliTools.RunSetParams(args);
+            case "--legacy-ui":
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new MainForm());
+                return 0;
+            case "--legacy-ui-selftest":
+                return LegacyUiSelfTest.Run(args);
             default:
                 Console.WriteLine("用法：--factory-reset | --action | --set-params（各模式不带参数时打印其用法）");
                 return 2;
