@@ -332,6 +332,7 @@ public sealed partial class MainForm : Form
         };
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 560));
+        table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         _resultLabel = new Label
         {
