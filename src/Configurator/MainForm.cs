@@ -1584,6 +1584,8 @@ public sealed partial class MainForm : Form
             UpdateUiState();
             UpdateBusyUi();
         }
+        await OnParameterChannelChangedAsync();
+        OnCalibrationChannelChanged();
     }
 
     /// <summary>
@@ -1685,7 +1687,8 @@ public sealed partial class MainForm : Form
             _diagChannelCombo.Items.Add(channelText);
         }
         // All three combos hold the same number of items, so one count check covers them. Setting
-        // SelectedIndex fires each combo's change handler while _busy is still set by the connect.
+        // SelectedIndex fires each combo's change handler while _busy is still set by the connect,
+        // so OnConnectClicked loads the selected channels once the connect has ended.
         if (_paramChannelCombo.Items.Count > 0)
         {
             _paramChannelCombo.SelectedIndex = 0;
