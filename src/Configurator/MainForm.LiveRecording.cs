@@ -23,8 +23,8 @@ public sealed partial class MainForm
     private void RefreshTrendChart()
     {
         int channel = SelectedRealtimeChannel();
-        // Below Full access, the chart gets data but is told not to show it.
-        bool showData = _access == BusinessAccess.Full;
+        // Connected below Full access, the chart gets data but is told not to show it.
+        bool showData = !_connected || _access == BusinessAccess.Full;
         // With no selection the chart shows channel 0 with no history and no parameters.
         _trendChart.SetData(
             channel < 0 ? 0 : channel,
