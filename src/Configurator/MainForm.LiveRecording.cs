@@ -174,11 +174,12 @@ public sealed partial class MainForm
     private void UpdateRecordingUi()
     {
         // Same condition as businessReady in UpdateUiState, so losing Full access or a busy
-        // operation also locks recording.
+        // operation also locks starting a recording. Stop and export need no device, so recorded
+        // rows can still be stopped and exported after a disconnect.
         bool businessReady = _connected && _access == BusinessAccess.Full && !_busy;
         _startRecordButton.Enabled = businessReady && !_exportingRecording && !_recorder.IsRecording;
-        _stopRecordButton.Enabled = businessReady && _recorder.IsRecording;
-        _exportRecordButton.Enabled = businessReady && !_exportingRecording && _recorder.RowCount > 0;
+        _stopRecordButton.Enabled = _recorder.IsRecording;
+        _exportRecordButton.Enabled = !_exportingRecording && _recorder.RowCount > 0;
         _recordStatusLabel.Text = "记录：" + _recorder.StatusText;
         // Green while recording, red once the recorder is full, grey otherwise.
         _recordStatusLabel.ForeColor = _recorder.IsRecording ? Color.DarkGreen : (_recorder.IsFull ? Color.DarkRed : Color.DimGray);

@@ -497,7 +497,7 @@ public sealed partial class MainForm : Form
         AddDeviceButton(actions, "预置皮重…", OnPresetTareClicked, width: 110);
         AddDeviceButton(actions, "保存全部", OnSaveAllClicked, width: 96);
         // Start and stop recording are registered as device buttons, so UpdateUiState enables them
-        // as a group. UpdateRecordingUi then narrows them by recorder state.
+        // as a group. UpdateRecordingUi then sets them by recorder state.
         _startRecordButton = AddDeviceButton(actions, "开始记录", OnStartRecordingClicked, width: 96);
         _stopRecordButton = AddDeviceButton(actions, "停止记录", OnStopRecordingClicked, width: 96);
         // Export is not a device button: only UpdateRecordingUi controls it, so it depends on rows
@@ -2155,7 +2155,7 @@ public sealed partial class MainForm : Form
             UpdateSelectedChannelLabel();
         }
         // Must run after the _deviceButtons loop, which also enabled start and stop recording.
-        // UpdateRecordingUi then narrows them by recorder state.
+        // UpdateRecordingUi then sets them by recorder state.
         UpdateRecordingUi();
     }
 
