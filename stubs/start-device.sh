@@ -57,5 +57,5 @@ done
 
 head -n1 "$run/device.log"
 echo "port for the program: /tmp/ttyV0   (log: $run/device.log, stop: $0 stop)"
-echo "run the program with: LD_PRELOAD=$shim mono <LANSARIA.Configurator.exe> ... --port /tmp/ttyV0"
+echo "run the program with: LD_PRELOAD=$shim mono $(cd "$here/.." && pwd)/src/bin/Release/net48/LANSARIA.Configurator.exe --action --port /tmp/ttyV0 --station 1 --channel 0 --command 3"
 echo "LD_PRELOAD=$shim"
