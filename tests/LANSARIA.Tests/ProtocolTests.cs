@@ -31,6 +31,13 @@ public class ProtocolTests
         Assert.Equal((byte)2, Assert.Throws<ModbusException>(() => ModbusFrames.ParseReadResponse(request, exception)).Code);
     }
 
+    [Fact]
+    public void RegisterModelLoadsFromTheEmbeddedResource()
+    {
+        Assert.Equal(612, RegisterMap.Default.Count);
+        Assert.EndsWith("0 动作命令", RegisterMap.Default.Find(RegisterMap.ActionAddress(0))!.Name);
+    }
+
     private static ModbusDevice Device(Func<byte[], byte[]?> reply)
     {
         var device = new ModbusDevice(new SerialPortSettings("TEST", 115200, SerialFormat.EightNoneOne, 1), _ => new ScriptedTransport(reply));
