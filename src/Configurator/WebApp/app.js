@@ -337,7 +337,7 @@
       var b = keyed('button', 'view.' + name);
       b.setAttribute('data-page', name);
       b.addEventListener('click', function () { showView(name); });
-      $('tabs').appendChild(b);
+      $('tabs').insertBefore(b, document.querySelector('#tabs .spacer'));
     });
     Array.prototype.forEach.call(document.querySelectorAll('select.ch'), function (s) {
       for (var c = 0; c < CHANNELS; c++) s.appendChild(option(String(c), null, String(c)));
@@ -415,7 +415,7 @@
     Array.prototype.forEach.call(document.querySelectorAll('.view'), function (v) {
       v.classList.toggle('active', v.getAttribute('data-view-panel') === name);
     });
-    Array.prototype.forEach.call(document.querySelectorAll('#tabs button'), function (b) {
+    Array.prototype.forEach.call(document.querySelectorAll('#tabs [data-page]'), function (b) {
       b.classList.toggle('active', b.getAttribute('data-page') === name);
     });
     if (changed || !quiet) request('page.changed', { page: name });
