@@ -223,7 +223,7 @@
 
   function setStatus(type, code, message, ok) {
     var s = $('status');
-    s.textContent = type + ' · ' + code + ' · ' + (message || '');
+    s.textContent = [type, code, message].filter(Boolean).join(' · ');
     s.className = ok === null ? 'muted' : ok ? 'ok' : 'err';
   }
 
