@@ -11,7 +11,9 @@
 # lives in the state file, /tmp/devicesim/state unless --state is given; delete it for a fresh module.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-run=/tmp/devicesim
+run=${DEVICESIM_RUN:-/tmp/devicesim}   # DEVICESIM_RUN=dir puts the ports and state under dir instead
+tty0=/tmp/ttyV0 tty1=/tmp/ttyV1
+[[ -z ${DEVICESIM_RUN:-} ]] || { tty0=$run/ttyV0; tty1=$run/ttyV1; }
 shim=$here/serial/modemlines.so
 exe=$here/DeviceSim/bin/Release/net48/DeviceSim.exe
 
@@ -40,14 +42,14 @@ fi
 
 stop
 mkdir -p "$run"
-rm -f /tmp/ttyV0 /tmp/ttyV1
-socat pty,raw,echo=0,link=/tmp/ttyV0 pty,raw,echo=0,link=/tmp/ttyV1 >"$run/socat.log" 2>&1 </dev/null &
+rm -f "$tty0" "$tty1"
+socat pty,raw,echo=0,link="$tty0" pty,raw,echo=0,link="$tty1" >"$run/socat.log" 2>&1 </dev/null &
 echo $! >"$run/socat.pid"
-for _ in $(seq 50); do [[ -e /tmp/ttyV1 && -e /tmp/ttyV0 ]] && break; sleep 0.1; done
+for _ in $(seq 50); do [[ -e $tty1 && -e $tty0 ]] && break; sleep 0.1; done
 
 args=("$@")
 [[ " $* " == *" --state "* ]] || args+=(--state "$run/state")
-mono "$exe" --port /tmp/ttyV1 "${args[@]}" >"$run/device.log" 2>&1 </dev/null &
+mono "$exe" --port "$tty1" "${args[@]}" >"$run/device.log" 2>&1 </dev/null &
 echo $! >"$run/device.pid"
 for _ in $(seq 100); do
     grep -q '^DeviceSim (' "$run/device.log" 2>/dev/null && break
@@ -56,6 +58,6 @@ for _ in $(seq 100); do
 done
 
 head -n1 "$run/device.log"
-echo "port for the program: /tmp/ttyV0   (log: $run/device.log, stop: $0 stop)"
-echo "run the program with: LD_PRELOAD=$shim mono $(cd "$here/.." && pwd)/src/bin/Release/net48/LANSARIA.Configurator.exe --action --port /tmp/ttyV0 --station 1 --channel 0 --command 3"
+echo "port for the program: $tty0   (log: $run/device.log, stop: $0 stop)"
+echo "run the program with: LD_PRELOAD=$shim mono $(cd "$here/.." && pwd)/src/bin/Release/net48/LANSARIA.Configurator.exe --action --port $tty0 --station 1 --channel 0 --command 3"
 echo "LD_PRELOAD=$shim"

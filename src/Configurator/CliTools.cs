@@ -320,9 +320,15 @@ internal static partial class CliTools
             }
 
             Console.WriteLine("回读：" + DescribeParameters(ChannelParameters.Decode(readback), target));
-            var (status, saveError, unsaved) = WaitSaveStatus(device, channel);
-            Console.WriteLine(
-                $"保存状态：{SaveStatusText(status)}（H000A={status}，H000B={saveError}），未保存掩码 H0007=0x{unsaved:X4}");
+            // Nothing written means no save was started, so H000A would only show an old result.
+            ushort status = 0;
+            if (result.MainGroupWritten)
+            {
+                (status, var saveError, var unsaved) = WaitSaveStatus(device, channel);
+                Console.WriteLine(
+                    $"保存状态：{SaveStatusText(status)}（H000A={status}，H000B={saveError}），未保存掩码 H0007=0x{unsaved:X4}");
+            }
+
             var ok = allMatch && status != 3;
             Console.WriteLine("结论：" + (ok ? "成功" : "失败"));
             return ok ? 0 : 1;

@@ -29,10 +29,15 @@ public sealed class FactoryResetService(IModbusLink link)
                 var result = actions.Execute(channel, ChannelAction.RestoreChannelDefaults, cancellationToken);
                 channels.Add(new FactoryResetChannelResult(channel, true, result.ErrorCode, result.Message));
             }
-            catch (Exception ex) when (ex is ChannelActionException or IOException or TimeoutException or ModbusException or ModbusProtocolException)
+            catch (ChannelActionException ex)
             {
+                // The module refused the action (status 3), so its error code is read back.
                 var errorCode = link.Read(RegisterMap.OperationStatusAddress(channel), 2, cancellationToken)[1];
                 channels.Add(new FactoryResetChannelResult(channel, false, errorCode, ex.Message));
+            }
+            catch (Exception ex) when (ex is IOException or TimeoutException or ModbusException or ModbusProtocolException)
+            {
+                channels.Add(new FactoryResetChannelResult(channel, false, 0, ex.Message));
             }
         }
 
