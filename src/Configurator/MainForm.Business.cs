@@ -244,11 +244,16 @@ public sealed partial class MainForm
 
     /// <summary>
     /// Wraps bare parameters in a snapshot with an all-zero operation status and no raw words, so
-    /// the operation label shows zeros. The channel comes from the current combo selection.
+    /// the operation label shows zeros. The page takes them only when it shows that channel.
     /// </summary>
-    private void ApplyParametersToParameterPage(ChannelParameters parameters)
-        => ApplySnapshotToParameterPage(new ChannelSnapshot(_paramChannelCombo.SelectedIndex, parameters,
-            new ChannelOperationStatus(0, 0, 0, 0, 0), Array.Empty<ushort>()));
+    private void ApplyParametersToParameterPage(int channel, ChannelParameters parameters)
+    {
+        if (channel == _paramChannelCombo.SelectedIndex)
+        {
+            ApplySnapshotToParameterPage(new ChannelSnapshot(channel, parameters,
+                new ChannelOperationStatus(0, 0, 0, 0, 0), Array.Empty<ushort>()));
+        }
+    }
 
     private async void OnParameterWriteClicked(object? sender, EventArgs e)
     {

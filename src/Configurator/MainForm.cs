@@ -874,7 +874,7 @@ public sealed partial class MainForm : Form
                 // Lists the names of the changed fields, or a single no-change entry when the
                 // write changed nothing.
                 _calStatusLabel.Text = "已写入：" + string.Join("、", writeResult.ChangedFields.Count == 0 ? new[] { "无变更" } : writeResult.ChangedFields);
-                ApplyParametersToParameterPage(writeResult.Current);
+                ApplyParametersToParameterPage(channel, writeResult.Current);
             }
         });
     }
@@ -931,7 +931,7 @@ public sealed partial class MainForm : Form
                 ChannelParameters? parameters = _parameters[channel];
                 if (parameters is not null)
                 {
-                    ApplyParametersToParameterPage(parameters);
+                    ApplyParametersToParameterPage(channel, parameters);
                 }
             }
         });
