@@ -285,8 +285,6 @@ public sealed partial class MainForm
         {
             ParameterWriteResult result = _channelService!.WriteParameters(channel, target, token);
             writeResult = result;
-            // The cache takes the device's read-back values, not the typed ones.
-            SetChannelParameters(channel, result.Current);
             // Calibration is flagged as cleared by matching the changed-field names returned by
             // WriteParameters.
             bool calibrationCleared = result.ChangedFields.Contains("单位") || result.ChangedFields.Contains("小数位") || result.ChangedFields.Contains("额定载荷");
@@ -305,6 +303,8 @@ public sealed partial class MainForm
         {
             if (writeResult is not null)
             {
+                // The cache takes the device's read-back values, not the typed ones.
+                SetChannelParameters(channel, writeResult.Current);
                 _paramReadbackLabel.Text = (writeResult.MainGroupWritten || writeResult.AdvancedGroupWritten)
                     ? "回读核对：只写实际改动的允许写组，写后逐组回读一致。" + writeResult.Summary
                     : "回读核对：参数无变化，未发送任何 FC10 写入";

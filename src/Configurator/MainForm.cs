@@ -861,9 +861,6 @@ public sealed partial class MainForm : Form
         {
             ParameterWriteResult result = _channelService!.WriteParameters(channel, target, token);
             writeResult = result;
-            // The cache takes the read-back values, not the typed ones, so later formatting uses
-            // what the device actually holds.
-            SetChannelParameters(channel, result.Current);
             return $"CH{channel} 额定载荷 {WeightFormatter.Format(result.Current.RatedLoad, result.Current.Decimals, result.Current.Unit)}、" +
                    $"砝码参考 {WeightFormatter.Format(result.Current.ReferenceWeight, result.Current.Decimals, result.Current.Unit)} " +
                    $"已写入并回读一致（{result.Summary}）";
@@ -871,6 +868,9 @@ public sealed partial class MainForm : Form
         {
             if (writeResult is not null)
             {
+                // The cache takes the read-back values, not the typed ones, so later formatting
+                // uses what the device actually holds.
+                SetChannelParameters(channel, writeResult.Current);
                 // Lists the names of the changed fields, or a single no-change entry when the
                 // write changed nothing.
                 _calStatusLabel.Text = "已写入：" + string.Join("、", writeResult.ChangedFields.Count == 0 ? new[] { "无变更" } : writeResult.ChangedFields);
@@ -906,6 +906,7 @@ public sealed partial class MainForm : Form
         // therefore the one after the action, and polling cannot run in between.
         ChannelOperationStatus? statusAfter = null;
         ActionResult? actionResult = null;
+        ChannelParameters? restored = null;
         await RunOperationAsync(ChannelActionText.Describe(action), token =>
         {
             actionResult = _actionService!.Execute(channel, action, token);
@@ -915,7 +916,7 @@ public sealed partial class MainForm : Form
             // failed.
             if (action == ChannelAction.RestoreChannelDefaults)
             {
-                SetChannelParameters(channel, _channelService.ReadParameters(channel, token));
+                restored = _channelService.ReadParameters(channel, token);
             }
             return actionResult.Message;
         }, () =>
@@ -924,15 +925,12 @@ public sealed partial class MainForm : Form
             {
                 _calStatusLabel.Text = DescribeOperationStatus(channel, statusAfter);
             }
-            // Refreshes the parameter page only after a restore, from the cache just reloaded
-            // above.
-            if (action == ChannelAction.RestoreChannelDefaults)
+            // Refreshes the cache and the parameter page only after a restore, from the parameters
+            // read above.
+            if (restored is not null)
             {
-                ChannelParameters? parameters = _parameters[channel];
-                if (parameters is not null)
-                {
-                    ApplyParametersToParameterPage(channel, parameters);
-                }
+                SetChannelParameters(channel, restored);
+                ApplyParametersToParameterPage(channel, restored);
             }
         });
     }
