@@ -15,14 +15,17 @@ public sealed class DeviceFixture : IDisposable
     public DeviceFixture()
     {
         Directory.CreateDirectory(_run);
-        Script("--channels 8 --load 0,50000");
+        Script(Start);
     }
+
+    /// <summary>The stand-in's options: eight channels, CH0 empty, the others loaded.</summary>
+    internal const string Start = "--channels 8 --load 0,50000";
 
     public string Port => Path.Combine(_run, "ttyV0");
 
     public void Dispose() => Script("stop");
 
-    private void Script(string arguments)
+    internal void Script(string arguments)
     {
         var start = new ProcessStartInfo("bash", $"{Path.Combine(Root, "stubs/start-device.sh")} {arguments}")
         {
