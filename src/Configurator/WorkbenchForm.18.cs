@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mail;
 using System.Security.Cryptography;
-using LANSARIA.Configurator.Localization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -28,7 +27,7 @@ namespace LANSARIA.Configurator
         /// Uses viewport only as a label in the report line and the screenshot file name; the probe
         /// measures whatever size the view has at that moment.
         /// </summary>
-        private async Task CheckSidebarLayoutAsync(string viewport)
+        private async Task VerifySidebarEnglishAsync(string viewport)
         {
             try
             {
@@ -108,7 +107,7 @@ namespace LANSARIA.Configurator
         }
 
         /** 检查容器 scrollHeight>clientHeight 的文字裁切（遍历 7 个页面）。 */
-        private async Task RunTextOverflowCheckAsync()
+        private async Task VerifyTextOverflowAsync()
         {
             try
             {
@@ -152,7 +151,7 @@ namespace LANSARIA.Configurator
         }
 
         /** 气泡一致性断言：覆盖率 + 位置。 */
-        private async Task AssertTipsAsync(string viewport)
+        private async Task VerifyTipsAsync(string viewport)
         {
             // Deserialize<string> unwraps the string result back into object text, and a JSON null
             // falls back to "{}".

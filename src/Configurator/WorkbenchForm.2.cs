@@ -48,7 +48,7 @@ public sealed partial class WorkbenchForm : Form
             snapshot = _transactionLog.ToArray();
         // With 30 entries and maxLines 24, entries 6 through 29 are kept; a shorter log prints in
         // full.
-        var tail = snapshot.Length > maxLines ? snapshot[^maxLines..] : snapshot;
+        var tail = snapshot.Length > maxLines ? snapshot.Skip(snapshot.Length - maxLines).ToArray() : snapshot;
         line($"---- 事务/动作日志（最近 {tail.Length} 条）----");
         foreach (var row in tail)
             line($"[日志] {row}");

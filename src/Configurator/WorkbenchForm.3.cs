@@ -130,7 +130,7 @@ public sealed partial class WorkbenchForm : Form {
         // The board's own parameter table for the channel is compared against fixed default
         // literals. Average is only logged, because a board changed in the field may legitimately
         // differ.
-        ChannelSnapshot v4Snapshot = _session.ReadSnapshot(channel);
+        ChannelSnapshot v4Snapshot = _session.ReadSnapshot(channel, CancellationToken.None);
         ChannelParameters v4Parameters = v4Snapshot.Parameters;
         line($"[信息] CH{channel} V4 参数：平均={v4Parameters.Average} τ={v4Parameters.SecondOrderTauMs} " +
              $"蠕变={v4Parameters.CreepTracking}/{v4Parameters.CreepRange}/{v4Parameters.CreepCount} " +
@@ -143,7 +143,7 @@ public sealed partial class WorkbenchForm : Form {
             "稳定范围 100 / 稳定时间 500 / 灵敏度 2000 / 额定载荷 100000 与默认值一致");
         // The sanity report must give exactly 10000 divisions and no issues. Any issue counts as a
         // false warning for these defaults.
-        ParameterSanityReport v4Sanity = _session.ReadParameterSanity(channel);
+        ParameterSanityReport v4Sanity = _session.ReadParameterSanity(channel, null, CancellationToken.None);
         line($"[信息] CH{channel} 真板参数自检：分度数=1:{v4Sanity.Divisions} " +
              $"问题数={v4Sanity.Issues.Count} {v4Sanity.RecommendationSummaryZh}");
         check(v4Sanity.Divisions == 10000, $"真板分度数为 1:10000（实际 1:{v4Sanity.Divisions}）");
@@ -240,10 +240,10 @@ public sealed partial class WorkbenchForm : Form {
         check(autoSamples2 >= autoSamples1 && autoSamples2 > 0, $"标定页样本窗口持续更新（{autoSamples1} → {autoSamples2}/30，已满窗时保持 30）");
         // 实时监控暂停期间仍可完成按需命令
         long commandBaseline = TransportMetrics.CommandTransactionTotal;
-        if (_session.ReadIdentityOnce() == null) {
+        if (_session.ReadIdentityOnce(CancellationToken.None) == null) {
             throw new IOException("身份读取失败");
         }
-        WorkbenchRealtime realtimeDemand = _session.ReadRealtimeOnce();
+        WorkbenchRealtime realtimeDemand = _session.ReadRealtimeOnce(CancellationToken.None);
         check(realtimeDemand.Block.Channels.Count > 0, "暂停轮询期间命令仍可执行（按需读实时块成功）");
         check(TransportMetrics.CommandTransactionTotal > commandBaseline, "暂停期间命令事务计数增长");
         check(_session.IsMonitoringPaused && !_session.PollTaskAlive, "命令执行后轮询仍保持暂停（不误恢复）");
@@ -340,7 +340,7 @@ public sealed partial class WorkbenchForm : Form {
         // 点击零点标定
         WorkbenchRealtime? zeroBefore = null;
         try {
-            zeroBefore = _session.ReadRealtimeOnce();
+            zeroBefore = _session.ReadRealtimeOnce(CancellationToken.None);
             line($"[信息] 零点标定前：CH{channel} 原始码={zeroBefore.Block.Channels[channel].RawCode} " +
                  $"状态=0x{zeroBefore.Block.Channels[channel].Status:X4}");
         } catch (Exception ex) {
@@ -410,7 +410,7 @@ public sealed partial class WorkbenchForm : Form {
                 "稳定通道下零点标定真实动作成功路径已验证（非仅前置检查）");
             check(TransportMetrics.WriteRequestTotal > writesBefore, $"成功路径确实发送了动作帧（写请求 {writesBefore} → {TransportMetrics.WriteRequestTotal}）");
             try {
-                WorkbenchRealtime zeroAfter = _session.ReadRealtimeOnce();
+                WorkbenchRealtime zeroAfter = _session.ReadRealtimeOnce(CancellationToken.None);
                 line($"[信息] 零点标定后：CH{channel} 原始码={zeroAfter.Block.Channels[channel].RawCode} " +
                      $"状态=0x{zeroAfter.Block.Channels[channel].Status:X4}" + (zeroBefore == null ? "" : $"（标定前原始码={zeroBefore.Block.Channels[channel].RawCode}）"));
             } catch (Exception ex) {
@@ -429,7 +429,7 @@ public sealed partial class WorkbenchForm : Form {
             check(dlgTitle.Contains("成功", StringComparison.Ordinal), "结果标题含“成功”");
             check(dlgBody.Contains("已保存", StringComparison.Ordinal), "结果正文写明“已保存到设备”");
             line("[截图] " + await SaveCheckScreenshotAsync(screenshotDirectory, "calibration-result.png"));
-            ushort savedAfterCal = _session.ReadUnsavedMask();
+            ushort savedAfterCal = _session.ReadUnsavedMask(CancellationToken.None);
             line($"[信息] 标定动作后 H0007 未保存掩码=0x{savedAfterCal:X4}");
             check(savedAfterCal == 0, $"标定动作成功已自动保存（H0007=0，实际 0x{savedAfterCal:X4}）");
             check(zeroTrace.Contains("已保存到设备", StringComparison.Ordinal), "动作日志写明已保存到设备");

@@ -100,7 +100,7 @@ public sealed partial class WorkbenchForm : Form
         check(commandFailures == 0, $"压测期间命令零失败（{commands} 条，失败 {commandFailures}）");
         check(deltaTimeouts == 0, $"压测期间命令零超时（超时 Δ={deltaTimeouts}）");
         check(_session.HasDeviceHandle && !_session.IsMonitoringPaused, "压测结束串口句柄仍唯一持有、监控未暂停");
-        await _session.DisconnectAsync().ConfigureAwait(false);
+        await _session.DisconnectAsync("压测结束").ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "压测结束串口与轮询均已释放");
         DumpTransactionLog(line, 24);
     }
@@ -149,7 +149,7 @@ public sealed partial class WorkbenchForm : Form
         line("[快照] " + snapshotPath);
         check(header.Length >= 4 && header[0] == 0x5754, "H0000 产品签名 5754 正确");
         check(header.Length >= 3 && header[2] == 0x0200, "H0002 协议号 0200 正确");
-        await _session.DisconnectAsync().ConfigureAwait(false);
+        await _session.DisconnectAsync("断电保持取证结束").ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "取证结束串口与轮询均已释放");
     }
     private async Task<CommandBenchmarkResult> RunCommandBenchmarkAsync(DeviceCheckOptions options, string groupLabel, Action<string> line)
@@ -259,7 +259,7 @@ public sealed partial class WorkbenchForm : Form
         check(busA1.TimeoutTransactions - busA0.TimeoutTransactions == 0 && busB1.TimeoutTransactions - busB0.TimeoutTransactions == 0,
             "两组基准均无事务超时（命令与轮询未互相打断）");
         DumpTransactionLog(line, 12);
-        await _session.DisconnectAsync().ConfigureAwait(false);
+        await _session.DisconnectAsync("总线基准结束").ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "基准结束后串口与轮询均已释放");
     }
     private async Task RunDeviceTimeoutInjectionStepAsync(
@@ -271,7 +271,7 @@ public sealed partial class WorkbenchForm : Form
         check(_session.IsConnected, "实板连接成功");
         await Task.Delay(800);
         check(_session.TotalPollSuccesses >= 1, "超时注入前实时监控轮询正常");
-        await _session.DisconnectAsync().ConfigureAwait(false);
+        await _session.DisconnectAsync("超时注入前释放串口").ConfigureAwait(false);
         check(!_session.HasDeviceHandle, "会话串口已释放，交给注入测试独立打开");
 
         var injected = new SerialPortSettings(options.Port, options.BaudRate, (SerialFormat)options.FormatCode, (byte)options.Station);
