@@ -15,7 +15,7 @@ public sealed partial class WorkbenchForm : Form
     /// <summary>
     /// The viewport is used only to name the screenshots and label the result text.
     /// </summary>
-    private async Task RunCalibrationBehaviorCheckAsync(string viewport)
+    private async Task VerifyCalibrationBehaviorAsync(string viewport)
     {
         try
         {

@@ -1,9 +1,9 @@
 /*
  * Runs two self-checks against the embedded web UI and records their pass/fail lines.
- * CheckUnifiedDialogStyleAsync sizes the window, opens the calibration page and reads computed
+ * VerifyDialogStyleAsync sizes the window, opens the calibration page and reads computed
  * styles of every dialog through a page-side probe. It then fills one dialog with long text to
  * confirm it really scrolls, and toggles its success and failure classes to compare styling.
- * ScanFontFloorAsync switches through seven pages and collects the small-text findings each page
+ * VerifyFontFloorAsync switches through seven pages and collects the small-text findings each page
  * reports. Both write into the shared result lists; any exception becomes a FAIL line rather than
  * escaping.
  */
@@ -23,7 +23,7 @@ public sealed partial class WorkbenchForm : Form
     /// a missing JSON property, aborts the remaining checks and is reported as a single exception
     /// FAIL.
     /// </summary>
-    private async Task CheckUnifiedDialogStyleAsync()
+    private async Task VerifyDialogStyleAsync()
     {
         var failures = new List<string>();
         try
@@ -171,7 +171,7 @@ public sealed partial class WorkbenchForm : Form
     /// Each page runs in its own try, so one failing page does not stop the rest. scanned counts
     /// only pages whose scan completed.
     /// </summary>
-    private async Task ScanFontFloorAsync()
+    private async Task VerifyFontFloorAsync()
     {
         // minimum only appears in the summary text. The actual size comparison happens in the page
         // script.

@@ -19,7 +19,7 @@ public sealed partial class WorkbenchForm : Form {
     /// Nothing escapes this method, because every exception becomes a FAIL line, so callers can
     /// only read the outcome from the two lists.
     /// </summary>
-    private async Task AssertPageActionsAsync() {
+    private async Task VerifyPageActionsAsync() {
         var pages = new[] { "monitor", "parameters", "calibration", "communication", "maintenance", "diagnostics", "logs" };
         foreach (var page in pages) {
             try {

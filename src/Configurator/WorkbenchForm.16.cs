@@ -16,7 +16,7 @@ namespace LANSARIA.Configurator;
 
 public sealed partial class WorkbenchForm : Form
 {
-    private async Task CheckParametersLayoutAsync(string viewport)
+    private async Task VerifyParametersLayoutAsync(string viewport)
     {
         try
         {

@@ -25,7 +25,7 @@ public sealed partial class WorkbenchForm : Form
     /// Never throws to its caller: any exception from a script call or JSON read is caught and
     /// recorded as a single FAIL line, which then takes the place of the summary line.
     /// </summary>
-    private async Task RunUiVerificationAsync()
+    private async Task VerifyProtocolUiAsync()
     {
         try
         {

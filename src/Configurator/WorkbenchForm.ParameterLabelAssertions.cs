@@ -14,7 +14,7 @@ namespace LANSARIA.Configurator;
 public sealed partial class WorkbenchForm
 {
     /// <summary>参数标签区物理检查：标签应上下两行（单位体系+参数名），宽度=容器宽（余右侧 ⓘ），禁止省略/裁切，保存属性放在控件悬浮里。</summary>
-    private async Task AssertParameterLabelPresentationAsync(string viewport)
+    private async Task VerifyParameterLabelsAsync(string viewport)
     {
         try
         {
