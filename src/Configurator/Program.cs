@@ -715,3 +715,35 @@ public sealed partial class WorkbenchForm : Form
         }
     }
 }
+
+/// <summary>
+/// 程序入口：args[0] 指定模式；不带参数时打开 Web 工作台窗口，命令行模式由 CliTools 执行并返回退出码。
+/// </summary>
+internal static class Program
+{
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        var mode = args.Length > 0 ? args[0] : "";
+        switch (mode)
+        {
+            case "":
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                using (var form = new WorkbenchForm())
+                {
+                    Application.Run(form);
+                    return form.ExitCode;
+                }
+            case "--factory-reset":
+                return CliTools.RunFactoryReset(args);
+            case "--action":
+                return CliTools.RunAction(args);
+            case "--set-params":
+                return CliTools.RunSetParams(args);
+            default:
+                Console.WriteLine("用法：（无参数）打开工作台 | --factory-reset | --action | --set-params（各模式不带参数时打印其用法）");
+                return 2;
+        }
+    }
+}
