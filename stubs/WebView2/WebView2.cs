@@ -61,7 +61,7 @@ namespace Microsoft.Web.WebView2.Core
                 ? File.Exists(address.LocalPath)
                 : _folders.TryGetValue(address.Host, out var folder)
                   && File.Exists(Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath).TrimStart('/')));
-            _host.BeginInvoke(new Action(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok))));
+            Post(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok)));
         }
 
         public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
@@ -92,10 +92,23 @@ namespace Microsoft.Web.WebView2.Core
                     try { using (JsonDocument.Parse(line)) { } }
                     catch (JsonException ex) { Console.Error.WriteLine("WebView2 stand-in: not JSON, dropped: " + ex.Message); continue; }
                     var json = line;
-                    _host.BeginInvoke(new Action(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, json))));
+                    Post(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, json)));
                 }
-                _host.BeginInvoke(new Action(() => _host.FindForm()?.Close()));
+                Post(() => _host.FindForm()?.Close());
             }) { IsBackground = true, Name = "WebView2 stand-in page" }.Start();
+        }
+
+        /// <summary>Runs the action on the control's thread; once the control is gone, it is dropped.</summary>
+        private void Post(Action action)
+        {
+            try
+            {
+                if (!_host.IsDisposed) _host.BeginInvoke(action);
+            }
+            catch (InvalidOperationException)
+            {
+                // disposed between the check and the call
+            }
         }
     }
 
