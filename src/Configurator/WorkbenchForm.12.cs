@@ -230,20 +230,18 @@ public sealed partial class WorkbenchForm : Form
     {
         // Any language other than "en" expects zh-CN.
         var expected = language == "en" ? "en" : "zh-CN";
-        // Unlike the other checks there is no try/catch here, so a malformed hook result throws to
-        // the capture method that called it.
+        // A missing hook result reads as empty fields, so the capture gets a FAIL line (an empty
+        // lang never matches) instead of throwing to the capture method that called it.
         using var document = JsonDocument.Parse(
             JsonSerializer.Deserialize<string>(await ExecuteScriptTrackedAsync(LanguageCheckScript)) ?? "{}");
         var root = document.RootElement;
-        var lang = root.GetProperty("lang").GetString() ?? "";
-        var cjk = root.GetProperty("cjkCount").GetInt32();
-        var title = root.GetProperty("title").GetString() ?? "";
-        var titleHasCjk = root.GetProperty("titleHasCjk").GetBoolean();
-        var labelHasCjk = root.GetProperty("labelHasCjk").GetBoolean();
-        var samples = root.GetProperty("samples").EnumerateArray()
-            .Select(element => element.GetString() ?? "").ToList();
-        var bareAbbrev = root.GetProperty("bareAbbrev").EnumerateArray()
-            .Select(element => element.GetString() ?? "").ToList();
+        var lang = ProbeString(root, "lang");
+        var cjk = ProbeInt(root, "cjkCount");
+        var title = ProbeString(root, "title");
+        var titleHasCjk = ProbeBool(root, "titleHasCjk");
+        var labelHasCjk = ProbeBool(root, "labelHasCjk");
+        var samples = ReadStringArray(root, "samples");
+        var bareAbbrev = ReadStringArray(root, "bareAbbrev");
         var problems = new List<string>();
         if (!string.Equals(lang, expected, StringComparison.Ordinal))
         {

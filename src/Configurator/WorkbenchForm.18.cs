@@ -162,8 +162,15 @@ namespace LANSARIA.Configurator
 
             List<string> problems = new List<string>();
             using JsonDocument coverageDoc = JsonDocument.Parse(coverage);
-            // This method has no catch, so a missing property or a parse error propagates to the
-            // caller.
+            // A coverage answer without "count" (no page answer) is one FAIL line; this method has
+            // no catch, so any other missing property or a parse error propagates to the caller.
+            if (!coverageDoc.RootElement.TryGetProperty("count", out _))
+            {
+                string absent = $"[FAIL] tips {viewport} 页面未给出气泡断言结果";
+                _languageAssertionLines.Add(absent);
+                _languageFailures.Add(absent);
+                return;
+            }
             int count = coverageDoc.RootElement.GetProperty("count").GetInt32();
             List<string> missing = coverageDoc.RootElement.GetProperty("missing").EnumerateArray()
                 .Select(item => item.GetString() ?? "").ToList();

@@ -17,11 +17,19 @@ public sealed partial class WorkbenchForm : Form
     private async Task VerifyTopbarGeometryAsync(string viewport)
     {
         // The script result is itself a JSON string, so it is first deserialized to get the inner
-        // JSON text. A null result becomes "{}", and the lookup of "controls" then throws.
+        // JSON text. A null result becomes "{}", which has no "controls" and gives a FAIL line.
         using var document = JsonDocument.Parse(
             JsonSerializer.Deserialize<string>(
                 await ExecuteScriptTrackedAsync(TopbarGeometryScript)) ?? "{}");
         var root = document.RootElement;
+        if (!root.TryGetProperty("controls", out _))
+        {
+            var missing = $"[FAIL] topbar {viewport} 页面未给出顶栏几何";
+            _languageFailures.Add(missing);
+            _languageAssertionLines.Add(missing);
+            return;
+        }
+
         var controls = new List<JsonElement>();
         foreach (var item in root.GetProperty("controls").EnumerateArray())
         {
