@@ -741,6 +741,10 @@ internal static class Program
                 return CliTools.RunAction(args);
             case "--set-params":
                 return CliTools.RunSetParams(args);
+            case "--ui-selftest":
+                return WorkbenchForm.RunSelfTestMode(args);
+            case "--device-check":
+                return WorkbenchForm.RunDeviceCheckMode(args);
             default:
                 Console.WriteLine("用法：（无参数）打开工作台 | --factory-reset | --action | --set-params（各模式不带参数时打印其用法）");
                 return 2;

@@ -7,7 +7,9 @@
  * of BridgeCodes.ForException. Session events are pushed as {"kind":"event","event":name,
  * "payload":{...}}. Every message leaves through a WebMessageDispatcher, which moves sends made on
  * other threads onto the UI thread. Placement is restored from WindowGeometry at start, saved
- * shortly after each move or resize and at closing; closing also disconnects the session.
+ * shortly after each move or resize and at closing; closing also disconnects the session. In the
+ * unattended modes (WorkbenchForm.Unattended.cs) the load path goes on to the UI self-test or the
+ * device check once the page is navigated.
  */
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
@@ -36,7 +38,11 @@ public sealed partial class WorkbenchForm : Form
 
     /// <summary>事务/动作前置检查/调度日志，最多 400 条（AppendLog 维护）。</summary>
     private readonly List<string> _transactionLog = new();
-    private readonly string _selfTestDirectory = Path.Combine(AppContext.BaseDirectory, "selftest", "screens");
+    private string _selfTestDirectory = Path.Combine(AppContext.BaseDirectory, "selftest", "screens");
+    /// <summary>载入后运行 UI 自检（--ui-selftest）。</summary>
+    private bool _runSelfTest;
+    /// <summary>非空时载入后运行设备检测（--device-check）。</summary>
+    private DeviceCheckOptions? _deviceCheck;
     private readonly List<string> _languageAssertionLines = new();
     private readonly List<string> _languageFailures = new();
     private bool _closingBySelfTest;
@@ -88,7 +94,7 @@ public sealed partial class WorkbenchForm : Form
         FormClosing += WorkbenchForm_Closing;
     }
 
-    /// <summary>初始化 WebView2、接上桥消息并打开 WebApp/index.html。</summary>
+    /// <summary>初始化 WebView2、接上桥消息并打开 WebApp/index.html；无人值守模式随后运行自检或设备检测。</summary>
     private async Task OnLoadedAsync()
     {
         await _webView.EnsureCoreWebView2Async();
@@ -101,6 +107,8 @@ public sealed partial class WorkbenchForm : Form
         };
         core.SetVirtualHostNameToFolderMapping(WebHost, Path.Combine(AppContext.BaseDirectory, "WebApp"), CoreWebView2HostResourceAccessKind.Allow);
         core.Navigate($"https://{WebHost}/index.html");
+        if (_runSelfTest) await RunSelfTestAsync();
+        else if (_deviceCheck is not null) await RunDeviceCheckAsync(_deviceCheck);
     }
 
     /// <summary>
