@@ -37,13 +37,17 @@ public sealed class DeviceFixture : IDisposable
         if (process.ExitCode != 0) throw new InvalidOperationException("start-device.sh: " + output);
     }
 
-    /// <summary>Runs the program as the command line would, and returns its exit code and output.</summary>
+    /// <summary>
+    /// Runs the program as the command line would, and returns its exit code and output. Its
+    /// standard input stays open until it ends: the WebView2 stand-in closes the window at its end.
+    /// </summary>
     public static (int Code, string Output) RunProgram(params string[] args)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "LANSARIA.Configurator.exe");
         var start = new ProcessStartInfo("mono", $"\"{exe}\" {string.Join(" ", args)}")
         {
             UseShellExecute = false,
+            RedirectStandardInput = true,
             RedirectStandardOutput = true,
             StandardOutputEncoding = System.Text.Encoding.UTF8,
         };
