@@ -748,8 +748,12 @@ internal static class Program
                 return 0;
             case "--legacy-ui-selftest":
                 return LegacyUiSelfTest.Run(args);
+            case "--ui-selftest":
+                return WorkbenchForm.RunSelfTestMode(args);
+            case "--device-check":
+                return WorkbenchForm.RunDeviceCheckMode(args);
             default:
-                Console.WriteLine("用法：（无参数）打开工作台 | --factory-reset | --action | --set-params（各模式不带参数时打印其用法）");
+                Console.WriteLine("用法：（无参数）打开工作台 | --legacy-ui | --legacy-ui-selftest [目录] | --ui-selftest [目录] | --device-check … | --factory-reset | --action | --set-params（各模式不带参数时打印其用法）");
                 return 2;
         }
     }
