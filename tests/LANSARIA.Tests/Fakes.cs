@@ -1,7 +1,7 @@
 /*
  * Test doubles for the two seams the jobs use: a serial transport whose replies a test computes
- * from each request, and an IModbusLink over a plain register array whose reads and writes a
- * test can hook.
+ * from each request, and an IModbusLink over a plain register array whose writes a test can
+ * hook.
  */
 using LANSARIA.Core;
 using LANSARIA.Transport;
@@ -53,15 +53,11 @@ internal sealed class RegisterLink : IModbusLink
     /// <summary>Called after each write with its start address and values.</summary>
     public Action<ushort, IReadOnlyList<ushort>>? AfterWrite;
 
-    /// <summary>Lets a test change what a read returns.</summary>
-    public Func<ushort, ushort[], ushort[]>? OnRead;
-
     public SerialPortSettings Settings { get; } = new("TEST", 115200, SerialFormat.EightNoneOne, 1);
 
     public ushort[] Read(ushort start, ushort count, CancellationToken cancellationToken, TransactionKind kind = TransactionKind.Command)
     {
-        var words = Registers.AsSpan(start, count).ToArray();
-        return OnRead?.Invoke(start, words) ?? words;
+        return Registers.AsSpan(start, count).ToArray();
     }
 
     public void Write(ushort start, IReadOnlyList<ushort> values, CancellationToken cancellationToken, TransactionKind kind = TransactionKind.Command)
