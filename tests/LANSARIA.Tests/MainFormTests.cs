@@ -211,10 +211,10 @@ public class MainFormTests(DeviceFixture device)
     }
 
     /// <summary>
-    /// One message loop serves every window: Mono's WinForms posts await continuations to the
-    /// thread of its first loop.
+    /// One message loop serves every window, the workbench tests' too: Mono's WinForms posts await
+    /// continuations to the thread of its first loop.
     /// </summary>
-    private static readonly Control Ui = StartUiThread();
+    internal static readonly Control Ui = StartUiThread();
 
     private static Control StartUiThread()
     {

@@ -40,8 +40,13 @@ public sealed class WorkbenchBridgeTests : IDisposable
             port => port == "SIM" ? new PortProbeResult(port, PortAvailability.Available, "") : SerialPortProbe.Probe(port));
         Console.SetIn(_input);
         Console.SetOut(_output);
-        _form = new WorkbenchForm(session);
-        _form.Show();
+        // The window lives on the one message-loop thread the WinForms tests share.
+        _form = (WorkbenchForm)MainFormTests.Ui.Invoke(new Func<WorkbenchForm>(() =>
+        {
+            var form = new WorkbenchForm(session);
+            form.Show();
+            return form;
+        }));
     }
 
     public void Dispose()
@@ -188,13 +193,12 @@ public sealed class WorkbenchBridgeTests : IDisposable
         return _messages;
     }
 
-    /// <summary>Runs the window's message loop until the condition holds or the time is up.</summary>
+    /// <summary>Waits, while the window's thread runs its loop, until the condition holds or the time is up.</summary>
     private static void Pump(Func<bool> done, int timeoutMs)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!done() && DateTime.UtcNow < deadline)
         {
-            Application.DoEvents();
             Thread.Sleep(10);
         }
     }
