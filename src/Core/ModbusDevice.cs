@@ -150,22 +150,21 @@ public sealed class ModbusDevice : IModbusLink, IDisposable
                 }
 
                 Log("RX " + Hex(reply, reply.Length));
-                try
-                {
-                    parse(reply);
-                }
-                catch (ModbusException ex)
-                {
-                    outcome = $"异常 0x{ex.Code:X2}";
-                    Log($"EXC 0x{ex.Code:X2} {ex.Message}");
-                    throw;
-                }
-                catch (ModbusProtocolException ex)
-                {
-                    outcome = "坏帧";
-                    Log((ex.Message.Contains("CRC") ? "CRC " : "ERR ") + ex.Message);
-                    throw;
-                }
+                parse(reply);
+            }
+            catch (ModbusException ex)
+            {
+                outcome = $"异常 0x{ex.Code:X2}";
+                Log($"EXC 0x{ex.Code:X2} {ex.Message}");
+                throw;
+            }
+            catch (ModbusProtocolException ex)
+            {
+                // Also a reply that belongs to another request (ReceiveReply), so the summary line
+                // never reports such a transaction as OK.
+                outcome = "坏帧";
+                Log((ex.Message.Contains("CRC") ? "CRC " : "ERR ") + ex.Message);
+                throw;
             }
             catch (IOException ex)
             {
@@ -204,7 +203,7 @@ public sealed class ModbusDevice : IModbusLink, IDisposable
             if (received < 3) continue;
             if (buffer[0] != request[0] || (buffer[1] & 0x7F) != request[1])
             {
-                Log($"ERR 应答错位：{Hex(buffer, received)}");
+                Log("RX " + Hex(buffer, received));
                 throw new ModbusResponseMisalignedException(buffer[0], request[1], buffer[1], Hex(request, request.Length));
             }
 

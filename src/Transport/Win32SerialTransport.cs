@@ -4,7 +4,6 @@
  * to tell a removed USB adapter.
  */
 using System.IO.Ports;
-using System.Runtime.InteropServices;
 
 namespace LANSARIA.Transport;
 
