@@ -21,6 +21,8 @@ public sealed class WorkbenchBridgeTests : IDisposable
 
     private readonly PageInput _input = new();
     private readonly StringWriter _output = new();
+    /// <summary>The window writes from its own thread; its synchronized writer locks on itself.</summary>
+    private readonly TextWriter _page;
     private readonly TextReader _savedIn = Console.In;
     private readonly TextWriter _savedOut = Console.Out;
     private readonly WorkbenchForm _form;
@@ -39,7 +41,8 @@ public sealed class WorkbenchBridgeTests : IDisposable
             }),
             port => port == "SIM" ? new PortProbeResult(port, PortAvailability.Available, "") : SerialPortProbe.Probe(port));
         Console.SetIn(_input);
-        Console.SetOut(_output);
+        _page = TextWriter.Synchronized(_output);
+        Console.SetOut(_page);
         // The window lives on the one message-loop thread the WinForms tests share.
         _form = (WorkbenchForm)MainFormTests.Ui.Invoke(new Func<WorkbenchForm>(() =>
         {
@@ -184,7 +187,9 @@ public sealed class WorkbenchBridgeTests : IDisposable
     /// <summary>Everything the form has posted so far, one JSON message per line.</summary>
     private List<JsonElement> Read()
     {
-        var lines = _output.ToString().Split('\n');
+        string text;
+        lock (_page) text = _output.ToString();
+        var lines = text.Split('\n');
         for (; _seen < lines.Length - 1; _seen++)
         {
             using var document = JsonDocument.Parse(lines[_seen]);
