@@ -247,28 +247,37 @@ public sealed partial class WorkbenchForm : Form
         };
     }
 
-    private static Dictionary<string, object?> BuildRealtimePayload(WorkbenchRealtime realtime) => new()
+    private Dictionary<string, object?> BuildRealtimePayload(WorkbenchRealtime realtime)
     {
-        ["sequence"] = realtime.Sequence,
-        ["timestamp"] = realtime.Timestamp.ToString("O"),
-        ["enabledMask"] = realtime.Block.EnabledMask,
-        ["unsavedMask"] = realtime.Block.UnsavedMask,
-        ["totalStatus"] = realtime.Block.TotalStatus,
-        ["channels"] = realtime.Block.Channels.Select(channel => new Dictionary<string, object?>
+        // The display rows format each weight with its channel's cached decimals and unit, as the
+        // native grid does.
+        var rows = ChannelDisplay.Build(true, realtime.Block, Enumerable.Range(0, 8).Select(_session.GetParameters).ToArray()!);
+        return new()
         {
-            ["channel"] = channel.Channel,
-            ["installed"] = channel.Installed,
-            ["enabled"] = channel.Enabled,
-            ["net"] = channel.NetWeight,
-            ["gross"] = channel.GrossWeight,
-            ["tare"] = channel.RunTare,
-            ["raw"] = channel.RawCode,
-            ["status"] = $"0x{channel.Status:X4}",
-            ["statusText"] = channel.StatusText,
-            ["ageMs"] = channel.AgeMs,
-            ["weightUsable"] = channel.WeightUsable,
-        }).ToList(),
-    };
+            ["sequence"] = realtime.Sequence,
+            ["timestamp"] = realtime.Timestamp.ToString("O"),
+            ["enabledMask"] = realtime.Block.EnabledMask,
+            ["unsavedMask"] = realtime.Block.UnsavedMask,
+            ["totalStatus"] = realtime.Block.TotalStatus,
+            ["channels"] = realtime.Block.Channels.Select((channel, index) => new Dictionary<string, object?>
+            {
+                ["channel"] = channel.Channel,
+                ["installed"] = channel.Installed,
+                ["enabled"] = channel.Enabled,
+                ["net"] = channel.NetWeight,
+                ["gross"] = channel.GrossWeight,
+                ["tare"] = channel.RunTare,
+                ["netDisplay"] = rows[index].NetWeight,
+                ["grossDisplay"] = rows[index].GrossWeight,
+                ["tareDisplay"] = rows[index].Tare,
+                ["raw"] = channel.RawCode,
+                ["status"] = $"0x{channel.Status:X4}",
+                ["statusText"] = channel.StatusText,
+                ["ageMs"] = channel.AgeMs,
+                ["weightUsable"] = channel.WeightUsable,
+            }).ToList(),
+        };
+    }
 
     private static Dictionary<string, object?> BuildTheoreticalCalibrationPayload(TheoreticalCalibrationPlan plan, ChannelParameters parameters) => new()
     {

@@ -194,8 +194,8 @@ public sealed class WorkbenchSession : IDisposable
     /// </summary>
     private readonly SessionRecorder _recorder = new(200000);
     /// <summary>
-    /// Parameter cache for channels 0–7. It is filled by WriteParameters, RestoreChannelDefaults,
-    /// the calibration precheck and the sanity check. The recorder skips any channel whose entry is
+    /// Parameter cache for channels 0–7. It is filled by Connect, ReadSnapshot, WriteParameters,
+    /// RestoreChannelDefaults, the calibration precheck and the sanity check. The recorder skips any channel whose entry is
     /// still null, because it needs the unit and decimals.
     /// </summary>
     private readonly ChannelParameters?[] _parameters = new ChannelParameters?[8];
@@ -615,7 +615,7 @@ public sealed class WorkbenchSession : IDisposable
     }
 
     /// <summary>
-    /// 连接：检测端口占用 → 打开串口 → 读设备身份 → 启动轮询。失败时释放端口并回到断开状态。
+    /// 连接：检测端口占用 → 打开串口 → 读设备身份 → 读各通道参数 → 启动轮询。失败时释放端口并回到断开状态。
     /// </summary>
     public void Connect(SerialPortSettings settings, CancellationToken cancellationToken)
     {
@@ -642,6 +642,13 @@ public sealed class WorkbenchSession : IDisposable
             device.Open();
             var identity = DeviceIdentity.Read(device, cancellationToken);
             Array.Clear(_parameters, 0, _parameters.Length);
+            if (identity.CanWriteBusiness)
+            {
+                // 与原生窗口连接时相同：逐通道读参数块入缓存（录制、部分写入与基准测试依赖它）。
+                var channelService = CreateChannelService(device, identity.Channels);
+                for (var channel = 0; channel < identity.Channels && channel < 8; channel++)
+                    _parameters[channel] = channelService.ReadParameters(channel, cancellationToken);
+            }
             lock (_gate)
             {
                 _device = device;
@@ -960,7 +967,9 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             var service = new ChannelService(RequireDevice(), RequireIdentity().Channels);
-            return service.ReadSnapshot(channel, cancellationToken);
+            var snapshot = service.ReadSnapshot(channel, cancellationToken);
+            if (channel is >= 0 and < 8) _parameters[channel] = snapshot.Parameters;
+            return snapshot;
         }
         finally
         {

@@ -82,6 +82,9 @@ public sealed class WorkbenchBridgeTests : IDisposable
     public void ParameterJobs()
     {
         Data(Ask("device.connect", Connect));
+        // The connect cached every channel's parameters: fields left out keep the module's values.
+        var partial = Data(Ask("params.write", """{"channel":2,"average":30}"""));
+        Assert.Equal((30, 100000), (partial.GetProperty("average").GetInt32(), partial.GetProperty("ratedLoad").GetInt32()));
         Assert.Equal(100000, Data(Ask("params.read", """{"channel":1}""")).GetProperty("parameters").GetProperty("ratedLoad").GetInt32());
         var written = Data(Ask("params.write", """{"channel":1,"unit":1,"decimals":2,"division":10,"ratedLoad":100000,"referenceWeight":50000,"sensitivity":2000,"average":20,"secondOrderTauMs":50,"stableRange":100,"stableTime":500,"trackingEnabled":false,"trackingRange":5,"creepTracking":false,"creepRange":50,"creepCount":5,"enabled":true,"presetTare":0,"correctionCoefficient":1000,"channelRate":0}"""));
         Assert.Equal(20, written.GetProperty("average").GetInt32());
@@ -148,7 +151,9 @@ public sealed class WorkbenchBridgeTests : IDisposable
         Assert.True(Data(Ask("page.changed", """{"page":"monitor"}""")).GetProperty("pollTaskAlive").GetBoolean());
         var before = Events("realtime").Count;
         Pump(() => Events("realtime").Count > before, 5000);
-        Assert.Equal(8, Events("realtime").Last().GetProperty("channels").GetArrayLength());
+        var pushed = Events("realtime").Last().GetProperty("channels");
+        Assert.Equal(8, pushed.GetArrayLength());
+        Assert.Equal("500.00 g", pushed[1].GetProperty("netDisplay").GetString());
     }
 
     [Fact]
@@ -158,7 +163,10 @@ public sealed class WorkbenchBridgeTests : IDisposable
         Data(Ask("device.connect", Connect));
         Assert.True(Data(Ask("recording.start")).GetProperty("recording").GetProperty("recording").GetBoolean());
         Assert.True(Data(Ask("recording.status")).GetProperty("recording").GetProperty("recording").GetBoolean());
-        Assert.False(Data(Ask("recording.stop")).GetProperty("recording").GetProperty("recording").GetBoolean());
+        Thread.Sleep(500);
+        var stopped = Data(Ask("recording.stop")).GetProperty("recording");
+        Assert.False(stopped.GetProperty("recording").GetBoolean());
+        Assert.True(stopped.GetProperty("rows").GetInt32() > 0);
     }
 
     /// <summary>Sends one request as the page would and returns the reply's payload.</summary>

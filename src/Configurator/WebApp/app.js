@@ -287,7 +287,17 @@
     $('rtMeta').textContent = '';
     if (Object.keys(meta).length) $('rtMeta').appendChild(view(meta));
     box.textContent = '';
-    if (Array.isArray(data.channels)) box.appendChild(table(data.channels.filter(isRecord)));
+    if (Array.isArray(data.channels)) box.appendChild(table(data.channels.filter(isRecord).map(shownWeights)));
+  }
+
+  // net/gross/tare show the host's text in the channel's decimals and unit when it sends one.
+  function shownWeights(c) {
+    var r = {};
+    Object.keys(c).forEach(function (k) {
+      if (/Display$/.test(k) && k.slice(0, -7) in c) return;
+      r[k] = c[k + 'Display'] !== undefined ? c[k + 'Display'] : c[k];
+    });
+    return r;
   }
 
   function appendLog(entry) {
