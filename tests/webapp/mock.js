@@ -68,7 +68,14 @@
     document.getElementById('presetTareOpen').click();
     document.getElementById('tareSend').click();
     document.getElementById('about').click();
+    var paramChannel = document.getElementById('paramChannel');
+    paramChannel.value = '2';
+    paramChannel.dispatchEvent(new Event('change'));
+    var hook = window.__lansariaDeviceCheck, check = {};
+    hook.connect({ port: 'COM9', baudRate: 9600, formatCode: 2, station: 3 });
+    check.pending = hook.connectResult();
     setTimeout(function () {
+      check.reply = hook.connectResult();
       var outs = {};
       Array.prototype.forEach.call(document.querySelectorAll('.out, #rtTable'), function (o) { outs[o.id] = o.textContent.length; });
       var keys = [];
@@ -76,7 +83,7 @@
       var pre = document.createElement('pre');
       pre.id = 'mockResult';
       pre.textContent = JSON.stringify({
-        sent: sent, outs: outs, usedKeys: keys, en: Object.keys(window.LANSARIA.i18n.EN), zh: Object.keys(window.LANSARIA.i18n.ZH),
+        sent: sent, outs: outs, check: check, usedKeys: keys, en: Object.keys(window.LANSARIA.i18n.EN), zh: Object.keys(window.LANSARIA.i18n.ZH),
         lang: document.documentElement.lang, status: document.getElementById('status').textContent,
         active: document.querySelector('.view.active').getAttribute('data-view-panel')
       });

@@ -58,6 +58,13 @@ const actions = r.sent.filter(s => s.type === 'action.run').map(s => s.payload.a
 if (actions !== '1,2,3,4,5,6,8') failures.push('action codes ' + actions);
 const pages = r.sent.filter(s => s.type === 'page.changed').map(s => s.payload.page).join(',');
 if (pages !== 'monitor,parameters,calibration,communication,maintenance,diagnostics,logs') failures.push('pages ' + pages);
+const switched = r.sent.filter(s => s.type === 'params.read').pop();
+if (!switched || switched.payload.channel !== 2) failures.push('channel switch read ' + JSON.stringify(switched));
+const hookSent = r.sent.filter(s => s.type === 'device.connect').pop();
+if (JSON.stringify(hookSent.payload) !== '{"port":"COM9","baudRate":9600,"format":2,"station":3}') failures.push('check connect ' + JSON.stringify(hookSent.payload));
+if (r.check.pending !== null) failures.push('connectResult before the reply: ' + r.check.pending);
+const hookReply = JSON.parse(r.check.reply || '{}');
+if (hookReply.code !== 'OK' || !hookReply.data || hookReply.data.port !== 'COM3') failures.push('connectResult ' + r.check.reply);
 for (const [id, len] of Object.entries(r.outs)) if (!len) failures.push('nothing rendered in #' + id);
 
 const en = new Set(r.en), zh = new Set(r.zh);

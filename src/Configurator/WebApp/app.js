@@ -170,10 +170,10 @@
   };
 
   // ---- bridge ----
-  function request(type, payload, outId) {
+  function request(type, payload, outId, done) {
     if (!bridge) { setStatus(type, 'NO_BRIDGE', t('status.noBridge'), false); return; }
     var id = nextId++;
-    pending[id] = { type: type, outId: outId };
+    pending[id] = { type: type, outId: outId, done: done };
     setStatus(type, '…', t('status.pending'), null);
     bridge.postMessage({ id: id, type: type, payload: payload || {} });
   }
@@ -186,6 +186,7 @@
       if (!p) return;
       delete pending[m.id];
       handleReply(p, m.payload || {});
+      if (p.done) p.done(m.payload || {});
     } else if (m.kind === 'event') {
       if (m.event === 'state') showState(m.payload);
       else if (m.event === 'log') appendLog(m.payload || {});
@@ -398,6 +399,7 @@
       });
     });
     $('portSelect').addEventListener('change', function () { $('portName').value = $('portSelect').value; });
+    $('paramChannel').addEventListener('change', function () { request('params.read', builders['params.read'](), 'paramsOut'); });
     $('langToggle').addEventListener('click', function () { applyUi(page, theme, lang === 'en' ? 'zh' : 'en'); });
     $('themeToggle').addEventListener('click', function () { applyUi(page, theme === 'dark' ? 'light' : 'dark', lang); });
     $('about').addEventListener('click', function () {
@@ -447,6 +449,18 @@
   }
 
   window.__lansariaForceUi = function (newPage, newTheme, newLang) { applyUi(newPage, newTheme, newLang); };
+
+  // Device check (host side: ConnectForDeviceCheckAsync): connect as the Connect button does,
+  // then connectResult() gives the reply as JSON, null while it is pending.
+  var checkConnectResult = null;
+  window.__lansariaDeviceCheck = {
+    connect: function (o) {
+      checkConnectResult = null;
+      request('device.connect', { port: o.port, baudRate: o.baudRate, format: o.formatCode, station: o.station }, null,
+        function (reply) { checkConnectResult = JSON.stringify(reply); });
+    },
+    connectResult: function () { return checkConnectResult; }
+  };
 
   function init() {
     build();
