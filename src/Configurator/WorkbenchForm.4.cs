@@ -148,7 +148,7 @@ public sealed partial class WorkbenchForm : Form
         await File.WriteAllTextAsync(snapshotPath, JsonSerializer.Serialize(records, new JsonSerializerOptions { WriteIndented = true }));
         line("[快照] " + snapshotPath);
         check(header.Length >= 4 && header[0] == 0x5754, "H0000 产品签名 5754 正确");
-        check(header.Length >= 3 && header[2] == 0x0200, "H0002 协议号 0200 正确");
+        check(header.Length >= 3 && header[2] == RegisterMap.ProductProtocol, $"H0002 协议号 {RegisterMap.ProductProtocol:X4} 正确");
         await _session.DisconnectAsync("断电保持取证结束").ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "取证结束串口与轮询均已释放");
     }

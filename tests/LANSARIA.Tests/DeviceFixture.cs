@@ -44,7 +44,10 @@ public sealed class DeviceFixture : IDisposable
     /// Runs the program as the command line would, and returns its exit code and output. Its
     /// standard input stays open until it ends: the WebView2 stand-in closes the window at its end.
     /// </summary>
-    public static (int Code, string Output) RunProgram(params string[] args)
+    public static (int Code, string Output) RunProgram(params string[] args) => RunProgram(null, args);
+
+    /// <summary>As above, but the program's input ends after the given time: the page goes away.</summary>
+    public static (int Code, string Output) RunProgram(TimeSpan? closeInputAfter, params string[] args)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "LANSARIA.Configurator.exe");
         var start = new ProcessStartInfo("mono", $"\"{exe}\" {string.Join(" ", args)}")
@@ -55,6 +58,7 @@ public sealed class DeviceFixture : IDisposable
             StandardOutputEncoding = System.Text.Encoding.UTF8,
         };
         using var process = Process.Start(start)!;
+        if (closeInputAfter is { } after) _ = Task.Delay(after).ContinueWith(_ => process.StandardInput.Close());
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);

@@ -40,5 +40,10 @@ public class UnattendedModeTests
         Assert.Equal("---- 设备检测 HoldAndDisconnect：FAIL 1 ----", lines.Last());
 
         Assert.Equal(2, DeviceFixture.RunProgram("--device-check", "--step", "nope").Code);
+
+        // The window closes mid-check: no report, and not the exit code of a check that passed.
+        var cut = Path.Combine(_folder, "cut.txt");
+        Assert.Equal(1, DeviceFixture.RunProgram(TimeSpan.FromSeconds(5), "--device-check", "--port", _device.Port, "--step", "hold", "--hold", "30", "--report", cut).Code);
+        Assert.False(File.Exists(cut));
     }
 }
