@@ -10,7 +10,8 @@
   function realtime() {
     var channels = [];
     for (var c = 0; c < 8; c++) {
-      channels.push({ channel: c, net: (c * 1.25).toFixed(2), gross: (c * 1.25 + 0.5).toFixed(2), tare: '0.50', unit: 'kg', status: c === 7 ? '未启用' : '稳定', ageMs: 12 + c });
+      channels.push({ channel: c, net: c * 125, gross: c * 125 + 50, tare: 50, netDisplay: (c * 1.25).toFixed(2) + ' kg',
+        grossDisplay: (c * 1.25 + 0.5).toFixed(2) + ' kg', tareDisplay: '0.50 kg', status: c === 7 ? '未启用' : '稳定', ageMs: 12 + c });
     }
     return { channels: channels, totalStatus: 0, unsavedMask: 0, readAt: new Date().toISOString() };
   }
@@ -83,7 +84,7 @@
       var pre = document.createElement('pre');
       pre.id = 'mockResult';
       pre.textContent = JSON.stringify({
-        sent: sent, outs: outs, check: check, usedKeys: keys, en: Object.keys(window.LANSARIA.i18n.EN), zh: Object.keys(window.LANSARIA.i18n.ZH),
+        sent: sent, outs: outs, check: check, realtime: document.getElementById('rtTable').textContent, usedKeys: keys, en: Object.keys(window.LANSARIA.i18n.EN), zh: Object.keys(window.LANSARIA.i18n.ZH),
         lang: document.documentElement.lang, status: document.getElementById('status').textContent,
         active: document.querySelector('.view.active').getAttribute('data-view-panel')
       });

@@ -58,6 +58,7 @@ const actions = r.sent.filter(s => s.type === 'action.run').map(s => s.payload.a
 if (actions !== '1,2,3,4,5,6,8') failures.push('action codes ' + actions);
 const pages = r.sent.filter(s => s.type === 'page.changed').map(s => s.payload.page).join(',');
 if (pages !== 'monitor,parameters,calibration,communication,maintenance,diagnostics,logs') failures.push('pages ' + pages);
+if (!r.realtime.includes('8.75 kg') || r.realtime.includes('Display')) failures.push('realtime weights ' + r.realtime.slice(0, 200));
 const switched = r.sent.filter(s => s.type === 'params.read').pop();
 if (!switched || switched.payload.channel !== 2) failures.push('channel switch read ' + JSON.stringify(switched));
 const hookSent = r.sent.filter(s => s.type === 'device.connect').pop();
