@@ -195,8 +195,8 @@ public sealed class WorkbenchSession : IDisposable
     private readonly SessionRecorder _recorder = new(200000);
     /// <summary>
     /// Parameter cache for channels 0–7. It is filled by Connect, ReadSnapshot, WriteParameters,
-    /// RestoreChannelDefaults, the calibration precheck and the sanity check. The recorder skips any channel whose entry is
-    /// still null, because it needs the unit and decimals.
+    /// RestoreChannelDefaults, the calibration precheck and the sanity check. The recorder skips
+    /// any channel whose entry is still null, because it needs the unit and decimals.
     /// </summary>
     private readonly ChannelParameters?[] _parameters = new ChannelParameters?[8];
     /// <summary>
@@ -646,7 +646,7 @@ public sealed class WorkbenchSession : IDisposable
             {
                 // 与原生窗口连接时相同：逐通道读参数块入缓存（录制、部分写入与基准测试依赖它）。
                 var channelService = CreateChannelService(device, identity.Channels);
-                for (var channel = 0; channel < identity.Channels && channel < 8; channel++)
+                for (var channel = 0; channel < identity.Channels; channel++)
                     _parameters[channel] = channelService.ReadParameters(channel, cancellationToken);
             }
             lock (_gate)
@@ -968,7 +968,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             var service = new ChannelService(RequireDevice(), RequireIdentity().Channels);
             var snapshot = service.ReadSnapshot(channel, cancellationToken);
-            if (channel is >= 0 and < 8) _parameters[channel] = snapshot.Parameters;
+            _parameters[channel] = snapshot.Parameters;
             return snapshot;
         }
         finally
