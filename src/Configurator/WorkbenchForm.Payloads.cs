@@ -207,8 +207,8 @@ public sealed partial class WorkbenchForm : Form
         ["station"] = settings.Station,
         ["baudCode"] = settings.BaudCode,
         ["formatCode"] = settings.FormatCode,
-        ["baudRate"] = settings.BaudCode <= 4 ? SerialPortSettings.BaudRateFromCode(settings.BaudCode) : null,
-        ["format"] = settings.FormatCode <= 3 ? SerialPortSettings.FormatName(SerialPortSettings.FormatFromCode(settings.FormatCode)) : null,
+        ["baudRate"] = settings.BaudCode <= 4 ? settings.BaudRate : null,
+        ["format"] = settings.FormatCode <= 3 ? settings.FormatText : null,
     };
 
     private static Dictionary<string, object?> BuildDiagnostics(int channel, ChannelDiagnostics diagnostics) => new()

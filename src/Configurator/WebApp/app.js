@@ -293,10 +293,11 @@
 
   // net/gross/tare show the host's text in the channel's decimals and unit when it sends one.
   function shownWeights(c) {
-    var r = {};
-    Object.keys(c).forEach(function (k) {
-      if (/Display$/.test(k) && k.slice(0, -7) in c) return;
-      r[k] = c[k + 'Display'] !== undefined ? c[k + 'Display'] : c[k];
+    var r = Object.assign({}, c);
+    ['net', 'gross', 'tare'].forEach(function (k) {
+      if (!((k + 'Display') in r)) return;
+      r[k] = r[k + 'Display'];
+      delete r[k + 'Display'];
     });
     return r;
   }
