@@ -316,10 +316,12 @@ public sealed partial class MainForm
 
     /// <summary>
     /// Builds a complete parameter record from the editors. Every field the device expects is
-    /// supplied, whether or not the user changed it.
+    /// supplied, whether or not the user changed it; the fields without an editor keep the
+    /// channel's cached values (the record's defaults before a read).
     /// </summary>
     private ChannelParameters BuildParametersFromUi()
     {
+        ChannelParameters? read = _parameters[_paramChannelCombo.SelectedIndex];
         // The decimals in the editor, not the cached ones, decide how the typed weights are
         // converted. Changing decimals and a weight together therefore converts with the new
         // value.
@@ -342,13 +344,13 @@ public sealed partial class MainForm
             _paramTrackingEnabled.Checked,
             (ushort)_paramTrackingRange.Value,
             _paramEnabled.Checked,
-            50,
-            false,
-            50,
-            5,
-            true,
-            1000,
-            0);
+            read?.SecondOrderTauMs ?? 50,
+            read?.CreepTracking ?? false,
+            read?.CreepRange ?? 50,
+            read?.CreepCount ?? 5,
+            read?.FilterV4Supported ?? true,
+            read?.CorrectionCoefficient ?? 1000,
+            read?.ChannelRate ?? 0);
     }
 
     private static int ParseWeightCode(string text, int decimals, string field)

@@ -1697,7 +1697,7 @@ public sealed partial class MainForm : Form
         // 当前生效通信参数
         if (_currentComm is not null)
         {
-            _commStationInput.Value = _currentComm.Station;
+            _commStationInput.Value = Math.Clamp(_currentComm.Station, (ushort)1, (ushort)247);
             _commBaudCombo.SelectedItem = _currentComm.BaudRate.ToString(CultureInfo.InvariantCulture);
             _commFormatCombo.SelectedIndex = _currentComm.FormatCode;
             _commCurrentLabel.Text = $"当前生效通信参数（读自 H0016～H0018，重启后生效值）：{_currentComm}";
@@ -1922,8 +1922,9 @@ public sealed partial class MainForm : Form
         _connected = false;
         _pollCts?.Cancel();
         // The fields are cleared before awaiting, so a second call made during the await finds no
-        // task to wait for.
+        // task to wait for. The token source is disposed once its loop has ended.
         Task? pollTask = _pollTask;
+        CancellationTokenSource? pollCts = _pollCts;
         _pollTask = null;
         _pollCts = null;
         if (pollTask is not null)
@@ -1942,6 +1943,7 @@ public sealed partial class MainForm : Form
             {
             }
         }
+        pollCts?.Dispose();
         DisposeDevice();
         ClearConnectionState(reason);
     }
@@ -1953,6 +1955,7 @@ public sealed partial class MainForm : Form
         // poll loop's own disconnect ends here.
         _connected = false;
         _pollCts?.Cancel();
+        _pollCts?.Dispose();
         _pollTask = null;
         _pollCts = null;
         DisposeDevice();
@@ -2109,9 +2112,9 @@ public sealed partial class MainForm : Form
     private void UpdateUiState()
     {
         // The connection inputs stay locked for the whole connection, because the open device was
-        // built from them.
+        // built from them. Disconnect waits for a running operation, which uses the device.
         _connectButton.Enabled = !_connected && !_busy;
-        _disconnectButton.Enabled = _connected;
+        _disconnectButton.Enabled = _connected && !_busy;
         _refreshPortsButton.Enabled = !_connected && !_busy;
         _portCombo.Enabled = !_connected;
         _stationInput.Enabled = !_connected;

@@ -114,16 +114,24 @@ public class MainFormTests(DeviceFixture device)
     public void ParametersReadWriteWithReadBackAndRefuseAnOutOfRangeValue() => Window(async form =>
     {
         await form.Connect(device.Port);
+        // The page has no editor for τ: a write keeps the module's value.
+        var service = form.Field<ChannelService>("_channelService");
+        var tau = service.ReadParameters(0, CancellationToken.None).SecondOrderTauMs == 80 ? (ushort)81 : (ushort)80;
+        service.WriteParameters(0, service.ReadParameters(0, CancellationToken.None) with { SecondOrderTauMs = tau }, CancellationToken.None);
         await form.Run("OnParameterReadClicked");
         Assert.Contains("CH0 参数与设备一致", form.Text("_paramReadbackLabel"));
 
         var average = form.Field<NumericUpDown>("_paramAverage");
         average.Value = average.Value == 20 ? 21 : 20;
         var written = average.Value;
-        await form.Run("OnParameterWriteClicked");
+        // A disconnect clicked while the write runs waits for it.
+        form.Click("OnParameterWriteClicked");
+        form.Field<Button>("_disconnectButton").PerformClick();
+        await form.Idle();
+        Assert.True(form.Field<bool>("_connected"));
         Assert.Contains("参数已写入并回读一致", form.Text("_resultLabel"));
         Assert.Contains("变更字段：平均次数", form.Text("_resultLabel"));
-        Assert.Equal(written, form.Field<ChannelParameters?[]>("_parameters")[0]!.Average);
+        Assert.Equal((written, tau), (form.Field<ChannelParameters?[]>("_parameters")[0]!.Average, form.Field<ChannelParameters?[]>("_parameters")[0]!.SecondOrderTauMs));
 
         average.Value = 150;
         await form.Run("OnParameterWriteClicked");
