@@ -142,6 +142,11 @@ public sealed class CommunicationService
         {
             return BusyResult(previous, target, "读取 H0014");
         }
+        // An earlier save still in progress is busy too: staging now would overwrite its words.
+        if (before.InProgress)
+        {
+            return BusyResult(previous, target, "H0014=1 保存中");
+        }
         // Encode yields the three staged words, which are sent together in one multi-register
         // write starting at 0x0010.
         ushort[] stagedWords = target.Encode();

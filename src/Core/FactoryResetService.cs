@@ -64,6 +64,13 @@ public sealed class FactoryResetService(IModbusLink link)
     {
         var words = FactoryComm.Encode();
         var usedGroupWrite = false;
+        var service = new CommunicationService(link);
+        // An earlier save still in progress: staging now would overwrite its words.
+        var before = service.ReadProgress(cancellationToken);
+        if (before.InProgress)
+        {
+            return new FactoryResetCommunicationResult(false, false, true, false, before.Status, before.ErrorCode, CommunicationService.BusyMessage);
+        }
         try
         {
             for (var index = 0; index < words.Length; index++)
@@ -77,7 +84,6 @@ public sealed class FactoryResetService(IModbusLink link)
             link.Write(RegisterMap.CommSettingsStart, words, cancellationToken);
         }
 
-        var service = new CommunicationService(link);
         if (service.ReadStaged(cancellationToken) != FactoryComm)
         {
             return new FactoryResetCommunicationResult(true, false, false, usedGroupWrite, 0, 0, "通信参数回读不一致，未应用");

@@ -24,8 +24,8 @@ public sealed class SessionRecorder
     private readonly List<RecordRow> _rows = [];
     private readonly object _sync = new();
     /// <summary>
-    /// Set only by an export that succeeds and cleared only by TryStart, so HasUnexportedData falls
-    /// back to true only when a new session starts.
+    /// Set by an export that succeeds when it held every row, and cleared by TryStart and by each
+    /// appended row, so rows recorded during or after an export count as unexported.
     /// </summary>
     private bool _exported;
 
@@ -164,6 +164,7 @@ public sealed class SessionRecorder
             }
 
             _rows.Add(row);
+            _exported = false;
             // The row that reaches the cap is kept. For example, with MaxRows 3 the third Append
             // returns Full and turns recording off, and a fourth returns NotRecording.
             if (_rows.Count >= MaxRows)
@@ -219,8 +220,8 @@ public sealed class SessionRecorder
             lock (_sync)
             {
                 // Reached only if WriteAtomic returned without throwing, so a failed write leaves
-                // the data counted as unexported.
-                _exported = true;
+                // the data counted as unexported; so do rows appended while the file was written.
+                _exported = _rows.Count == snapshot.Length;
             }
             return snapshot.Length;
         }

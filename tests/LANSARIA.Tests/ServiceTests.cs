@@ -47,4 +47,29 @@ public class ServiceTests
         var error = Assert.Throws<ChannelActionException>(() => new SaveService(link).SaveAll(CancellationToken.None));
         Assert.Contains(DeviceErrorText.Describe(11), error.Message);
     }
+
+    [Fact]
+    public void CommunicationApplyWhileAnEarlierSaveRunsIsBusyAndStagesNothing()
+    {
+        var link = new RegisterLink();
+        link.Registers[0x0014] = 1;
+        var result = new CommunicationService(link, 1, 200, 50).Apply(new ModbusCommSettings(2, 4, 0), CancellationToken.None);
+        Assert.Equal(CommApplyOutcome.Busy, result.Outcome);
+        Assert.Equal(0, link.Registers[0x0010]);
+    }
+
+    [Fact]
+    public void RowsRecordedAfterAnExportStayUnexported()
+    {
+        var recorder = new SessionRecorder();
+        var row = new RecordRow(1, DateTimeOffset.Now, 1, 0, "g", "0.00", "0.00", "0.00", 0, true, 0, 1);
+        recorder.TryStart(out _);
+        recorder.Append(row);
+        var path = Path.GetTempFileName();
+        recorder.ExportToCsv(path);
+        File.Delete(path);
+        Assert.False(recorder.HasUnexportedData);
+        recorder.Append(row);
+        Assert.True(recorder.HasUnexportedData);
+    }
 }
