@@ -61,6 +61,7 @@ public static class BridgeCodes
             ActionPrecheckException => (ActionPrecheckFailed, message),
             SamplingRateReadbackException => (SamplingRateReadbackMismatch, message),
             ParameterValidationException => (ParamInvalid, message),
+            ModbusTimeoutException when message.Contains("应答丢失", StringComparison.Ordinal) => (WriteAckLost, message),
             ModbusTimeoutException => (Timeout, message),
             ModbusResponseMisalignedException => ("MODBUS_RESPONSE_MISALIGNED", message),
             ModbusException => (ModbusExceptionCode, message),

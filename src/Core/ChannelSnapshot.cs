@@ -18,6 +18,6 @@ public sealed record ChannelSnapshot(
         new(
             Channel: channel,
             Parameters: ChannelParameters.Decode(words),
-            Operation: new ChannelOperationStatus(0, 0, 0, 0, 0),
+            Operation: null,
             RawWords: words.ToArray());
 }

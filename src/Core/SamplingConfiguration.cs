@@ -204,8 +204,8 @@ public sealed class SamplingRateService
             : "暂未测得实际速率";
         string message;
         SamplingRateCheckState state;
-        // Branches run from best to worst: within the 5% band (EffectiveUnsaved when the flag is set),
-        // within the 10% band (always Ok), measured but outside both, no rate with the channel not
+        // Branches run from best to worst: within the 5% band or the 10% band (EffectiveUnsaved
+        // when the flag is set), measured but outside both, no rate with the channel not
         // producing, and no rate otherwise.
         if (actualRate is > 0 && inTolerance)
         {
@@ -217,7 +217,7 @@ public sealed class SamplingRateService
         }
         else if (actualRate is > 0 && inTightTolerance)
         {
-            state = SamplingRateCheckState.Ok;
+            state = unsavedMark ? SamplingRateCheckState.EffectiveUnsaved : SamplingRateCheckState.Ok;
             message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}（10% 容差内）{pendengMessage}";
         }
         else if (actualRate is > 0)

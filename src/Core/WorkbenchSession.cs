@@ -444,8 +444,9 @@ public sealed class WorkbenchSession : IDisposable
                 // 命令事务在途时让出（短暂等待后重新检查）；正常情况下门空闲、零等待
                 if (_operationInProgress || Volatile.Read(ref _commandPending) > 0)
                 {
-                    // The loop never takes _commandGate itself; it relies on this check before
-                    // each read. It waits in 30 ms slices while any command is queued or running.
+                    // It waits in 30 ms slices while any command is queued or running. A command
+                    // that starts after this check waits for the read below, which holds
+                    // _commandGate.
                     await DelaySafeAsync(30, cancellationToken).ConfigureAwait(false);
                     continue;
                 }
@@ -457,7 +458,18 @@ public sealed class WorkbenchSession : IDisposable
                 {
                     // 事务承载段离开 UI 线程：串口读是阻塞调用，不得长霸主线程消息循环。
                     var block = await Task.Run(
-                            () => ReadRealtimeBlock(device, identity, cancellationToken, TransactionKind.Poll),
+                            () =>
+                            {
+                                _commandGate.Wait(cancellationToken);
+                                try
+                                {
+                                    return ReadRealtimeBlock(device, identity, cancellationToken, TransactionKind.Poll);
+                                }
+                                finally
+                                {
+                                    _commandGate.Release();
+                                }
+                            },
                             cancellationToken)
                         .ConfigureAwait(false);
 
@@ -1413,8 +1425,11 @@ public sealed class WorkbenchSession : IDisposable
     public async Task<bool> PauseMonitoringAsync(int timeoutMs = PollStopTimeoutMs)
     {
         // Pause and resume each wait up to five seconds for _monitoringSwitch before changing the
-        // loop.
-        await _monitoringSwitch.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+        // loop, and leave it untouched when another switch still holds it.
+        if (!await _monitoringSwitch.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false))
+        {
+            return false;
+        }
         try
         {
             return await PauseMonitoringCoreAsync(timeoutMs).ConfigureAwait(false);
@@ -1477,7 +1492,10 @@ public sealed class WorkbenchSession : IDisposable
     public void ResumeMonitoring()
     {
         // Same five-second wait on _monitoringSwitch as pausing.
-        _monitoringSwitch.Wait(TimeSpan.FromSeconds(5));
+        if (!_monitoringSwitch.Wait(TimeSpan.FromSeconds(5)))
+        {
+            return;
+        }
         try
         {
             lock (_pollLock)
@@ -1534,11 +1552,11 @@ public sealed class WorkbenchSession : IDisposable
             }
 
             // 首次判定不可用即钉住回退逐通道轮询
-            if (Interlocked.CompareExchange(ref _snapshotMode, 2, 0) != 2)
+            if (Interlocked.CompareExchange(ref _snapshotMode, 2, 0) == 0)
             {
                 // From mode 0 the exchange pins 2 and logs once, and the outer check skips
-                // snapshots from then on. From mode 1 the exchange leaves 1 in place, so this read
-                // falls back while later reads try the snapshot again.
+                // snapshots from then on. From mode 1 the exchange leaves 1 in place and logs
+                // nothing, so this read falls back while later reads try the snapshot again.
                 LogMessage?.Invoke("实时快照区不可用（" + reason + "），已自动回退逐通道轮询（本会话仅提示一次）");
             }
         }
