@@ -272,9 +272,8 @@ public sealed partial class WorkbenchForm : Form
             logLines.AddRange(_languageFailures);
         }
         logLines.Add(string.Empty);
-        // PASS is the number of assertion lines minus the number of failures. For example, 60
-        // lines with 2 failures prints PASS 58, FAIL 2.
-        logLines.Add($"---- 截图 {captured} 张；语言断言 PASS {_languageAssertionLines.Count - _languageFailures.Count}，FAIL {_languageFailures.Count} ----");
+        // PASS counts the [PASS] lines; [信息] and the other information lines are not assertions.
+        logLines.Add($"---- 截图 {captured} 张；语言断言 PASS {_languageAssertionLines.Count(line => line.StartsWith("[PASS]", StringComparison.Ordinal))}，FAIL {_languageFailures.Count} ----");
         // UTF8Encoding(true) writes a UTF-8 byte-order mark ahead of the Chinese text in the log.
         File.WriteAllLines(logPath, logLines, new System.Text.UTF8Encoding(true));
         foreach (var line in logLines)

@@ -137,6 +137,7 @@ public sealed partial class WorkbenchForm : Form
                 }
             }
             } // viewport width foreach
+            ClientSize = new Size(1480, 920);
             // 先打开弹窗再探测其背景亮度
             foreach (var dialogTheme in new[] { "light", "dark" })
             {

@@ -23,8 +23,8 @@ public sealed partial class WorkbenchForm : Form
             await ApplyUiAsync("calibration");
             WriteDiagnostic("    ApplyUi calibration 完成");
             List<string> failures = new List<string>();
-            // Sets a page flag before any state is forced. It is cleared again only as the last
-            // step of the try block.
+            // Sets a page flag before any state is forced. It is cleared again as the last step of
+            // the try block, or in the catch.
             await ExecuteScriptTrackedAsync("window.__lansariaFreezeRealtime = true;");
             await Task.Delay(120);
             await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.calibrationForceUnstable(7)");
@@ -200,6 +200,7 @@ public sealed partial class WorkbenchForm : Form
             // The same message is also added to the language failures, so the run as a whole
             // counts it.
             _languageFailures.Add("calibration 行为 " + viewport + " 检查异常：" + exception.Message);
+            await ExecuteScriptTrackedAsync("window.__lansariaFreezeRealtime = false;");
         }
     }
 }

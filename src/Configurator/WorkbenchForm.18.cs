@@ -103,6 +103,7 @@ namespace LANSARIA.Configurator
                 string line = $"[FAIL] sidebar-en {viewport} 检查异常：{ex.Message}";
                 _languageAssertionLines.Add(line);
                 _languageFailures.Add(line);
+                await ExecuteScriptTrackedAsync("window.__lansariaForceUi('monitor','dark','zh')");
             }
         }
 

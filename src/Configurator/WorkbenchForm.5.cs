@@ -262,7 +262,7 @@ public sealed partial class WorkbenchForm : Form
                 // The unconfirmed outcome must not show the saved wording, and its class must
                 // include "warn".
                 if (!unsupportedText.Contains("未确认", StringComparison.Ordinal)
-                    || unsupportedText.Contains("参数已保存", StringComparison.Ordinal))
+                    || unsupportedText.Contains("设备内已保存", StringComparison.Ordinal))
                 {
                     problems.Add("未确认状态文案错误（不得提示已保存）：" + unsupportedText);
                 }

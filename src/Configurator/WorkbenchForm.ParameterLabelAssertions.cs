@@ -104,10 +104,10 @@ public sealed partial class WorkbenchForm
                 if (item.GetProperty("lineAudit").GetArrayLength() == 0) failures.Add($"{id} 标签文本行缺失");
                 var labelRight = item.GetProperty("labelRight").GetDouble();
                 var labelTop = item.GetProperty("labelTop").GetDouble();
-                var iconRight = item.GetProperty("iconRight").GetDouble();
-                var iconTop = item.GetProperty("iconTop").GetDouble();
+                var iconRight = item.GetProperty("iconRight").ValueKind == JsonValueKind.Null ? double.NaN : item.GetProperty("iconRight").GetDouble();
+                var iconTop = item.GetProperty("iconTop").ValueKind == JsonValueKind.Null ? double.NaN : item.GetProperty("iconTop").GetDouble();
                 // The icon must reach within 2 px of the label's right edge and start no more than
-                // 2 px below its top.
+                // 2 px below its top; a missing icon (NaN) is reported above instead.
                 if (iconRight < labelRight - 2d || iconTop > labelTop + 2d)
                 {
                     failures.Add($"{id} ⓘ 未贴在标签右上角（iconRight={iconRight:F0} labelRight={labelRight:F0}）");
