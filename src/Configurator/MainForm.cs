@@ -645,7 +645,17 @@ public sealed partial class MainForm : Form
         {
             _channelService!.SetPresetTare(channel, tareRaw, token);
             return $"CH{channel} 预置皮重 {WeightFormatter.Format(tareRaw, parameters.Decimals, parameters.Unit)} 已写入，读回运行皮重一致（不掉电保存）";
-        }, UpdateSelectedChannelLabel);
+        }, () =>
+        {
+            // The cache and the parameter page take the new tare, so a later parameter write does
+            // not send the old one back.
+            SetChannelParameters(channel, parameters with { PresetTare = tareRaw });
+            if (_paramChannelCombo.SelectedIndex == channel)
+            {
+                _paramPresetTare = tareRaw;
+            }
+            UpdateSelectedChannelLabel();
+        });
     }
 
     /// <summary>

@@ -1025,6 +1025,11 @@ public sealed class WorkbenchSession : IDisposable
         {
             var service = new ChannelService(RequireDevice(), RequireIdentity().Channels);
             var result = service.SetPresetTare(channel, tareRaw, cancellationToken);
+            // The cache takes the new tare, so a later partial parameter write keeps it.
+            if (_parameters[channel] is { } cached)
+            {
+                _parameters[channel] = cached with { PresetTare = result };
+            }
             LogMessage?.Invoke($"CH{channel} 预置皮重已写入并回读运行皮重一致：{tareRaw}");
             return result;
         }
@@ -1291,6 +1296,10 @@ public sealed class WorkbenchSession : IDisposable
             // The batch runs first; the status read below happens only after every action has been
             // dispatched.
             var results = new ActionService(device, identity.Channels).ExecuteBatch(actions, cancellationToken);
+            foreach (var restored in results.Where(result => result.Action == ChannelAction.RestoreChannelDefaults))
+            {
+                _parameters[restored.Channel] = CreateChannelService(device, identity.Channels).ReadParameters(restored.Channel, cancellationToken);
+            }
             var statusWords = new ushort[8];
             var errorWords = new ushort[8];
             // Four words are read per installed channel and the first two are kept as status and
@@ -1362,6 +1371,13 @@ public sealed class WorkbenchSession : IDisposable
             var service = new FactoryResetService(RequireDevice());
             // Channel count from identity, null for the second argument; the summary is logged.
             var result = service.Execute(RequireIdentity().Channels, null, cancellationToken);
+            // Restored defaults change the parameters and the sampling rate, so the cache is
+            // refreshed as after a single restore.
+            foreach (var restored in result.Channels.Where(item => item.Success))
+            {
+                _parameters[restored.Channel] = CreateChannelService(RequireDevice(), RequireIdentity().Channels).ReadParameters(restored.Channel, cancellationToken);
+            }
+            SamplingRateCode = result.SamplingRateReadback;
             LogMessage?.Invoke($"一键恢复出厂：{result.Summary}");
             return result;
         }

@@ -66,6 +66,9 @@ public class MainFormTests(DeviceFixture device)
         await form.Run("OnClearTareClicked");
         Assert.Equal("清皮：清皮成功", form.Text("_resultLabel"));
 
+        // The parameter page shows CH3 already: its next write keeps the tare set below.
+        form.Field<ComboBox>("_paramChannelCombo").SelectedIndex = 3;
+        await form.Idle();
         Answer<PresetTareDialog>(dialog =>
         {
             dialog.Controls.OfType<NumericUpDown>().Single().Value = 12.5m;
@@ -74,6 +77,10 @@ public class MainFormTests(DeviceFixture device)
         await form.Run("OnPresetTareClicked");
         Assert.Contains("CH3 预置皮重 12.50 g 已写入", form.Text("_resultLabel"));
         await form.Until(() => (string)grid.Rows[3].Cells[4].Value == "12.50 g");
+        var average = form.Field<NumericUpDown>("_paramAverage");
+        average.Value = average.Value == 20 ? 21 : 20;
+        await form.Run("OnParameterWriteClicked");
+        Assert.Equal(1250, form.Field<ChannelParameters?[]>("_parameters")[3]!.PresetTare);
 
         await form.Run("OnSaveAllClicked");
         Assert.Equal("保存全部：保存全部成功", form.Text("_resultLabel"));

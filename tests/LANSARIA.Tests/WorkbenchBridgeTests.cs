@@ -92,6 +92,7 @@ public sealed class WorkbenchBridgeTests : IDisposable
         Assert.Equal("PARAM_INVALID", Ask("params.write", """{"channel":1,"decimals":9}""").GetProperty("code").GetString());
         Assert.Equal(10000, Data(Ask("params.sanity", """{"channel":1,"peakToPeak":30}""")).GetProperty("divisions").GetInt32());
         Assert.Equal(1234, Data(Ask("tare.preset", """{"channel":1,"raw":1234}""")).GetProperty("tareRaw").GetInt32());
+        Assert.Equal(1234, Data(Ask("params.write", """{"channel":1,"average":31}""")).GetProperty("presetTare").GetInt32());
     }
 
     [Fact]
@@ -123,7 +124,12 @@ public sealed class WorkbenchBridgeTests : IDisposable
         Data(Ask("device.connect", Connect));
         Assert.Equal(4, Data(Ask("comm.read")).GetProperty("current").GetProperty("baudCode").GetInt32());
         Assert.Equal("Saved", Data(Ask("comm.apply", """{"station":1,"baudCode":4,"formatCode":0}""")).GetProperty("outcomeName").GetString());
+        // The defaults the reset restores (2 decimals) rescale the pushed weights.
+        Data(Ask("params.write", """{"channel":1,"decimals":3}"""));
         Assert.Equal(8, Data(Ask("factory.reset")).GetProperty("successChannelCount").GetInt32());
+        var before = Events("realtime").Count;
+        Pump(() => Events("realtime").Count > before, 5000);
+        Assert.Equal("500.00 g", Events("realtime").Last().GetProperty("channels")[1].GetProperty("netDisplay").GetString());
     }
 
     [Fact]
