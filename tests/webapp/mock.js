@@ -21,7 +21,8 @@
     'device.identity': function () { return { identity: { modelName: 'WM-8', channels: 8, firmware: '2.7' }, channelStatus: [0, 0, 0, 0, 0, 0, 0, 1] }; },
     'app.info': function () { return { version: '1.0.0', runtime: '.NET 8', webView2: '120.0' }; },
     'params.read': function (p) { return { channel: p.channel, unit: 1, decimals: 2, division: 10, ratedLoad: 100000, referenceWeight: 50000, average: 50, trackingEnabled: false, channelRate: 0 }; },
-    'realtime.readOnce': realtime
+    'realtime.readOnce': realtime,
+    'recording.stop': function () { return { recording: { recording: false, rows: 5, unexported: true } }; }
   };
   function dispatch(fn, msg) { listeners.forEach(function (l) { l({ data: msg }); }); }
   function push(event, payload) { dispatch(null, { kind: 'event', event: event, payload: payload }); }
@@ -77,6 +78,14 @@
     check.pending = hook.connectResult();
     setTimeout(function () {
       check.reply = hook.connectResult();
+      // Rows left unexported: a new recording asks first, and "no" sends nothing.
+      document.querySelector('[data-req="recording.stop"]').click();
+    }, 500);
+    setTimeout(function () {
+      var starts = sent.filter(function (s) { return s.type === 'recording.start'; }).length;
+      window.confirm = function () { return false; };
+      document.querySelector('[data-req="recording.start"]').click();
+      check.discardRefused = sent.filter(function (s) { return s.type === 'recording.start'; }).length === starts;
       var outs = {};
       Array.prototype.forEach.call(document.querySelectorAll('.out, #rtTable'), function (o) { outs[o.id] = o.textContent.length; });
       var keys = [];
@@ -89,6 +98,6 @@
         active: document.querySelector('.view.active').getAttribute('data-view-panel')
       });
       document.body.appendChild(pre);
-    }, 500);
+    }, 600);
   });
 })();

@@ -66,6 +66,7 @@ if (JSON.stringify(hookSent.payload) !== '{"port":"COM9","baudRate":9600,"format
 if (r.check.pending !== null) failures.push('connectResult before the reply: ' + r.check.pending);
 const hookReply = JSON.parse(r.check.reply || '{}');
 if (hookReply.code !== 'OK' || !hookReply.data || hookReply.data.port !== 'COM3') failures.push('connectResult ' + r.check.reply);
+if (!r.check.discardRefused) failures.push('recording.start sent over unexported rows without asking');
 for (const [id, len] of Object.entries(r.outs)) if (!len) failures.push('nothing rendered in #' + id);
 
 const en = new Set(r.en), zh = new Set(r.zh);

@@ -39,6 +39,7 @@
     'tare.raw': 'Tare (raw value)', 'comm.apply': 'Apply',
     'mnt.sampling': 'Sampling rate', 'mnt.factory': 'Factory settings', 'mnt.factoryReset': 'Factory reset',
     'mnt.confirm': 'Reset the module to factory settings? All channel parameters will be reset.',
+    'mon.recDiscard': 'The recorded rows have not been exported; a new recording discards them. Continue?',
     'diag.read': 'Read diagnostics', 'diag.readAll': 'Read all channels', 'diag.service': 'Service info',
     'diag.metrics': 'Bus metrics', 'diag.timeoutMs': 'Transaction timeout (ms, empty = auto)',
     'diag.timeoutSet': 'Set timeout', 'log.clear': 'Clear',
@@ -82,6 +83,7 @@
     'tare.raw': '皮重（原始值）', 'comm.apply': '写入并应用',
     'mnt.sampling': '采样率', 'mnt.factory': '出厂设置', 'mnt.factoryReset': '恢复出厂设置',
     'mnt.confirm': '确定恢复出厂设置？全部通道参数将被重置。',
+    'mon.recDiscard': '已有记录尚未导出，开始新记录会丢弃这些数据。是否继续？',
     'diag.read': '读取诊断', 'diag.readAll': '读取全部通道', 'diag.service': '服务信息',
     'diag.metrics': '通信统计', 'diag.timeoutMs': '单事务超时（毫秒，留空为自动）',
     'diag.timeoutSet': '设置超时', 'log.clear': '清空',
@@ -392,11 +394,16 @@
   }
 
   function wire() {
+    var recorder = null; // the recorder as the last recording reply left it
     Array.prototype.forEach.call(document.querySelectorAll('[data-req]'), function (b) {
       b.addEventListener('click', function () {
         var type = b.getAttribute('data-req');
         if (type === 'factory.reset' && !window.confirm(t('mnt.confirm'))) return;
-        request(type, builders[type] ? builders[type]() : {}, b.getAttribute('data-out'));
+        // Starting again discards the rows held, as the native window warns.
+        if (type === 'recording.start' && recorder && (recorder.recording || recorder.unexported) && !window.confirm(t('mon.recDiscard'))) return;
+        request(type, builders[type] ? builders[type]() : {}, b.getAttribute('data-out'), type.indexOf('recording.') === 0 ? function (p) {
+          recorder = (p.data && p.data.recording) || p.recording || recorder;
+        } : null);
       });
     });
     $('portSelect').addEventListener('change', function () { $('portName').value = $('portSelect').value; });
