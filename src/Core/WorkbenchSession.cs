@@ -1296,9 +1296,10 @@ public sealed class WorkbenchSession : IDisposable
             // The batch runs first; the status read below happens only after every action has been
             // dispatched.
             var results = new ActionService(device, identity.Channels).ExecuteBatch(actions, cancellationToken);
+            var channelService = CreateChannelService(device, identity.Channels);
             foreach (var restored in results.Where(result => result.Action == ChannelAction.RestoreChannelDefaults))
             {
-                _parameters[restored.Channel] = CreateChannelService(device, identity.Channels).ReadParameters(restored.Channel, cancellationToken);
+                _parameters[restored.Channel] = channelService.ReadParameters(restored.Channel, cancellationToken);
             }
             var statusWords = new ushort[8];
             var errorWords = new ushort[8];
@@ -1373,9 +1374,10 @@ public sealed class WorkbenchSession : IDisposable
             var result = service.Execute(RequireIdentity().Channels, null, cancellationToken);
             // Restored defaults change the parameters and the sampling rate, so the cache is
             // refreshed as after a single restore.
+            var channelService = CreateChannelService(RequireDevice(), RequireIdentity().Channels);
             foreach (var restored in result.Channels.Where(item => item.Success))
             {
-                _parameters[restored.Channel] = CreateChannelService(RequireDevice(), RequireIdentity().Channels).ReadParameters(restored.Channel, cancellationToken);
+                _parameters[restored.Channel] = channelService.ReadParameters(restored.Channel, cancellationToken);
             }
             SamplingRateCode = result.SamplingRateReadback;
             LogMessage?.Invoke($"一键恢复出厂：{result.Summary}");

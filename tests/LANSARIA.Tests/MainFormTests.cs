@@ -123,8 +123,9 @@ public class MainFormTests(DeviceFixture device)
         await form.Connect(device.Port);
         // The page has no editor for τ: a write keeps the module's value.
         var service = form.Field<ChannelService>("_channelService");
-        var tau = service.ReadParameters(0, CancellationToken.None).SecondOrderTauMs == 80 ? (ushort)81 : (ushort)80;
-        service.WriteParameters(0, service.ReadParameters(0, CancellationToken.None) with { SecondOrderTauMs = tau }, CancellationToken.None);
+        var module = service.ReadParameters(0, CancellationToken.None);
+        var tau = module.SecondOrderTauMs == 80 ? (ushort)81 : (ushort)80;
+        service.WriteParameters(0, module with { SecondOrderTauMs = tau }, CancellationToken.None);
         await form.Run("OnParameterReadClicked");
         Assert.Contains("CH0 参数与设备一致", form.Text("_paramReadbackLabel"));
 
@@ -138,7 +139,8 @@ public class MainFormTests(DeviceFixture device)
         Assert.True(form.Field<bool>("_connected"));
         Assert.Contains("参数已写入并回读一致", form.Text("_resultLabel"));
         Assert.Contains("变更字段：平均次数", form.Text("_resultLabel"));
-        Assert.Equal((written, tau), (form.Field<ChannelParameters?[]>("_parameters")[0]!.Average, form.Field<ChannelParameters?[]>("_parameters")[0]!.SecondOrderTauMs));
+        var cached = form.Field<ChannelParameters?[]>("_parameters")[0]!;
+        Assert.Equal((written, tau), (cached.Average, cached.SecondOrderTauMs));
 
         average.Value = 150;
         await form.Run("OnParameterWriteClicked");
