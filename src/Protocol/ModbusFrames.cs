@@ -321,8 +321,7 @@ public static class ModbusFrames
     /// </summary>
     private static void EnsureFrame(ReadOnlySpan<byte> frame)
     {
-        ref readonly var bytesForCrc = ref frame;
-        var crc = ModbusCrc.Compute(bytesForCrc[..^2]);
+        var crc = ModbusCrc.Compute(frame[..^2]);
         if (frame[^2] != (byte)crc || frame[^1] != (byte)(crc >> 8))
         {
             throw new ModbusProtocolException("应答 CRC 校验失败");
