@@ -86,7 +86,7 @@ namespace LANSARIA.Protocol
         public const ushort LastActionOffset = 0x0C;
         public const ushort SequenceOffset = 0x0D;
         public const ushort RealtimeWords = 0x10;
-        // V2.00 首屏通道行聚合快照（基线独有）。
+        // 首屏通道行聚合快照。
         public const ushort AddressRealtimeSnapshot = 0x0019;
         /// <summary>
         /// Eight words for each of eight channels give 0x40, so the snapshot covers 0x19–0x58 and
