@@ -345,35 +345,35 @@ namespace LANSARIA.Protocol
         {
             // 块内偏移常量与数据源分立维护，须在此锁死一致，
             // 否则 registers.json 改布局会把参考重量一类一等参数静默写到错地址。
-            if (ChannelBlockBase != ChannelBase0 || ChannelBlockStride != 0x40)
+            if (ChannelBlockBase != ChannelBase0 || ChannelBlockStride != ChannelBlockSize)
             {
                 throw new InvalidOperationException(
                     $"registers.json 通道块参数（base={ChannelBlockBase}, stride={ChannelBlockStride}）与代码常量不一致");
             }
 
-            // The literal 100 is ChannelBase0 (0x64), so these anchors check channel 0. For
+            // ChannelBase0 is 100 (0x64), so these anchors check channel 0. For
             // example, the action command is expected at 100 + 0x26 = 138.
-            Expect(100 + ChannelParameterOffset + ParameterUnitOffset, "0 单位");
-            Expect(100 + ChannelParameterOffset + ParameterEnabledOffset, "0 通道启用");
-            Expect(100 + ChannelPresetTareOffset, "0 预置皮重低字");
-            Expect(100 + ChannelCorrectionOffset, "0 修正系数");
-            Expect(100 + ChannelRateOffset, "0 采样速率");
-            Expect(100 + ChannelActionOffset, "0 动作命令");
-            Expect(100 + DiagnosticsOffset + DiagnosticSequenceOffset, "0 样本序号低字");
-            Expect(100 + DiagnosticsOffset + DiagnosticUpdateRateOffset, "0 实际更新率低字");
-            Expect(100 + OperationStatusOffset, "0 操作状态");
-            Expect(100 + LastActionOffset, "0 最后动作");
-            Expect(100 + SequenceOffset, "0 操作序号");
+            Expect(ChannelBase0 + ChannelParameterOffset + ParameterUnitOffset, "0 单位");
+            Expect(ChannelBase0 + ChannelParameterOffset + ParameterEnabledOffset, "0 通道启用");
+            Expect(ChannelBase0 + ChannelPresetTareOffset, "0 预置皮重低字");
+            Expect(ChannelBase0 + ChannelCorrectionOffset, "0 修正系数");
+            Expect(ChannelBase0 + ChannelRateOffset, "0 采样速率");
+            Expect(ChannelBase0 + ChannelActionOffset, "0 动作命令");
+            Expect(ChannelBase0 + DiagnosticsOffset + DiagnosticSequenceOffset, "0 样本序号低字");
+            Expect(ChannelBase0 + DiagnosticsOffset + DiagnosticUpdateRateOffset, "0 实际更新率低字");
+            Expect(ChannelBase0 + OperationStatusOffset, "0 操作状态");
+            Expect(ChannelBase0 + LastActionOffset, "0 最后动作");
+            Expect(ChannelBase0 + SequenceOffset, "0 操作序号");
             // 100 + 0x10 − 1 = 115 is the last realtime word of channel 0.
-            Expect(100 + RealtimeWords - 1, "0 保留");
+            Expect(ChannelBase0 + RealtimeWords - 1, "0 保留");
 
             // 通信块（站号/波特率等）锁死：站号寄存器 = base+0、通信参数
             // 与状态字按三寄存器固定偏移排布。
-            Expect(0x0010, "站号");
-            Expect(0x0013, "应用通信参数");
-            Expect(0x0014, "通信处理状态");
-            Expect(0x0015, "通信错误码");
-            Expect(0x0016, "当前站号");
+            Expect(CommSettingsStart, "站号");
+            Expect(CommApplyCommand, "应用通信参数");
+            Expect(CommApplyStatus, "通信处理状态");
+            Expect(CommApplyError, "通信错误码");
+            Expect(CommCurrentStart, "当前站号");
             // 0x0253 = channel 7's base 0x224 + 0x2F, the final word of its 0x30-word block, so
             // this anchor checks the far end of the stride arithmetic.
             Expect(0x0253, "7 运行追零偏置高字");
