@@ -309,14 +309,14 @@ internal static partial class CliTools
 
             // The 22 words are read back once more and compared one by one with the target.
             var expected = target.EncodeParameterBlock();
-            var readback = device.Read(RegisterMap.ChannelParameterBase(channel), 22, CancellationToken.None, TransactionKind.Command);
+            var readback = device.Read(RegisterMap.ChannelParameterBase(channel), RegisterMap.ChannelParameterBlockWords, CancellationToken.None, TransactionKind.Command);
             var allMatch = true;
             foreach (var (offset, name) in ParameterWordNames)
             {
                 var match = readback[offset] == expected[offset];
                 allMatch &= match;
                 Console.WriteLine(
-                    $"    [{(match ? "PASS" : "FAIL")}] +0x{0x10 + offset:X2} {name}：回读 {readback[offset]}，期望 {expected[offset]}");
+                    $"    [{(match ? "PASS" : "FAIL")}] +0x{RegisterMap.ChannelParameterOffset + offset:X2} {name}：回读 {readback[offset]}，期望 {expected[offset]}");
             }
 
             Console.WriteLine("回读：" + DescribeParameters(ChannelParameters.Decode(readback), target));
@@ -525,7 +525,7 @@ internal static partial class CliTools
         // about 2 seconds. Afterwards the last status read is returned, even if it is still 1.
         for (var attempt = 0; attempt < 20; attempt++)
         {
-            var extras = device.Read(0x0A, 2, CancellationToken.None, TransactionKind.Command);
+            var extras = device.Read(RegisterMap.AddressSaveStatus, 2, CancellationToken.None, TransactionKind.Command);
             status = extras[0];
             err = extras[1];
             if (status != 1)
@@ -538,7 +538,7 @@ internal static partial class CliTools
 
         // 0xFFFF is returned as progress when the read gives back anything other than exactly one
         // word.
-        var progress = device.Read(0x07, 1, CancellationToken.None, TransactionKind.Command);
+        var progress = device.Read(RegisterMap.AddressUnsavedMask, 1, CancellationToken.None, TransactionKind.Command);
         return (status, err, progress.Length == 1 ? progress[0] : (ushort)0xFFFF);
     }
 

@@ -80,7 +80,7 @@ public sealed partial class MainForm
         _paramUnitCombo.SelectedIndex = 0;
 
         // The arguments are minimum, maximum, decimal places, default value and width.
-        _paramDecimals = CreateNumeric(0, 6, 0, 2, 120);
+        _paramDecimals = CreateNumeric(WeightFormatter.MinDecimals, WeightFormatter.MaxDecimals, 0, 2, 120);
         _paramDivision = CreateNumeric(1, 10000, 0, 10, 120);
         _paramRatedLoad = new TextBox { Width = 120, Dock = DockStyle.Left };
         _paramReferenceWeight = new TextBox { Width = 120, Dock = DockStyle.Left };
@@ -218,7 +218,7 @@ public sealed partial class MainForm
         _paramUnitCombo.SelectedIndex = p.Unit <= 2 ? p.Unit : 0;
         // Each clamp keeps a device value outside the editor's range from throwing. For example,
         // an average of 0 is shown as 1, and writing it back sends 1.
-        _paramDecimals.Value = Math.Clamp((int)p.Decimals, 0, 6);
+        _paramDecimals.Value = Math.Clamp((int)p.Decimals, WeightFormatter.MinDecimals, WeightFormatter.MaxDecimals);
         _paramDivision.Value = Math.Clamp(p.Division, (ushort)1, (ushort)10000);
         _paramRatedLoad.Text = WeightFormatter.FormatDecimal(WeightFormatter.ToWeight(p.RatedLoad, p.Decimals), p.Decimals);
         _paramReferenceWeight.Text = WeightFormatter.FormatDecimal(WeightFormatter.ToWeight(p.ReferenceWeight, p.Decimals), p.Decimals);

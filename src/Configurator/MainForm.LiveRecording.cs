@@ -94,7 +94,7 @@ public sealed partial class MainForm
         {
             // Reads the same 8 diagnostics words as the diagnostics tab, but only the rate and
             // fault are kept.
-            ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), 8, token, TransactionKind.Command);
+            ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, token, TransactionKind.Command);
             diagnostics = ChannelDiagnostics.Decode(words);
             return $"CH{channel} 实际更新率 {diagnostics.UpdateRateText}，采样故障 {diagnostics.SamplingFaultText}";
         }, () =>

@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form
     /// Session recorder capped at 200000 rows. It outlives connections, so recorded rows survive a
     /// disconnect until they are exported or discarded.
     /// </summary>
-    private readonly SessionRecorder _recorder = new(200000);
+    private readonly SessionRecorder _recorder = new(SessionRecorder.DefaultMaxRows);
     /// <summary>
     /// Update rate and sampling fault per channel from the latest diagnostics read. They stay null
     /// until a diagnostics read covers that channel, and the production info line shows them for
@@ -1285,7 +1285,7 @@ public sealed partial class MainForm : Form
         await RunOperationAsync("读取诊断", token =>
         {
             // Reads the 8 diagnostics words starting at this channel's base address.
-            words = _device!.Read(RegisterMap.DiagnosticsBase(channel), 8, token, TransactionKind.Command);
+            words = _device!.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, token, TransactionKind.Command);
             diagnostics = ChannelDiagnostics.Decode(words);
             return $"CH{channel} 诊断已读取";
         }, () =>
@@ -1322,7 +1322,7 @@ public sealed partial class MainForm : Form
             // afterSuccess does not run, so nothing from the partial read is displayed.
             for (int channel = 0; channel < channels; channel++)
             {
-                ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), 8, token, TransactionKind.Command);
+                ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, token, TransactionKind.Command);
                 ChannelDiagnostics diagnostics = ChannelDiagnostics.Decode(words);
                 lines.Add(FormatDiagnostics(channel, diagnostics));
                 raws.Add(FormatWords(RegisterMap.DiagnosticsBase(channel), words));
@@ -1538,7 +1538,7 @@ public sealed partial class MainForm : Form
             _channelService = result.Identity.CanWriteBusiness ? new ChannelService(_device, result.Identity.Channels) : null;
             _actionService = result.Identity.CanWriteBusiness ? new ActionService(_device, result.Identity.Channels) : null;
             _saveService = result.Identity.CanWriteBusiness ? new SaveService(_device) : null;
-            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device, 25, 4000, 100) : null;
+            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs) : null;
             _lastSettings = settings;
             _currentComm = result.CurrentComm;
             // _connected is set before PopulateConnectionUi and StartPolling, because both check
@@ -1626,7 +1626,7 @@ public sealed partial class MainForm : Form
                 // and they leave currentComm null. Any other exception fails the connect.
                 try
                 {
-                    currentComm = new CommunicationService(device, 25, 4000, 100).ReadCurrent(cancellationToken);
+                    currentComm = new CommunicationService(device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs).ReadCurrent(cancellationToken);
                 }
                 catch (Exception error) when (error is System.IO.IOException or TimeoutException)
                 {
@@ -1640,7 +1640,7 @@ public sealed partial class MainForm : Form
             {
                 try
                 {
-                    ushort[] words = device.Read(RegisterMap.DiagnosticsBase(0), 8, cancellationToken, TransactionKind.Command);
+                    ushort[] words = device.Read(RegisterMap.DiagnosticsBase(0), RegisterMap.DiagnosticsWords, cancellationToken, TransactionKind.Command);
                     firstDiagnostics = ChannelDiagnostics.Decode(words);
                 }
                 catch (Exception error) when (error is System.IO.IOException or TimeoutException)
