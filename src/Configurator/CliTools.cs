@@ -515,19 +515,19 @@ internal static partial class CliTools
 
     // ---------- 保存状态读取 ----------
 
-    private static (ushort Status, ushort PrivateError, ushort ProgressPercent) WaitSaveStatus(
+    private static (ushort Status, ushort SaveError, ushort UnsavedMask) WaitSaveStatus(
         ModbusDevice device,
         int channel)
     {
         ushort status = 0;
-        ushort err = 0;
+        ushort saveError = 0;
         // Polling goes on only while the status reads 1 (saving), for up to 20 tries 100 ms apart,
         // about 2 seconds. Afterwards the last status read is returned, even if it is still 1.
         for (var attempt = 0; attempt < 20; attempt++)
         {
-            var extras = device.Read(RegisterMap.AddressSaveStatus, 2, CancellationToken.None, TransactionKind.Command);
-            status = extras[0];
-            err = extras[1];
+            var saveWords = device.Read(RegisterMap.AddressSaveStatus, 2, CancellationToken.None, TransactionKind.Command);
+            status = saveWords[0];
+            saveError = saveWords[1];
             if (status != 1)
             {
                 break;
@@ -536,10 +536,10 @@ internal static partial class CliTools
             Thread.Sleep(100);
         }
 
-        // 0xFFFF is returned as progress when the read gives back anything other than exactly one
-        // word.
-        var progress = device.Read(RegisterMap.AddressUnsavedMask, 1, CancellationToken.None, TransactionKind.Command);
-        return (status, err, progress.Length == 1 ? progress[0] : (ushort)0xFFFF);
+        // 0xFFFF is returned as the unsaved mask when the read gives back anything other than
+        // exactly one word.
+        var unsaved = device.Read(RegisterMap.AddressUnsavedMask, 1, CancellationToken.None, TransactionKind.Command);
+        return (status, saveError, unsaved.Length == 1 ? unsaved[0] : (ushort)0xFFFF);
     }
 
     private static string SaveStatusText(ushort status) => status switch
