@@ -104,7 +104,6 @@ public sealed record DeviceCheckOptions(
         if (switchCount <= 0) throw new ArgumentException("--switches 必须大于 0");
         // The phase was already lowercased, so "AFTER" is accepted as "after".
         if (phase is not ("before" or "after")) throw new ArgumentException("--phase 只能是 before/after");
-        return new
-        DeviceCheckOptions(port, baud, format, station, hold, step, report, commandCount, writeCount, channel, testDisplay, noActivate, switchCount, phase);
+        return new DeviceCheckOptions(port, baud, format, station, hold, step, report, commandCount, writeCount, channel, testDisplay, noActivate, switchCount, phase);
     }
 }

@@ -259,8 +259,7 @@ public sealed partial class MainForm
         {
             return;
         }
-        string path = dialog.FileName;
-        await ExportRecordingAsync(path, showResult: true);
+        await ExportRecordingAsync(dialog.FileName, showResult: true);
     }
 
     private async Task<bool> ExportRecordingAsync(string path, bool showResult)

@@ -261,8 +261,8 @@ public sealed partial class MainForm : Form
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
         table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-        FlowLayoutPanel newRow = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
-        newRow.AutoScroll = true;
+        FlowLayoutPanel inputRow = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
+        inputRow.AutoScroll = true;
 
         // An editable drop-down, so a port name that enumeration did not list can still be typed
         // in.
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form
         _disconnectButton = CreateButton("断开", OnDisconnectClicked, width: 78);
         _disconnectButton.Height = 26;
 
-        newRow.Controls.AddRange(new Control[]
+        inputRow.Controls.AddRange(new Control[]
         {
             CreateInlineLabel("端口"),
             _portCombo,
@@ -314,7 +314,7 @@ public sealed partial class MainForm : Form
             ForeColor = Color.DimGray
         };
 
-        table.Controls.Add(newRow, 0, 0);
+        table.Controls.Add(inputRow, 0, 0);
         table.Controls.Add(_identityLabel, 0, 1);
 
         group.Controls.Add(table);
@@ -526,7 +526,6 @@ public sealed partial class MainForm : Form
 
     private void AddGridColumn(string header, int fillWeight)
     {
-        DataGridViewColumnCollection columns = _grid.Columns;
         // With AutoSizeColumnsMode Fill, FillWeight sets each column's share of the grid width.
         // For example, status at 330 gets about eleven times the width of a 30-weight column.
         DataGridViewTextBoxColumn column = new()
@@ -537,7 +536,7 @@ public sealed partial class MainForm : Form
             ReadOnly = true,
             SortMode = DataGridViewColumnSortMode.NotSortable
         };
-        columns.Add(column);
+        _grid.Columns.Add(column);
     }
 
     /// <summary>

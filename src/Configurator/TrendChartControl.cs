@@ -159,8 +159,8 @@ public sealed class TrendChartControl : Control
         if (!_connected)
         {
             using Font banner = new("Microsoft YaHei UI", 8.5f);
-            using SolidBrush brush2 = new(Color.DimGray);
-            graphics.DrawString("未连接（历史保留，缺口处不连线）", banner, brush2, new PointF(plot.Right - 190, plot.Top + 2));
+            using SolidBrush bannerBrush = new(Color.DimGray);
+            graphics.DrawString("未连接（历史保留，缺口处不连线）", banner, bannerBrush, new PointF(plot.Right - 190, plot.Top + 2));
         }
     }
 
