@@ -472,7 +472,7 @@ public sealed partial class MainForm : Form
         // Always eight rows, whatever the device reports. Row index equals channel number, which
         // SelectedRealtimeChannel relies on, and rows at or past the reported channel count count
         // as no selection.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < ChannelDisplay.SlotCount; i++)
         {
             _grid.Rows.Add($"CH{i}", "—", "—", "—", "—", "—", "—", "未连接", "—");
             _grid.Rows[i].DefaultCellStyle.ForeColor = Color.DimGray;
