@@ -57,7 +57,7 @@ public sealed partial class MainForm : Form
     /// Session recorder capped at 200000 rows. It outlives connections, so recorded rows survive a
     /// disconnect until they are exported or discarded.
     /// </summary>
-    private readonly SessionRecorder _recorder = new(200000);
+    private readonly SessionRecorder _recorder = new(SessionRecorder.DefaultMaxRows);
     /// <summary>
     /// Update rate and sampling fault per channel from the latest diagnostics read. They stay null
     /// until a diagnostics read covers that channel, and the production info line shows them for
@@ -261,8 +261,8 @@ public sealed partial class MainForm : Form
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
         table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-        FlowLayoutPanel newRow = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
-        newRow.AutoScroll = true;
+        FlowLayoutPanel inputRow = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
+        inputRow.AutoScroll = true;
 
         // An editable drop-down, so a port name that enumeration did not list can still be typed
         // in.
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form
         _disconnectButton = CreateButton("断开", OnDisconnectClicked, width: 78);
         _disconnectButton.Height = 26;
 
-        newRow.Controls.AddRange(new Control[]
+        inputRow.Controls.AddRange(new Control[]
         {
             CreateInlineLabel("端口"),
             _portCombo,
@@ -314,7 +314,7 @@ public sealed partial class MainForm : Form
             ForeColor = Color.DimGray
         };
 
-        table.Controls.Add(newRow, 0, 0);
+        table.Controls.Add(inputRow, 0, 0);
         table.Controls.Add(_identityLabel, 0, 1);
 
         group.Controls.Add(table);
@@ -472,7 +472,7 @@ public sealed partial class MainForm : Form
         // Always eight rows, whatever the device reports. Row index equals channel number, which
         // SelectedRealtimeChannel relies on, and rows at or past the reported channel count count
         // as no selection.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < ChannelDisplay.SlotCount; i++)
         {
             _grid.Rows.Add($"CH{i}", "—", "—", "—", "—", "—", "—", "未连接", "—");
             _grid.Rows[i].DefaultCellStyle.ForeColor = Color.DimGray;
@@ -526,7 +526,6 @@ public sealed partial class MainForm : Form
 
     private void AddGridColumn(string header, int fillWeight)
     {
-        DataGridViewColumnCollection columns = _grid.Columns;
         // With AutoSizeColumnsMode Fill, FillWeight sets each column's share of the grid width.
         // For example, status at 330 gets about eleven times the width of a 30-weight column.
         DataGridViewTextBoxColumn column = new()
@@ -537,7 +536,7 @@ public sealed partial class MainForm : Form
             ReadOnly = true,
             SortMode = DataGridViewColumnSortMode.NotSortable
         };
-        columns.Add(column);
+        _grid.Columns.Add(column);
     }
 
     /// <summary>
@@ -1285,7 +1284,7 @@ public sealed partial class MainForm : Form
         await RunOperationAsync("读取诊断", token =>
         {
             // Reads the 8 diagnostics words starting at this channel's base address.
-            words = _device!.Read(RegisterMap.DiagnosticsBase(channel), 8, token, TransactionKind.Command);
+            words = _device!.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, token, TransactionKind.Command);
             diagnostics = ChannelDiagnostics.Decode(words);
             return $"CH{channel} 诊断已读取";
         }, () =>
@@ -1322,7 +1321,7 @@ public sealed partial class MainForm : Form
             // afterSuccess does not run, so nothing from the partial read is displayed.
             for (int channel = 0; channel < channels; channel++)
             {
-                ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), 8, token, TransactionKind.Command);
+                ushort[] words = _device!.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, token, TransactionKind.Command);
                 ChannelDiagnostics diagnostics = ChannelDiagnostics.Decode(words);
                 lines.Add(FormatDiagnostics(channel, diagnostics));
                 raws.Add(FormatWords(RegisterMap.DiagnosticsBase(channel), words));
@@ -1538,7 +1537,7 @@ public sealed partial class MainForm : Form
             _channelService = result.Identity.CanWriteBusiness ? new ChannelService(_device, result.Identity.Channels) : null;
             _actionService = result.Identity.CanWriteBusiness ? new ActionService(_device, result.Identity.Channels) : null;
             _saveService = result.Identity.CanWriteBusiness ? new SaveService(_device) : null;
-            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device, 25, 4000, 100) : null;
+            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs) : null;
             _lastSettings = settings;
             _currentComm = result.CurrentComm;
             // _connected is set before PopulateConnectionUi and StartPolling, because both check
@@ -1626,7 +1625,7 @@ public sealed partial class MainForm : Form
                 // and they leave currentComm null. Any other exception fails the connect.
                 try
                 {
-                    currentComm = new CommunicationService(device, 25, 4000, 100).ReadCurrent(cancellationToken);
+                    currentComm = new CommunicationService(device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs).ReadCurrent(cancellationToken);
                 }
                 catch (Exception error) when (error is System.IO.IOException or TimeoutException)
                 {
@@ -1640,7 +1639,7 @@ public sealed partial class MainForm : Form
             {
                 try
                 {
-                    ushort[] words = device.Read(RegisterMap.DiagnosticsBase(0), 8, cancellationToken, TransactionKind.Command);
+                    ushort[] words = device.Read(RegisterMap.DiagnosticsBase(0), RegisterMap.DiagnosticsWords, cancellationToken, TransactionKind.Command);
                     firstDiagnostics = ChannelDiagnostics.Decode(words);
                 }
                 catch (Exception error) when (error is System.IO.IOException or TimeoutException)
