@@ -51,14 +51,14 @@ public sealed class CommunicationService
     {
         // The three words map in order to station, baud code and format code, the same order that
         // Encode writes.
-        var words = ReadWords(0x0010, 3, "暂存通信参数", cancellationToken);
+        var words = ReadWords(RegisterMap.CommSettingsStart, RegisterMap.CommSettingWords, "暂存通信参数", cancellationToken);
         return new ModbusCommSettings(words[0], words[1], words[2]);
     }
 
     /// <summary>读 H0016～H0018 当前生效通信参数。</summary>
     public ModbusCommSettings ReadCurrent(CancellationToken cancellationToken)
     {
-        var words = ReadWords(0x0016, 3, "当前通信参数", cancellationToken);
+        var words = ReadWords(RegisterMap.CommCurrentStart, RegisterMap.CommSettingWords, "当前通信参数", cancellationToken);
         return new ModbusCommSettings(words[0], words[1], words[2]);
     }
 
@@ -66,8 +66,8 @@ public sealed class CommunicationService
     public CommApplyProgress ReadProgress(CancellationToken cancellationToken)
     {
         // Word 0 is the status (0 idle, 1 saving, 2 done, 3 failed) and word 1 is the error code.
-        var w = ReadWords(0x0014, 2, "通信处理状态", cancellationToken);
-        return new CommApplyProgress(w[0], w[1]);
+        var words = ReadWords(RegisterMap.CommApplyStatus, 2, "通信处理状态", cancellationToken);
+        return new CommApplyProgress(words[0], words[1]);
     }
 
     private CommunicationApplyResult BusyResult(
@@ -155,7 +155,7 @@ public sealed class CommunicationService
         {
             // A lost reply here throws instead of retrying, because the device may already hold
             // the new staged values.
-            _link.Write(0x0010, stagedWords, cancellationToken, TransactionKind.Command);
+            _link.Write(RegisterMap.CommSettingsStart, stagedWords, cancellationToken, TransactionKind.Command);
         }
         catch (LANSARIA.Protocol.ModbusException ex) when (ex.Code == 6)
         {
@@ -189,7 +189,7 @@ public sealed class CommunicationService
         bool writeIssued = true;
         try
         {
-            _link.WriteSingle(0x0013, 1, cancellationToken, TransactionKind.Command);
+            _link.WriteSingle(RegisterMap.CommApplyCommand, 1, cancellationToken, TransactionKind.Command);
         }
         catch (LANSARIA.Protocol.ModbusException ex) when (ex.Code == 6)
         {

@@ -54,7 +54,7 @@ public sealed record ModbusCommSettings(ushort Station, ushort BaudCode, ushort 
     public static ModbusCommSettings FromSerialPortSettings(SerialPortSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        return new ModbusCommSettings((ushort)settings.Station, (ushort)settings.BaudCode, settings.FormatCode);
+        return new ModbusCommSettings(settings.Station, (ushort)settings.BaudCode, settings.FormatCode);
     }
 
     public override string ToString() => $"站号 {Station}，{BaudRate} bps，{FormatText}";
