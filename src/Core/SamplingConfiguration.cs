@@ -135,9 +135,9 @@ public sealed class SamplingRateService
             // Word 2 of the sixteen is taken as the status and word 3 as the age in milliseconds;
             // link failures set both to zero, which makes the channel count as unavailable further
             // down.
-            var diag = _link.Read(RegisterMap.ChannelBase(diagnosticsChannel), 16, cancellationToken);
-            channelStatus = diag[2];
-            ageMs = diag[3];
+            var realtime = _link.Read(RegisterMap.ChannelBase(diagnosticsChannel), RegisterMap.RealtimeWords, cancellationToken);
+            channelStatus = realtime[2];
+            ageMs = realtime[3];
         }
         catch (Exception exception) when (exception is ModbusTimeoutException or ModbusProtocolException or ModbusException)
         {
@@ -166,7 +166,7 @@ public sealed class SamplingRateService
         {
             // Register 7 holds the save flags; only bit 0x8000 is tested below, while the whole
             // word is returned as UnsavedMask, and a failed read counts as saved.
-            var status = _link.Read(7, 1, cancellationToken);
+            var status = _link.Read(RegisterMap.AddressUnsavedMask, 1, cancellationToken);
             if (status.Length == 1)
                 unsaved = status[0];
         }
@@ -180,7 +180,7 @@ public sealed class SamplingRateService
         // True when both rates exist and differ by more than max(1000, snapshot/50) milliHz; at a
         // 100000 snapshot the limit is 2000, so a 103000 sequence rate sets it. It only adds a
         // note to the message.
-        var measured = sequenceRate is > 0 && updateRate is > 0 &&
+        var ratesDisagree = sequenceRate is > 0 && updateRate is > 0 &&
             Math.Abs((long)sequenceRate.Value - updateRate.Value) > Math.Max(1000u, updateRate.Value / 50);
         // Two bands around the configured rate: at 100 Hz they are ±5 and ±10 Hz, at 10 Hz they
         // are ±1 and ±2 Hz, so a 10.5 Hz reading passes the first band.
@@ -193,12 +193,12 @@ public sealed class SamplingRateService
             Math.Abs(actualHz - option.Hertz) <= tightTolerance;
         // The channel counts as producing samples only with bit 0x0001 set, bit 0x0100 clear and
         // an age of at most 2000 ms; this only chooses between the two no-rate states.
-        var channelAvailable = (channelStatus & 0x0001) != 0
-            && (channelStatus & 0x0100) == 0
+        var channelAvailable = (channelStatus & ChannelStatus.SamplingValidBit) != 0
+            && (channelStatus & ChannelStatus.SamplingFaultBit) == 0
             && ageMs <= 2000;
         var unsavedMark = (unsaved & 0x8000) != 0;
         bool rateMeasured = actualRate is > 0;
-        var pendengMessage = unsavedMark ? "；未保存（掉电会恢复上一档），可点击“保存全部（掉电保持）”" : "；已保存（掉电保持）";
+        var saveStateNote = unsavedMark ? "；未保存（掉电会恢复上一档），可点击“保存全部（掉电保持）”" : "；已保存（掉电保持）";
         var actualDescription = rateMeasured
             ? $"实测 {actualHz:0.0#} Hz"
             : "暂未测得实际速率";
@@ -211,32 +211,32 @@ public sealed class SamplingRateService
         {
             state = unsavedMark ? SamplingRateCheckState.EffectiveUnsaved : SamplingRateCheckState.Ok;
             message =
-                $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}{pendengMessage}";
-            if (measured)
+                $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}{saveStateNote}";
+            if (ratesDisagree)
                 message += "（seq 差分与诊断快照不一致，以 seq 差分为准）";
         }
         else if (actualRate is > 0 && inTightTolerance)
         {
             state = unsavedMark ? SamplingRateCheckState.EffectiveUnsaved : SamplingRateCheckState.Ok;
-            message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}（10% 容差内）{pendengMessage}";
+            message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；{actualDescription}（10% 容差内）{saveStateNote}";
         }
         else if (actualRate is > 0)
         {
             state = SamplingRateCheckState.NotEffective;
             message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；实测 {actualHz:0.0#} Hz 与配置不符" +
-                      $"（状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{pendengMessage}";
+                      $"（状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{saveStateNote}";
         }
         else if (!channelAvailable)
         {
             state = SamplingRateCheckState.NoValidSamples;
             message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；暂未测得实际速率" +
-                      $"（当前通道无有效采样，状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{pendengMessage}";
+                      $"（当前通道无有效采样，状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{saveStateNote}";
         }
         else
         {
             state = SamplingRateCheckState.Unavailable;
             message = $"采样率档位 {code}（{option.Hertz} Hz）已写入并回读一致；暂未测得实际速率" +
-                      $"（状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{pendengMessage}";
+                      $"（状态字 0x{channelStatus:X4}，年龄 {ageMs} ms）{saveStateNote}";
         }
         // Effective and WriteSucceeded are always true here because any failed write or readback
         // has already thrown.
@@ -252,7 +252,7 @@ public sealed class SamplingRateService
         {
             // This read ignores the caller's token, so cancellation does not interrupt the polling
             // loop; link failures become null.
-            var registers = _link.Read(RegisterMap.DiagnosticsBase(diagnosticsChannel), 8, CancellationToken.None);
+            var registers = _link.Read(RegisterMap.DiagnosticsBase(diagnosticsChannel), RegisterMap.DiagnosticsWords, CancellationToken.None);
             return ChannelDiagnostics.Decode(registers).UpdateRateMilliHz;
         }
         catch (Exception exception) when (exception is ModbusTimeoutException or ModbusProtocolException or ModbusException)
@@ -265,7 +265,7 @@ public sealed class SamplingRateService
     {
         // Unlike the snapshot read, this passes the token and lets link exceptions reach the
         // caller's catch.
-        var registers = _link.Read(RegisterMap.DiagnosticsBase(diagnosticsChannel), 8, cancellationToken);
+        var registers = _link.Read(RegisterMap.DiagnosticsBase(diagnosticsChannel), RegisterMap.DiagnosticsWords, cancellationToken);
         return ChannelDiagnostics.Decode(registers).SampleSequence;
     }
 

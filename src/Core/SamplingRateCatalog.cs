@@ -11,7 +11,7 @@ namespace LANSARIA.Core;
 
 public sealed record SamplingRateOption(ushort Code, int Hertz);
 
-/// <summary>采样率档位表（V2.3.2）。档位号即线上 <see cref="RegisterMap.SampleRateCode"/>
+/// <summary>采样率档位表（V2.3.2）。档位号即线上 <see cref="RegisterMap.AddressSamplingRate"/>
 /// 的值；Hz 为各档名义采样率。</summary>
 public sealed class SamplingRateCatalog
 {
@@ -83,7 +83,7 @@ public sealed class SamplingRateCatalog
           "另有 640 Hz 档可用。实测值会略低于标称（晶振与调度误差，约 -0.2%~-0.4%），档位核对容差按 5% 处理。" +
           "低速档更稳但响应慢；需要快速响应时使用 320 Hz 或 640 Hz 档。采样率需要执行“保存全部”才掉电保持。";
 
-    /// <summary>建议 D（V2.7.2）：应用 PANEL_RATE 且实测与配置的期望 Hz 偏离
+    /// <summary>应用 PANEL_RATE 且实测与配置的期望 Hz 偏离
     /// 超过 5% 时，提示配置可能未生效或未保存。</summary>
     public static string MismatchWarning(int configuredHertz, uint actualMilliHz, bool english)
         => english
