@@ -192,7 +192,7 @@ public sealed class WorkbenchSession : IDisposable
     /// The recorder holds at most 200000 rows; Append reports Full at that limit and recording
     /// stops.
     /// </summary>
-    private readonly SessionRecorder _recorder = new(200000);
+    private readonly SessionRecorder _recorder = new(SessionRecorder.DefaultMaxRows);
     /// <summary>
     /// Parameter cache for channels 0–7. It is filled by Connect, ReadSnapshot, WriteParameters,
     /// RestoreChannelDefaults, the calibration precheck and the sanity check. The recorder skips
@@ -203,7 +203,7 @@ public sealed class WorkbenchSession : IDisposable
     /// Starts at 9 and is only exposed read-only; the sampling-rate service is also built with
     /// register 9.
     /// </summary>
-    private int _samplingRateAddress = 9;
+    private int _samplingRateAddress = RegisterMap.AddressSamplingRate;
 
     /// <summary>
     /// Set by PauseMonitoringCoreAsync and cleared by StartPolling, a successful resume and both
@@ -962,7 +962,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             words[channel] = channel < identity.Channels
                 ? device.Read(RegisterMap.ChannelStatusAddress(channel), 1, cancellationToken, TransactionKind.Command)[0]
-                : (ushort)0x9000;
+                : ChannelStatus.NotInstalledStatus;
         }
 
         return words;
@@ -1333,7 +1333,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // The apply status is polled every 25 ms for up to 4000 ms, with 100 ms of grace
             // before an unconfirmed result.
-            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
+            var service = new CommunicationService(RequireDevice());
             // Staged, current and progress are read in that order within one gate hold, so no
             // other command runs between them.
             return (service.ReadStaged(cancellationToken), service.ReadCurrent(cancellationToken), service.ReadProgress(cancellationToken));
@@ -1352,7 +1352,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // Same service settings as ReadCommunication; Apply does the write and readback
             // itself, and its message is logged.
-            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
+            var service = new CommunicationService(RequireDevice());
             var result = service.Apply(target, cancellationToken);
             LogMessage?.Invoke(result.Message);
             return result;
@@ -1646,30 +1646,30 @@ public sealed class WorkbenchSession : IDisposable
             if (ChannelStatus.WeightUsable(status, channel.AgeMs))
             {
                 weightUsable |= (ushort)bit;
-                stable |= (ushort)((status & 0x0004) != 0 ? bit : 0);
+                stable |= (ushort)((status & ChannelStatus.StableBit) != 0 ? bit : 0);
             }
 
-            if ((status & 0x0001) != 0)
+            if ((status & ChannelStatus.SamplingValidBit) != 0)
             {
                 zeroingActive |= (ushort)bit;
             }
 
-            if ((status & 0x0400) == 0)
+            if ((status & ChannelStatus.UncalibratedBit) == 0)
             {
                 bit10Clear |= (ushort)bit;
             }
 
-            if ((status & 0x4000) != 0)
+            if ((status & ChannelStatus.ZeroValidBit) != 0)
             {
                 bit14Set |= (ushort)bit;
             }
 
-            if ((status & 0x0100) != 0)
+            if ((status & ChannelStatus.SamplingFaultBit) != 0)
             {
                 bit8Set |= (ushort)bit;
             }
 
-            if ((status & 0x0200) != 0)
+            if ((status & ChannelStatus.OverloadBit) != 0)
             {
                 bit9Set |= (ushort)bit;
             }
@@ -1783,7 +1783,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // One 16-word read from the channel base. Words 0–1 are weight, 2 and 3 single words,
             // 4–5 raw, 6–7 source A, 8–9 source B; words 10–15 are not used.
-            var words = RequireDevice().Read(RegisterMap.ChannelBase(channel), 16, cancellationToken, TransactionKind.Command);
+            var words = RequireDevice().Read(RegisterMap.ChannelBase(channel), RegisterMap.RealtimeWords, cancellationToken, TransactionKind.Command);
             var weight = WordCodec.ToI32(words[0], words[1]);
             var raw = WordCodec.ToI32(words[4], words[5]);
             var sourceA = WordCodec.ToI32(words[6], words[7]);
@@ -1831,9 +1831,9 @@ public sealed class WorkbenchSession : IDisposable
             {
                 // Modbus exception code 0x02 (illegal data address) on any of these three reads
                 // reports the whole block as unsupported.
-                boardTemp = ReadServiceWord(device, 0x0620, cancellationToken);
-                serviceTick = ReadServiceWord(device, 0x0643, cancellationToken);
-                valueGate = ReadServiceWord(device, 0x0644, cancellationToken);
+                boardTemp = ReadServiceWord(device, RegisterMap.ServiceFrameErrors, cancellationToken);
+                serviceTick = ReadServiceWord(device, RegisterMap.ServiceStartupCount, cancellationToken);
+                valueGate = ReadServiceWord(device, RegisterMap.ServiceResetCause, cancellationToken);
             }
             catch (ModbusException ex) when (ex.Code == 0x02)
             {
@@ -1843,10 +1843,10 @@ public sealed class WorkbenchSession : IDisposable
             try
             {
                 // 先写标定通道选择寄存器，再读值视图
-                device.Write(0x0631, [(ushort)calibrationChannel], cancellationToken, TransactionKind.Command);
+                device.Write(RegisterMap.ServiceCalibrationSelect, [(ushort)calibrationChannel], cancellationToken, TransactionKind.Command);
                 // The selector is written first, so these seven words belong to the chosen
                 // calibration channel.
-                var frame = device.Read(0x062A, 7, cancellationToken, TransactionKind.Command);
+                var frame = device.Read(RegisterMap.ServiceCalibrationBase, RegisterMap.ServiceCalibrationWords, cancellationToken, TransactionKind.Command);
                 // Pairs of words are decoded as signed gain, signed work value and unsigned divide
                 // value; the seventh word holds the flags.
                 var rawGain = WordCodec.ToI32(frame[0], frame[1]);
@@ -1932,7 +1932,7 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             // A single read of register 0x0007 under the command gate.
-            return RequireDevice().Read(0x0007, 1, cancellationToken, TransactionKind.Command)[0];
+            return RequireDevice().Read(RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command)[0];
         }
         finally
         {
@@ -1953,7 +1953,7 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             // Register 9, null for the third argument, and Thread.Sleep as the wait between steps.
-            _samplingRateService ??= new SamplingRateService(RequireDevice(), 9, null, Thread.Sleep);
+            _samplingRateService ??= new SamplingRateService(RequireDevice(), RegisterMap.AddressSamplingRate, null, Thread.Sleep);
             SamplingRateCode = _samplingRateService.ReadConfiguredCode(cancellationToken);
             return SamplingRateCode.Value;
         }
@@ -1969,7 +1969,7 @@ public sealed class WorkbenchSession : IDisposable
         EnterOperation();
         try
         {
-            _samplingRateService ??= new SamplingRateService(RequireDevice(), 9, null, Thread.Sleep);
+            _samplingRateService ??= new SamplingRateService(RequireDevice(), RegisterMap.AddressSamplingRate, null, Thread.Sleep);
             // SamplingRateCode takes the read-back code, not the requested one, so the property
             // shows what the device holds.
             var result = _samplingRateService.WriteAndVerify(code, 0, cancellationToken);
