@@ -543,15 +543,15 @@ public sealed class WorkbenchSession : IDisposable
             // 轮询自动断开仅在管理中（用户未触发断开）时启动；disposing 期间收尾交给 Dispose
             if (pendingFault is not null && !_disposed)
             {
-                bool loopEnded;
+                bool noDisconnectInFlight;
                 lock (_gate)
                 {
                     // True when no disconnect is in flight. If a manual disconnect is already
                     // running, it does the teardown and this fault record is dropped.
-                    loopEnded = _disconnectTask is not { IsCompleted: false };
+                    noDisconnectInFlight = _disconnectTask is not { IsCompleted: false };
                 }
 
-                if (loopEnded)
+                if (noDisconnectInFlight)
                 {
                     // fromPollLoop makes RunDisconnectAsync skip StopPollingAsync, because this
                     // loop is already on its way out.
@@ -1126,7 +1126,7 @@ public sealed class WorkbenchSession : IDisposable
                 _parameters[channel] = CreateChannelService(device, identity.Channels).ReadParameters(channel, cancellationToken);
             }
 
-            var message2 = $"CH{channel} {result.Message}；操作状态 {status.StatusText}";
+            var successMessage = $"CH{channel} {result.Message}；操作状态 {status.StatusText}";
 
             // 标定类动作在设备内部生效后，等待自动保存确认写入 Flash（H0007 未保存掩码清零）。
             SaveResult? autoSave = null;
@@ -1139,7 +1139,7 @@ public sealed class WorkbenchSession : IDisposable
                 try
                 {
                     autoSave = new SaveService(device).WaitForAutoSave(channel, cancellationToken);
-                    message2 += $"；已保存到设备（H0007 未保存掩码=0x{autoSave.UnsavedMask:X4}）";
+                    successMessage += $"；已保存到设备（H0007 未保存掩码=0x{autoSave.UnsavedMask:X4}）";
                 }
                 catch (Exception saveEx)
                 {
@@ -1155,7 +1155,7 @@ public sealed class WorkbenchSession : IDisposable
             {
                 // 「标定值已生效但 Flash 未保存」必须作为抛错返回给调用方，
                 // 不能仅记日志后正常返回，否则调用方会把它误判为成功。
-                var saveFailureMessage = message2 + "；标定已生效但尚未确认写入 Flash（H0007 该通位未清零），请点重试保存（原因："
+                var saveFailureMessage = successMessage + "；标定已生效但尚未确认写入 Flash（H0007 该通位未清零），请点重试保存（原因："
                     + autoSaveError + "）";
                 LastActionTrace = trace + " -> 标定成功但自动保存失败：" + saveFailureMessage;
                 DiagnosticLog?.Invoke(LastActionTrace);
@@ -1163,9 +1163,9 @@ public sealed class WorkbenchSession : IDisposable
                 throw new ChannelActionException(saveFailureMessage);
             }
 
-            LastActionTrace = trace + " -> 成功：" + message2;
+            LastActionTrace = trace + " -> 成功：" + successMessage;
             DiagnosticLog?.Invoke(LastActionTrace);
-            LogMessage?.Invoke(message2);
+            LogMessage?.Invoke(successMessage);
             // The with-expression copies the result and adds the autosave fields. An action that
             // is not a calibration returns AutoSaved false and UnsavedMask 0.
             return result with
@@ -1620,7 +1620,7 @@ public sealed class WorkbenchSession : IDisposable
     private static ushort[] BuildBatchFlags(RealtimeBlock block)
     {
         ushort weightUsable = 0;
-        ushort zeroingActive = 0;
+        ushort samplingValid = 0;
         ushort stable = 0;
         ushort bit10Clear = 0;
         ushort bit14Set = 0;
@@ -1636,7 +1636,7 @@ public sealed class WorkbenchSession : IDisposable
             }
 
             // Example: channel 2 with status 0x0005 and a usable weight gets bit 4 in
-            // weightUsable, stable and zeroingActive, and also in bit10Clear because 0x0400 is not
+            // weightUsable, stable and samplingValid, and also in bit10Clear because 0x0400 is not
             // set.
             var bit = 1 << channel.Channel;
             var status = channel.Status;
@@ -1651,7 +1651,7 @@ public sealed class WorkbenchSession : IDisposable
 
             if ((status & ChannelStatus.SamplingValidBit) != 0)
             {
-                zeroingActive |= (ushort)bit;
+                samplingValid |= (ushort)bit;
             }
 
             if ((status & ChannelStatus.UncalibratedBit) == 0)
@@ -1675,9 +1675,9 @@ public sealed class WorkbenchSession : IDisposable
             }
         }
 
-        // Fixed order of eight words: usable, zeroing, stable, bit 10 clear, bit 14, bit 8, bit 9,
+        // Fixed order of eight words: usable, sampling, stable, bit 10 clear, bit 14, bit 8, bit 9,
         // then the block's unsaved mask unchanged.
-        return [weightUsable, zeroingActive, stable, bit10Clear, bit14Set, bit8Set, bit9Set, block.UnsavedMask];
+        return [weightUsable, samplingValid, stable, bit10Clear, bit14Set, bit8Set, bit9Set, block.UnsavedMask];
     }
 
     /// <summary>无砝码标定前置检查：读取实时状态与通道参数并评估标定方案。</summary>
@@ -1781,16 +1781,15 @@ public sealed class WorkbenchSession : IDisposable
         EnterOperation();
         try
         {
-            // One 16-word read from the channel base. Words 0–1 are weight, 2 and 3 single words,
-            // 4–5 raw, 6–7 source A, 8–9 source B; words 10–15 are not used.
+            // One 16-word read from the channel base. Words 0–1 are net weight, 2 status, 3 age,
+            // 4–5 gross weight, 6–7 run tare, 8–9 raw code; words 10–15 are not used.
             var words = RequireDevice().Read(RegisterMap.ChannelBase(channel), RegisterMap.RealtimeWords, cancellationToken, TransactionKind.Command);
-            var weight = WordCodec.ToI32(words[0], words[1]);
-            var raw = WordCodec.ToI32(words[4], words[5]);
-            var sourceA = WordCodec.ToI32(words[6], words[7]);
-            var sourceB = WordCodec.ToI32(words[8], words[9]);
-            // The argument order puts source B first, then the two single words, raw, weight and
-            // source A.
-            return new CalibrationLiveRead(channel, sourceB, words[2], words[3], raw, weight, sourceA);
+            var netWeight = WordCodec.ToI32(words[0], words[1]);
+            var grossWeight = WordCodec.ToI32(words[4], words[5]);
+            var runTare = WordCodec.ToI32(words[6], words[7]);
+            var rawCode = WordCodec.ToI32(words[8], words[9]);
+            // The argument order is raw code, status, age, gross weight, net weight and run tare.
+            return new CalibrationLiveRead(channel, rawCode, words[2], words[3], grossWeight, netWeight, runTare);
         }
         finally
         {
@@ -1800,7 +1799,7 @@ public sealed class WorkbenchSession : IDisposable
 
     /// <summary>
     /// Reads the service/calibration information block.
-    /// Requires <see cref="UiPermissions.CanReadDiagnostics"/>. Board temperature/service tick/value gate
+    /// Requires <see cref="UiPermissions.CanReadDiagnostics"/>. Frame errors/startup count/reset cause
     /// are read first; the calibration value view is read after writing the channel selector.
     /// An old firmware without these registers is reported as unsupported.
     /// </summary>
@@ -1824,16 +1823,16 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             var device = RequireDevice();
-            ushort boardTemp;
-            ushort serviceTick;
-            ushort valueGate;
+            ushort frameErrors;
+            ushort startupCount;
+            ushort resetCause;
             try
             {
                 // Modbus exception code 0x02 (illegal data address) on any of these three reads
                 // reports the whole block as unsupported.
-                boardTemp = ReadServiceWord(device, RegisterMap.ServiceFrameErrors, cancellationToken);
-                serviceTick = ReadServiceWord(device, RegisterMap.ServiceStartupCount, cancellationToken);
-                valueGate = ReadServiceWord(device, RegisterMap.ServiceResetCause, cancellationToken);
+                frameErrors = ReadServiceWord(device, RegisterMap.ServiceFrameErrors, cancellationToken);
+                startupCount = ReadServiceWord(device, RegisterMap.ServiceStartupCount, cancellationToken);
+                resetCause = ReadServiceWord(device, RegisterMap.ServiceResetCause, cancellationToken);
             }
             catch (ModbusException ex) when (ex.Code == 0x02)
             {
@@ -1847,23 +1846,23 @@ public sealed class WorkbenchSession : IDisposable
                 // The selector is written first, so these seven words belong to the chosen
                 // calibration channel.
                 var frame = device.Read(RegisterMap.ServiceCalibrationBase, RegisterMap.ServiceCalibrationWords, cancellationToken, TransactionKind.Command);
-                // Pairs of words are decoded as signed gain, signed work value and unsigned divide
-                // value; the seventh word holds the flags.
-                var rawGain = WordCodec.ToI32(frame[0], frame[1]);
-                var rawWork = WordCodec.ToI32(frame[2], frame[3]);
-                var divideValue = WordCodec.ToU32(frame[4], frame[5]);
+                // Word pairs are decoded as signed zero code, signed span code and unsigned span
+                // reference; the seventh word holds the flags.
+                var zeroCode = WordCodec.ToI32(frame[0], frame[1]);
+                var spanCode = WordCodec.ToI32(frame[2], frame[3]);
+                var spanReference = WordCodec.ToU32(frame[4], frame[5]);
                 // In the flags, the low byte is the update id, bit 8 the frozen marker and bit 9
                 // the checksum marker.
                 var flags = frame[6];
                 return new ServiceInfoRead(
                     Supported: true,
-                    FrameErrors: boardTemp,
-                    StartupCount: serviceTick,
-                    ResetCause: valueGate,
+                    FrameErrors: frameErrors,
+                    StartupCount: startupCount,
+                    ResetCause: resetCause,
                     CalibrationViewSupported: true,
-                    ZeroCode: rawGain,
-                    SpanCode: rawWork,
-                    SpanReference: divideValue,
+                    ZeroCode: zeroCode,
+                    SpanCode: spanCode,
+                    SpanReference: spanReference,
                     CalibrationMode: flags & 0xFF,
                     ZeroValid: (flags & 0x100) != 0,
                     SpanValid: (flags & 0x200) != 0,
@@ -1874,7 +1873,7 @@ public sealed class WorkbenchSession : IDisposable
                 // The three service words were read successfully; only the value view is missing,
                 // so Supported stays true.
                 return new ServiceInfoRead(
-                    Supported: true, boardTemp, serviceTick, valueGate,
+                    Supported: true, frameErrors, startupCount, resetCause,
                     CalibrationViewSupported: false, null, null, null, 0, false, false, "该固件无标定值视图");
             }
         }
