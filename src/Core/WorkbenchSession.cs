@@ -192,7 +192,7 @@ public sealed class WorkbenchSession : IDisposable
     /// The recorder holds at most 200000 rows; Append reports Full at that limit and recording
     /// stops.
     /// </summary>
-    private readonly SessionRecorder _recorder = new(200000);
+    private readonly SessionRecorder _recorder = new(SessionRecorder.DefaultMaxRows);
     /// <summary>
     /// Parameter cache for channels 0–7. It is filled by Connect, ReadSnapshot, WriteParameters,
     /// RestoreChannelDefaults, the calibration precheck and the sanity check. The recorder skips
@@ -203,7 +203,7 @@ public sealed class WorkbenchSession : IDisposable
     /// Starts at 9 and is only exposed read-only; the sampling-rate service is also built with
     /// register 9.
     /// </summary>
-    private int _samplingRateAddress = 9;
+    private int _samplingRateAddress = RegisterMap.AddressSamplingRate;
 
     /// <summary>
     /// Set by PauseMonitoringCoreAsync and cleared by StartPolling, a successful resume and both
@@ -543,15 +543,15 @@ public sealed class WorkbenchSession : IDisposable
             // 轮询自动断开仅在管理中（用户未触发断开）时启动；disposing 期间收尾交给 Dispose
             if (pendingFault is not null && !_disposed)
             {
-                bool loopEnded;
+                bool noDisconnectInFlight;
                 lock (_gate)
                 {
                     // True when no disconnect is in flight. If a manual disconnect is already
                     // running, it does the teardown and this fault record is dropped.
-                    loopEnded = _disconnectTask is not { IsCompleted: false };
+                    noDisconnectInFlight = _disconnectTask is not { IsCompleted: false };
                 }
 
-                if (loopEnded)
+                if (noDisconnectInFlight)
                 {
                     // fromPollLoop makes RunDisconnectAsync skip StopPollingAsync, because this
                     // loop is already on its way out.
@@ -962,7 +962,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             words[channel] = channel < identity.Channels
                 ? device.Read(RegisterMap.ChannelStatusAddress(channel), 1, cancellationToken, TransactionKind.Command)[0]
-                : (ushort)0x9000;
+                : ChannelStatus.NotInstalledStatus;
         }
 
         return words;
@@ -1126,7 +1126,7 @@ public sealed class WorkbenchSession : IDisposable
                 _parameters[channel] = CreateChannelService(device, identity.Channels).ReadParameters(channel, cancellationToken);
             }
 
-            var message2 = $"CH{channel} {result.Message}；操作状态 {status.StatusText}";
+            var successMessage = $"CH{channel} {result.Message}；操作状态 {status.StatusText}";
 
             // 标定类动作在设备内部生效后，等待自动保存确认写入 Flash（H0007 未保存掩码清零）。
             SaveResult? autoSave = null;
@@ -1139,7 +1139,7 @@ public sealed class WorkbenchSession : IDisposable
                 try
                 {
                     autoSave = new SaveService(device).WaitForAutoSave(channel, cancellationToken);
-                    message2 += $"；已保存到设备（H0007 未保存掩码=0x{autoSave.UnsavedMask:X4}）";
+                    successMessage += $"；已保存到设备（H0007 未保存掩码=0x{autoSave.UnsavedMask:X4}）";
                 }
                 catch (Exception saveEx)
                 {
@@ -1155,7 +1155,7 @@ public sealed class WorkbenchSession : IDisposable
             {
                 // 「标定值已生效但 Flash 未保存」必须作为抛错返回给调用方，
                 // 不能仅记日志后正常返回，否则调用方会把它误判为成功。
-                var saveFailureMessage = message2 + "；标定已生效但尚未确认写入 Flash（H0007 该通位未清零），请点重试保存（原因："
+                var saveFailureMessage = successMessage + "；标定已生效但尚未确认写入 Flash（H0007 该通位未清零），请点重试保存（原因："
                     + autoSaveError + "）";
                 LastActionTrace = trace + " -> 标定成功但自动保存失败：" + saveFailureMessage;
                 DiagnosticLog?.Invoke(LastActionTrace);
@@ -1163,9 +1163,9 @@ public sealed class WorkbenchSession : IDisposable
                 throw new ChannelActionException(saveFailureMessage);
             }
 
-            LastActionTrace = trace + " -> 成功：" + message2;
+            LastActionTrace = trace + " -> 成功：" + successMessage;
             DiagnosticLog?.Invoke(LastActionTrace);
-            LogMessage?.Invoke(message2);
+            LogMessage?.Invoke(successMessage);
             // The with-expression copies the result and adds the autosave fields. An action that
             // is not a calibration returns AutoSaved false and UnsavedMask 0.
             return result with
@@ -1333,7 +1333,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // The apply status is polled every 25 ms for up to 4000 ms, with 100 ms of grace
             // before an unconfirmed result.
-            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
+            var service = new CommunicationService(RequireDevice());
             // Staged, current and progress are read in that order within one gate hold, so no
             // other command runs between them.
             return (service.ReadStaged(cancellationToken), service.ReadCurrent(cancellationToken), service.ReadProgress(cancellationToken));
@@ -1352,7 +1352,7 @@ public sealed class WorkbenchSession : IDisposable
         {
             // Same service settings as ReadCommunication; Apply does the write and readback
             // itself, and its message is logged.
-            var service = new CommunicationService(RequireDevice(), pollIntervalMs: 25, resultTimeoutMs: 4000, unconfirmedGraceMs: 100);
+            var service = new CommunicationService(RequireDevice());
             var result = service.Apply(target, cancellationToken);
             LogMessage?.Invoke(result.Message);
             return result;
@@ -1620,7 +1620,7 @@ public sealed class WorkbenchSession : IDisposable
     private static ushort[] BuildBatchFlags(RealtimeBlock block)
     {
         ushort weightUsable = 0;
-        ushort zeroingActive = 0;
+        ushort samplingValid = 0;
         ushort stable = 0;
         ushort bit10Clear = 0;
         ushort bit14Set = 0;
@@ -1636,7 +1636,7 @@ public sealed class WorkbenchSession : IDisposable
             }
 
             // Example: channel 2 with status 0x0005 and a usable weight gets bit 4 in
-            // weightUsable, stable and zeroingActive, and also in bit10Clear because 0x0400 is not
+            // weightUsable, stable and samplingValid, and also in bit10Clear because 0x0400 is not
             // set.
             var bit = 1 << channel.Channel;
             var status = channel.Status;
@@ -1646,38 +1646,38 @@ public sealed class WorkbenchSession : IDisposable
             if (ChannelStatus.WeightUsable(status, channel.AgeMs))
             {
                 weightUsable |= (ushort)bit;
-                stable |= (ushort)((status & 0x0004) != 0 ? bit : 0);
+                stable |= (ushort)((status & ChannelStatus.StableBit) != 0 ? bit : 0);
             }
 
-            if ((status & 0x0001) != 0)
+            if ((status & ChannelStatus.SamplingValidBit) != 0)
             {
-                zeroingActive |= (ushort)bit;
+                samplingValid |= (ushort)bit;
             }
 
-            if ((status & 0x0400) == 0)
+            if ((status & ChannelStatus.UncalibratedBit) == 0)
             {
                 bit10Clear |= (ushort)bit;
             }
 
-            if ((status & 0x4000) != 0)
+            if ((status & ChannelStatus.ZeroValidBit) != 0)
             {
                 bit14Set |= (ushort)bit;
             }
 
-            if ((status & 0x0100) != 0)
+            if ((status & ChannelStatus.SamplingFaultBit) != 0)
             {
                 bit8Set |= (ushort)bit;
             }
 
-            if ((status & 0x0200) != 0)
+            if ((status & ChannelStatus.OverloadBit) != 0)
             {
                 bit9Set |= (ushort)bit;
             }
         }
 
-        // Fixed order of eight words: usable, zeroing, stable, bit 10 clear, bit 14, bit 8, bit 9,
+        // Fixed order of eight words: usable, sampling, stable, bit 10 clear, bit 14, bit 8, bit 9,
         // then the block's unsaved mask unchanged.
-        return [weightUsable, zeroingActive, stable, bit10Clear, bit14Set, bit8Set, bit9Set, block.UnsavedMask];
+        return [weightUsable, samplingValid, stable, bit10Clear, bit14Set, bit8Set, bit9Set, block.UnsavedMask];
     }
 
     /// <summary>无砝码标定前置检查：读取实时状态与通道参数并评估标定方案。</summary>
@@ -1781,16 +1781,15 @@ public sealed class WorkbenchSession : IDisposable
         EnterOperation();
         try
         {
-            // One 16-word read from the channel base. Words 0–1 are weight, 2 and 3 single words,
-            // 4–5 raw, 6–7 source A, 8–9 source B; words 10–15 are not used.
-            var words = RequireDevice().Read(RegisterMap.ChannelBase(channel), 16, cancellationToken, TransactionKind.Command);
-            var weight = WordCodec.ToI32(words[0], words[1]);
-            var raw = WordCodec.ToI32(words[4], words[5]);
-            var sourceA = WordCodec.ToI32(words[6], words[7]);
-            var sourceB = WordCodec.ToI32(words[8], words[9]);
-            // The argument order puts source B first, then the two single words, raw, weight and
-            // source A.
-            return new CalibrationLiveRead(channel, sourceB, words[2], words[3], raw, weight, sourceA);
+            // One 16-word read from the channel base. Words 0–1 are net weight, 2 status, 3 age,
+            // 4–5 gross weight, 6–7 run tare, 8–9 raw code; words 10–15 are not used.
+            var words = RequireDevice().Read(RegisterMap.ChannelBase(channel), RegisterMap.RealtimeWords, cancellationToken, TransactionKind.Command);
+            var netWeight = WordCodec.ToI32(words[0], words[1]);
+            var grossWeight = WordCodec.ToI32(words[4], words[5]);
+            var runTare = WordCodec.ToI32(words[6], words[7]);
+            var rawCode = WordCodec.ToI32(words[8], words[9]);
+            // The argument order is raw code, status, age, gross weight, net weight and run tare.
+            return new CalibrationLiveRead(channel, rawCode, words[2], words[3], grossWeight, netWeight, runTare);
         }
         finally
         {
@@ -1800,7 +1799,7 @@ public sealed class WorkbenchSession : IDisposable
 
     /// <summary>
     /// Reads the service/calibration information block.
-    /// Requires <see cref="UiPermissions.CanReadDiagnostics"/>. Board temperature/service tick/value gate
+    /// Requires <see cref="UiPermissions.CanReadDiagnostics"/>. Frame errors/startup count/reset cause
     /// are read first; the calibration value view is read after writing the channel selector.
     /// An old firmware without these registers is reported as unsupported.
     /// </summary>
@@ -1824,16 +1823,16 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             var device = RequireDevice();
-            ushort boardTemp;
-            ushort serviceTick;
-            ushort valueGate;
+            ushort frameErrors;
+            ushort startupCount;
+            ushort resetCause;
             try
             {
                 // Modbus exception code 0x02 (illegal data address) on any of these three reads
                 // reports the whole block as unsupported.
-                boardTemp = ReadServiceWord(device, 0x0620, cancellationToken);
-                serviceTick = ReadServiceWord(device, 0x0643, cancellationToken);
-                valueGate = ReadServiceWord(device, 0x0644, cancellationToken);
+                frameErrors = ReadServiceWord(device, RegisterMap.ServiceFrameErrors, cancellationToken);
+                startupCount = ReadServiceWord(device, RegisterMap.ServiceStartupCount, cancellationToken);
+                resetCause = ReadServiceWord(device, RegisterMap.ServiceResetCause, cancellationToken);
             }
             catch (ModbusException ex) when (ex.Code == 0x02)
             {
@@ -1843,27 +1842,27 @@ public sealed class WorkbenchSession : IDisposable
             try
             {
                 // 先写标定通道选择寄存器，再读值视图
-                device.Write(0x0631, [(ushort)calibrationChannel], cancellationToken, TransactionKind.Command);
+                device.Write(RegisterMap.ServiceCalibrationSelect, [(ushort)calibrationChannel], cancellationToken, TransactionKind.Command);
                 // The selector is written first, so these seven words belong to the chosen
                 // calibration channel.
-                var frame = device.Read(0x062A, 7, cancellationToken, TransactionKind.Command);
-                // Pairs of words are decoded as signed gain, signed work value and unsigned divide
-                // value; the seventh word holds the flags.
-                var rawGain = WordCodec.ToI32(frame[0], frame[1]);
-                var rawWork = WordCodec.ToI32(frame[2], frame[3]);
-                var divideValue = WordCodec.ToU32(frame[4], frame[5]);
+                var frame = device.Read(RegisterMap.ServiceCalibrationBase, RegisterMap.ServiceCalibrationWords, cancellationToken, TransactionKind.Command);
+                // Word pairs are decoded as signed zero code, signed span code and unsigned span
+                // reference; the seventh word holds the flags.
+                var zeroCode = WordCodec.ToI32(frame[0], frame[1]);
+                var spanCode = WordCodec.ToI32(frame[2], frame[3]);
+                var spanReference = WordCodec.ToU32(frame[4], frame[5]);
                 // In the flags, the low byte is the update id, bit 8 the frozen marker and bit 9
                 // the checksum marker.
                 var flags = frame[6];
                 return new ServiceInfoRead(
                     Supported: true,
-                    FrameErrors: boardTemp,
-                    StartupCount: serviceTick,
-                    ResetCause: valueGate,
+                    FrameErrors: frameErrors,
+                    StartupCount: startupCount,
+                    ResetCause: resetCause,
                     CalibrationViewSupported: true,
-                    ZeroCode: rawGain,
-                    SpanCode: rawWork,
-                    SpanReference: divideValue,
+                    ZeroCode: zeroCode,
+                    SpanCode: spanCode,
+                    SpanReference: spanReference,
                     CalibrationMode: flags & 0xFF,
                     ZeroValid: (flags & 0x100) != 0,
                     SpanValid: (flags & 0x200) != 0,
@@ -1874,7 +1873,7 @@ public sealed class WorkbenchSession : IDisposable
                 // The three service words were read successfully; only the value view is missing,
                 // so Supported stays true.
                 return new ServiceInfoRead(
-                    Supported: true, boardTemp, serviceTick, valueGate,
+                    Supported: true, frameErrors, startupCount, resetCause,
                     CalibrationViewSupported: false, null, null, null, 0, false, false, "该固件无标定值视图");
             }
         }
@@ -1932,7 +1931,7 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             // A single read of register 0x0007 under the command gate.
-            return RequireDevice().Read(0x0007, 1, cancellationToken, TransactionKind.Command)[0];
+            return RequireDevice().Read(RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command)[0];
         }
         finally
         {
@@ -1953,7 +1952,7 @@ public sealed class WorkbenchSession : IDisposable
         try
         {
             // Register 9, null for the third argument, and Thread.Sleep as the wait between steps.
-            _samplingRateService ??= new SamplingRateService(RequireDevice(), 9, null, Thread.Sleep);
+            _samplingRateService ??= new SamplingRateService(RequireDevice(), RegisterMap.AddressSamplingRate, null, Thread.Sleep);
             SamplingRateCode = _samplingRateService.ReadConfiguredCode(cancellationToken);
             return SamplingRateCode.Value;
         }
@@ -1969,7 +1968,7 @@ public sealed class WorkbenchSession : IDisposable
         EnterOperation();
         try
         {
-            _samplingRateService ??= new SamplingRateService(RequireDevice(), 9, null, Thread.Sleep);
+            _samplingRateService ??= new SamplingRateService(RequireDevice(), RegisterMap.AddressSamplingRate, null, Thread.Sleep);
             // SamplingRateCode takes the read-back code, not the requested one, so the property
             // shows what the device holds.
             var result = _samplingRateService.WriteAndVerify(code, 0, cancellationToken);
