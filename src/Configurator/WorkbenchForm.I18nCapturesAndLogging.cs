@@ -18,6 +18,7 @@ using System.Text.Unicode;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LANSARIA.Core;
+using LANSARIA.Protocol;
 using LANSARIA.Transport;
 using Microsoft.Web.WebView2.Core;
 
@@ -34,26 +35,26 @@ public sealed partial class WorkbenchForm : Form
     /// Ordinal comparer, so lookups are case-sensitive; entries are listed by parameter name, not
     /// by address.
     /// </summary>
-    private static readonly Dictionary<string, ushort> ParameterRegisterAddresses = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, ushort> ParameterRegisterOffsets = new(StringComparer.Ordinal)
     {
-        ["pUnit"] = 0x0000,
-        ["pDecimals"] = 0x0001,
-        ["pDivision"] = 0x0002,
-        ["pRatedLoad"] = 0x0003,
-        ["pReferenceWeight"] = 0x0005,
-        ["pAverage"] = 0x0008,
-        ["pStableRange"] = 0x000A,
-        ["pStableTime"] = 0x000B,
-        ["pSensitivity"] = 0x0007,
-        ["pTrackingEnabled"] = 0x000C,
-        ["pTrackingRange"] = 0x000D,
-        ["pEnabled"] = 0x0011,
+        ["pUnit"] = RegisterMap.ParameterUnitOffset,
+        ["pDecimals"] = RegisterMap.ParameterDecimalsOffset,
+        ["pDivision"] = RegisterMap.ParameterDivisionOffset,
+        ["pRatedLoad"] = RegisterMap.ParameterRatedLoadOffset,
+        ["pReferenceWeight"] = RegisterMap.ParameterReferenceWeightOffset,
+        ["pAverage"] = RegisterMap.ParameterAverageOffset,
+        ["pStableRange"] = RegisterMap.ParameterStableRangeOffset,
+        ["pStableTime"] = RegisterMap.ParameterStableTimeOffset,
+        ["pSensitivity"] = RegisterMap.ParameterSensitivityOffset,
+        ["pTrackingEnabled"] = RegisterMap.ParameterTrackingEnabledOffset,
+        ["pTrackingRange"] = RegisterMap.ParameterTrackingRangeOffset,
+        ["pEnabled"] = RegisterMap.ParameterEnabledOffset,
         ["pCoefficient"] = 0x0014,
         ["pChannelRate"] = 0x0015,
-        ["pTau"] = 0x0009,
-        ["pCreepEnabled"] = 0x000E,
-        ["pCreepRange"] = 0x000F,
-        ["pCreepCount"] = 0x0010
+        ["pTau"] = RegisterMap.ParameterTauOffset,
+        ["pCreepEnabled"] = RegisterMap.ParameterCreepEnabledOffset,
+        ["pCreepRange"] = RegisterMap.ParameterCreepRangeOffset,
+        ["pCreepCount"] = RegisterMap.ParameterCreepCountOffset
     };
 
     /// <summary>

@@ -72,12 +72,12 @@ public sealed partial class WorkbenchForm
                 // Font size passes within 14 ± 0.6 px, so 13.5 passes and 13.3 fails.
                 if (Math.Abs(fontPx - 14d) > 0.6) failures.Add($"{id} 字号={fontPx:F1}px，期望 14px");
                 var hasSaveBadge = item.GetProperty("hasPersistMarker").GetBoolean();
-                // persists is true only when the id has a register address, the register map finds
-                // a descriptor at channel 0's parameter base plus that address, and that
+                // persists is true only when the id has a register offset, the register map finds
+                // a descriptor at channel 0's parameter base plus that offset, and that
                 // descriptor's SavedBySaveAll is set. The save marker must match it both ways.
-                var persists = ParameterRegisterAddresses.TryGetValue(id, out var regAddr)
-                    && LANSARIA.Protocol.RegisterMap.Default.Find(LANSARIA.Protocol.RegisterMap.ChannelParameterBase(0) + regAddr) is { } d
-                    && d.SavedBySaveAll;
+                var persists = ParameterRegisterOffsets.TryGetValue(id, out var offset)
+                    && LANSARIA.Protocol.RegisterMap.Default.Find(LANSARIA.Protocol.RegisterMap.ChannelParameterBase(0) + offset) is { } descriptor
+                    && descriptor.SavedBySaveAll;
                 if (persists != hasSaveBadge) failures.Add($"{id} 保存标记与寄存器 persistence 不一致（persistence={persists} 标记={hasSaveBadge}）");
                 var labelH = item.GetProperty("labelHeight").GetInt32();
                 labelHeights.Add(labelH);
