@@ -31,7 +31,7 @@ public sealed partial class WorkbenchForm : Form
             await EnsureWindowNormalAsync();
             // The 1480px width here is the same constant used for expectedWidth below, so both
             // must change together.
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(350);
             // A failed connection is recorded but does not stop the layout checks.
             if (!await EnsureDemoConnectedAsync()) failures.Add("统一弹窗检查前未能连接演示设备");
@@ -48,62 +48,47 @@ public sealed partial class WorkbenchForm : Form
             // With the default 920px viewport, maxHeight is 736 and heights up to 737 pass.
             var maxHeight = viewportHeight * 0.8;
             var count = 0;
-            JsonElement prop;
             foreach (var item in probe.GetProperty("dialogs").EnumerateArray())
             {
                 // Incremented before the missing check, so a missing dialog still counts toward
                 // the expected seven.
                 count++;
                 var id = item.GetProperty("id").GetString() ?? "?";
-                if (item.TryGetProperty("missing", out prop))
+                if (item.TryGetProperty("missing", out _))
                 {
                     failures.Add($"缺少弹窗 {id}");
                     continue;
                 }
-                prop = item.GetProperty("hasClass");
-                if (!prop.GetBoolean()) failures.Add($"{id} 缺少 lansaria-dialog 类");
-                prop = item.GetProperty("width");
-                var width = prop.GetDouble();
+                if (!item.GetProperty("hasClass").GetBoolean()) failures.Add($"{id} 缺少 lansaria-dialog 类");
+                var width = item.GetProperty("width").GetDouble();
                 if (Math.Abs(width - expectedWidth) > 1.5) failures.Add($"{id} 宽度={width}px，期望 {expectedWidth}px");
-                prop = item.GetProperty("height");
-                var height = prop.GetDouble();
+                var height = item.GetProperty("height").GetDouble();
                 if (height > maxHeight + 1) failures.Add($"{id} 高度={height}px 超过 80vh（{maxHeight:F0}px）");
-                prop = item.GetProperty("bodyPadding");
-                var bodyPad = prop.GetString() ?? "";
+                var bodyPad = item.GetProperty("bodyPadding").GetString() ?? "";
                 // Only the first and last space-separated tokens are compared, so "20px 24px"
                 // passes. A single-token value such as "20px" fails because the space is required.
                 if (!bodyPad.StartsWith("20px ", StringComparison.Ordinal) || !bodyPad.EndsWith(" 20px", StringComparison.Ordinal))
                     failures.Add($"{id} 内容区 padding={bodyPad}，期望 20px");
-                prop = item.GetProperty("footPadding");
-                var footPad = prop.GetString() ?? "";
+                var footPad = item.GetProperty("footPadding").GetString() ?? "";
                 if (!footPad.StartsWith("16px ", StringComparison.Ordinal) || !footPad.EndsWith(" 24px", StringComparison.Ordinal))
                     failures.Add($"{id} 底部按钮区 padding={footPad}，期望 16/24");
-                prop = item.GetProperty("headPadding");
-                var headPad = prop.GetString() ?? "";
+                var headPad = item.GetProperty("headPadding").GetString() ?? "";
                 if (!headPad.StartsWith("20px ", StringComparison.Ordinal) || !headPad.EndsWith(" 24px", StringComparison.Ordinal))
                     failures.Add($"{id} 标题区 padding={headPad}，期望 20/24");
-                prop = item.GetProperty("titleSize");
-                var titleSize = prop.GetDouble();
+                var titleSize = item.GetProperty("titleSize").GetDouble();
                 if (Math.Abs(titleSize - 18) > 0.5) failures.Add($"{id} 标题字号={titleSize}px，期望 18px");
-                prop = item.GetProperty("titleWeight");
-                var weight = prop.GetString();
+                var weight = item.GetProperty("titleWeight").GetString();
                 if (weight != "700" && weight != "bold") failures.Add($"{id} 标题未加粗：{item.GetProperty("titleWeight").GetString()}");
-                prop = item.GetProperty("titleAlign");
-                if (!string.Equals(prop.GetString(), "left", StringComparison.Ordinal)) failures.Add($"{id} 标题未左对齐");
-                prop = item.GetProperty("bodySize");
-                var bodySize = prop.GetDouble();
+                if (!string.Equals(item.GetProperty("titleAlign").GetString(), "left", StringComparison.Ordinal)) failures.Add($"{id} 标题未左对齐");
+                var bodySize = item.GetProperty("bodySize").GetDouble();
                 if (Math.Abs(bodySize - 14) > 0.5) failures.Add($"{id} 正文字号={bodySize}px，期望 14px");
-                prop = item.GetProperty("bodyLineHeight");
-                var lineHeight = prop.GetString() ?? "";
+                var lineHeight = item.GetProperty("bodyLineHeight").GetString() ?? "";
                 // Accepts either a resolved pixel value (14px × 1.6 = 22.4px) or the unitless 1.6.
                 if (!lineHeight.StartsWith("22.4", StringComparison.Ordinal) && !lineHeight.StartsWith("1.6", StringComparison.Ordinal))
                     failures.Add($"{id} 正文行高={lineHeight}，期望 1.6");
-                prop = item.GetProperty("bodyAlign");
-                if (!string.Equals(prop.GetString(), "left", StringComparison.Ordinal)) failures.Add($"{id} 正文未左对齐");
-                prop = item.GetProperty("bodyOverflowY");
-                if (!string.Equals(prop.GetString(), "auto", StringComparison.Ordinal)) failures.Add($"{id} 正文区未设置滚动");
-                prop = item.GetProperty("footJustify");
-                var foot = prop.GetString() ?? "";
+                if (!string.Equals(item.GetProperty("bodyAlign").GetString(), "left", StringComparison.Ordinal)) failures.Add($"{id} 正文未左对齐");
+                if (!string.Equals(item.GetProperty("bodyOverflowY").GetString(), "auto", StringComparison.Ordinal)) failures.Add($"{id} 正文区未设置滚动");
+                var foot = item.GetProperty("footJustify").GetString() ?? "";
                 // aboutDialog is the one dialog whose buttons must be centred; all others must
                 // resolve to an end alignment.
                 var expectedFoot = string.Equals(id, "aboutDialog", StringComparison.Ordinal)
@@ -123,15 +108,12 @@ public sealed partial class WorkbenchForm : Form
             var longList = afterDialogProbe.GetProperty("dialogs");
             // First throws if calResultDialog is not in the list, which ends the check through the
             // catch.
-            var longProbe = System.Linq.Enumerable.First(longList.EnumerateArray(), item => string.Equals(item.GetProperty("id").GetString(), "calResultDialog", StringComparison.Ordinal));
-            prop = longProbe.GetProperty("bodyScroll");
-            var bodyScroll = prop.GetInt32();
-            prop = longProbe.GetProperty("bodyClient");
-            var bodyClient = prop.GetInt32();
+            var longProbe = longList.EnumerateArray().First(item => string.Equals(item.GetProperty("id").GetString(), "calResultDialog", StringComparison.Ordinal));
+            var bodyScroll = longProbe.GetProperty("bodyScroll").GetInt32();
+            var bodyClient = longProbe.GetProperty("bodyClient").GetInt32();
             // Scrolling is proven only when the content height exceeds the visible height.
             if (bodyScroll <= bodyClient) failures.Add($"长内容弹窗正文区未出现滚动（scroll={bodyScroll}, client={bodyClient}, h={longProbe.GetProperty("height").GetDouble()}）");
-            prop = longProbe.GetProperty("height");
-            if (prop.GetDouble() > maxHeight + 1) failures.Add($"长内容弹窗高度={longProbe.GetProperty("height").GetDouble()}px 超过 80vh");
+            if (longProbe.GetProperty("height").GetDouble() > maxHeight + 1) failures.Add($"长内容弹窗高度={longProbe.GetProperty("height").GetDouble()}px 超过 80vh");
             // Applies success and then failure, reading the title colour and icon display under
             // each. It then removes the class and closes the dialog, so later checks start from a
             // neutral state.
@@ -142,15 +124,12 @@ public sealed partial class WorkbenchForm : Form
             // the next GetProperty throw.
             using var iconJson = JsonDocument.Parse(JsonSerializer.Deserialize<string>(iconRaw) ?? "{}");
             var iconProbe = iconJson.RootElement;
-            prop = iconProbe.GetProperty("successColor");
-            var scColor = prop.GetString();
-            prop = iconProbe.GetProperty("failureColor");
-            if (string.Equals(scColor, prop.GetString(), StringComparison.Ordinal)) failures.Add("成功/失败弹窗标题颜色未区分");
-            prop = iconProbe.GetProperty("successIcon");
-            var successIcon = prop.GetString();
-            prop = iconProbe.GetProperty("failureIcon");
+            var successColor = iconProbe.GetProperty("successColor").GetString();
+            if (string.Equals(successColor, iconProbe.GetProperty("failureColor").GetString(), StringComparison.Ordinal)) failures.Add("成功/失败弹窗标题颜色未区分");
+            var successIcon = iconProbe.GetProperty("successIcon").GetString();
+            var failureIcon = iconProbe.GetProperty("failureIcon");
             // Both icons must compute to display "block"; any other value in either state fails.
-            if (!(string.Equals(successIcon, "block", StringComparison.Ordinal) && string.Equals(prop.GetString(), "block", StringComparison.Ordinal)))
+            if (!(string.Equals(successIcon, "block", StringComparison.Ordinal) && string.Equals(failureIcon.GetString(), "block", StringComparison.Ordinal)))
                 failures.Add("成功/失败弹窗图标区域未显示");
 
             // expectedWidth:F0 prints "560" in the summary, and the line is FAIL whenever any
