@@ -17,6 +17,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LANSARIA.Protocol;
 namespace LANSARIA.Configurator;
 
 public sealed partial class WorkbenchForm : Form
@@ -50,18 +51,18 @@ public sealed partial class WorkbenchForm : Form
             // snapshot is taken.
             await ExecuteScriptTrackedAsync("window.__lansariaProtocolProbe.forceProtocolMismatch(true)");
             await Task.Delay(500);
-            var mismatchRaw = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
+            var mismatchSnapshot = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
 
-            // [hardware-ui-remediation] 协议号不一致：只黄色警告，保持连接，所有按钮可用
-            string warningText = ProbeString(mismatchRaw, "warningText");
-            string warningTitle = ProbeString(mismatchRaw, "warningTitle");
-            string deviceIdentityText = ProbeString(mismatchRaw, "deviceIdentityText");
-            string deviceIdentityTitle = ProbeString(mismatchRaw, "deviceIdentityTitle");
-            string permissionReason = ProbeString(mismatchRaw, "permissionReason");
-            int disabledWriteCount = ProbeInt(mismatchRaw, "disabledWriteCount");
+            // 协议号不一致：只黄色警告，保持连接，所有按钮可用
+            string warningText = ProbeString(mismatchSnapshot, "warningText");
+            string warningTitle = ProbeString(mismatchSnapshot, "warningTitle");
+            string deviceIdentityText = ProbeString(mismatchSnapshot, "deviceIdentityText");
+            string deviceIdentityTitle = ProbeString(mismatchSnapshot, "deviceIdentityTitle");
+            string permissionReason = ProbeString(mismatchSnapshot, "permissionReason");
+            int disabledWriteCount = ProbeInt(mismatchSnapshot, "disabledWriteCount");
             // Uses the nested identity object only when it is a JSON object; otherwise a default
             // JsonElement, whose ValueKind is Undefined, is passed to the readers below.
-            var identity = mismatchRaw.TryGetProperty("identity", out var identityElement)
+            var identity = mismatchSnapshot.TryGetProperty("identity", out var identityElement)
                            && identityElement.ValueKind == JsonValueKind.Object
                 ? identityElement : default;
             string identityNote = ProbeString(identity, "note");
@@ -74,7 +75,7 @@ public sealed partial class WorkbenchForm : Form
             // In the mismatch state the banner must be visible, the connection kept and the
             // mismatch flag set, and no write, calibration or batch button may be disabled: a
             // mismatch warns but never blocks operation.
-            if (ProbeBool(mismatchRaw, "warningHidden"))
+            if (ProbeBool(mismatchSnapshot, "warningHidden"))
             {
                 failures.Add("协议号不一致时黄色警告条未显示");
             }
@@ -96,11 +97,11 @@ public sealed partial class WorkbenchForm : Form
             {
                 failures.Add("警告条 title 未说明连接保持/未限制操作：" + warningTitle);
             }
-            if (!ProbeBool(mismatchRaw, "connected"))
+            if (!ProbeBool(mismatchSnapshot, "connected"))
             {
                 failures.Add("协议号不一致时连接被断开（要求保持连接）");
             }
-            if (!ProbeBool(mismatchRaw, "protocolMismatch"))
+            if (!ProbeBool(mismatchSnapshot, "protocolMismatch"))
             {
                 failures.Add("协议号不一致状态未置位");
             }
@@ -108,15 +109,15 @@ public sealed partial class WorkbenchForm : Form
             {
                 failures.Add($"协议号不一致时仍有 {disabledWriteCount} 个写入/标定按钮被禁用（要求全部可用）");
             }
-            if (ProbeBool(mismatchRaw, "paramWriteDisabled"))
+            if (ProbeBool(mismatchSnapshot, "paramWriteDisabled"))
             {
                 failures.Add("协议号不一致时参数写入按钮被禁用");
             }
-            if (ProbeBool(mismatchRaw, "actionDisabled"))
+            if (ProbeBool(mismatchSnapshot, "actionDisabled"))
             {
                 failures.Add("协议号不一致时标定动作按钮被禁用");
             }
-            if (ProbeBool(mismatchRaw, "batchActionDisabled"))
+            if (ProbeBool(mismatchSnapshot, "batchActionDisabled"))
             {
                 failures.Add("协议号不一致时批量动作按钮被禁用");
             }
@@ -128,7 +129,7 @@ public sealed partial class WorkbenchForm : Form
             }
             // Identity values are compared as numbers and printed as four hex digits on failure,
             // e.g. a protocol read as 512 prints as 0x0200.
-            if (protocol != 0x0200 || signature != 0x5754)
+            if (protocol != 0x0200 || signature != RegisterMap.ProductSignature)
             {
                 failures.Add($"协议号不一致时身份读取不对：签名=0x{signature:X4} 协议=0x{protocol:X4}");
             }
@@ -174,9 +175,9 @@ public sealed partial class WorkbenchForm : Form
             // 英文界面：警告与设备信息区必须无中文
             await ExecuteScriptTrackedAsync("window.__lansariaForceUi('parameters','dark','en');");
             await Task.Delay(400);
-            var enRawElement = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
-            string enWarningText = ProbeString(enRawElement, "warningText");
-            string enDeviceIdentity = ProbeString(enRawElement, "deviceIdentityText");
+            var englishSnapshot = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
+            string enWarningText = ProbeString(englishSnapshot, "warningText");
+            string enDeviceIdentity = ProbeString(englishSnapshot, "deviceIdentityText");
             // The pattern matches any character in U+4E00–U+9FFF, the main CJK Unified Ideographs
             // block, so a single leftover Chinese character fails the English check; the warning
             // must still show 0x0200.
@@ -199,12 +200,12 @@ public sealed partial class WorkbenchForm : Form
             await ExecuteScriptTrackedAsync("window.__lansariaProtocolProbe.forceProtocolMismatch(false)");
             await Task.Delay(500);
 
-            var probeElement = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
-            if (!ProbeBool(probeElement, "warningHidden"))
+            var matchedSnapshot = await RunJsonProbeAsync("window.__lansariaProtocolProbe.protocolSnapshot()");
+            if (!ProbeBool(matchedSnapshot, "warningHidden"))
             {
                 failures.Add("协议号一致后黄色警告条仍显示");
             }
-            if (ProbeInt(probeElement, "disabledWriteCount") != 0)
+            if (ProbeInt(matchedSnapshot, "disabledWriteCount") != 0)
             {
                 failures.Add("协议号一致后写入/标定按钮仍被禁用");
             }
@@ -224,7 +225,7 @@ public sealed partial class WorkbenchForm : Form
             await Task.Delay(500);
             var monitorBadges = await RunJsonProbeAsync("window.__lansariaProtocolProbe.badgeSnapshot()");
 
-            // [hardware-ui-remediation] 8 路批量 flags 下发/回读 + 图表 8 通道徽章
+            // 8 路批量 flags 下发/回读 + 图表 8 通道徽章
             List<int> batchFlags = ReadIntArray(monitorBadges, "batchFlags");
             // The count check comes first and short-circuits, so positions 5 and 7 are never
             // indexed on a shorter list; those two entries spot-check that the forced bytes came
@@ -284,7 +285,7 @@ public sealed partial class WorkbenchForm : Form
                 "window.__lansariaProtocolProbe.restoreBatchFlags(); window.__lansariaLayoutProbe.monitorResetSplitter();");
             await Task.Delay(300);
 
-            // --- V2：参数写入「保存中」等待条 + H000A 确认/超时 ---
+            // --- 参数写入「保存中」等待条 + H000A 确认/超时 ---
             await ApplyUiAsync("parameters");
             // Holds the save so the write's answer comes back without a save confirmation; this
             // leaves the top bar and the parameter status line in the saving state for the 600 ms
@@ -295,7 +296,7 @@ public sealed partial class WorkbenchForm : Form
             await Task.Delay(600);
             var savingElement = await RunJsonProbeAsync("window.__lansariaProtocolProbe.saveSnapshot()");
             string savingText = ProbeString(savingElement, "saveText");
-            string paramClass = ProbeString(savingElement, "paramOperation");
+            string paramOperation = ProbeString(savingElement, "paramOperation");
             if (ProbeBool(savingElement, "saveHidden"))
             {
                 failures.Add("保存等待时顶栏保存状态未显示");
@@ -304,9 +305,9 @@ public sealed partial class WorkbenchForm : Form
             {
                 failures.Add("保存等待时顶栏未显示“保存中…”：" + savingText);
             }
-            if (!paramClass.Contains("保存中", StringComparison.Ordinal))
+            if (!paramOperation.Contains("保存中", StringComparison.Ordinal))
             {
-                failures.Add("参数写入应答已回后状态行未显示“保存中…”：" + paramClass);
+                failures.Add("参数写入应答已回后状态行未显示“保存中…”：" + paramOperation);
             }
             await SaveScreenshotAsync("ui-save-waiting.png");
             // Releases the held save with value 2; after 700 ms both the top bar and the status
@@ -315,14 +316,14 @@ public sealed partial class WorkbenchForm : Form
             await Task.Delay(700);
             var savedElement = await RunJsonProbeAsync("window.__lansariaProtocolProbe.saveSnapshot()");
             string savedText = ProbeString(savedElement, "saveText");
-            string savedParamClass = ProbeString(savedElement, "paramOperation");
+            string savedParamOperation = ProbeString(savedElement, "paramOperation");
             if (!savedText.Contains("已保存", StringComparison.Ordinal))
             {
                 failures.Add("H000A=2 后顶栏未显示“已保存”：" + savedText);
             }
-            if (!savedParamClass.Contains("已保存", StringComparison.Ordinal))
+            if (!savedParamOperation.Contains("已保存", StringComparison.Ordinal))
             {
-                failures.Add("H000A=2 后参数状态行未显示“已保存”：" + savedParamClass);
+                failures.Add("H000A=2 后参数状态行未显示“已保存”：" + savedParamOperation);
             }
 
             // Second pass, with the hold on and no release: after 1500 ms the top bar must show
@@ -443,7 +444,7 @@ public sealed partial class WorkbenchForm : Form
             await ExecuteScriptTrackedAsync("window.__lansariaProtocolProbe.restoreBatchFlags()");
             await Task.Delay(300);
 
-            // --- V2：动作后自动保存未确认 → 重试保存提示（确认写入 Flash） ---
+            // --- 动作后自动保存未确认 → 重试保存提示（确认写入 Flash） ---
             await ApplyUiAsync("calibration");
             await ExecuteScriptTrackedAsync("window.__lansariaProtocolProbe.resetSaveStatus();");
             // Primes the demo so the save after an action is reported as unconfirmed and the next
@@ -533,8 +534,8 @@ public sealed partial class WorkbenchForm : Form
             // its other fields repeat values read during the run, such as the batch frame and the
             // count of result rows.
             string detail = $"[{(failures.Count == 0 ? "PASS" : "FAIL")}] protocol-ui " +
-                $"协议警告={(!ProbeBool(mismatchRaw, "warningHidden") ? "可见" : "缺失")} 禁用按钮={disabledWriteCount} " +
-                $"连接保持={ProbeBool(mismatchRaw, "connected")} 设备信息={deviceIdentityText} " +
+                $"协议警告={(!ProbeBool(mismatchSnapshot, "warningHidden") ? "可见" : "缺失")} 禁用按钮={disabledWriteCount} " +
+                $"连接保持={ProbeBool(mismatchSnapshot, "connected")} 设备信息={deviceIdentityText} " +
                 $"批量徽章=8路掩码一致 保存等待=保存中→已保存/超时提示 " +
                 $"批量动作帧=[{string.Join(",", batchActions)}] 逐通道结果={resultRows}行 " +
                 $"动作保存=未确认→重试→已保存 " +
