@@ -187,9 +187,9 @@ public sealed partial class WorkbenchForm : Form
             await Task.Delay(200);
             // PASS only when the list is empty. The fixed text names every scenario that was
             // covered.
-            string context = $"[{((failures.Count == 0) ? "PASS" : "FAIL")}] calibration 行为 {viewport}："
+            string line = $"[{((failures.Count == 0) ? "PASS" : "FAIL")}] calibration 行为 {viewport}："
                 + "选CH7状态跟随/未零标禁用/零标未稳定可点+提示/确认框数据/取消不发帧/动作通道=7/零标后无码可用/错误码7弹窗清单";
-            AddLayoutResult(context, failures);
+            AddLayoutResult(line, failures);
             await ExecuteScriptTrackedAsync("window.__lansariaFreezeRealtime = false;");
         }
         catch (Exception exception)

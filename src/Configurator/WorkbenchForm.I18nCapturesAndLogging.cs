@@ -70,7 +70,7 @@ public sealed partial class WorkbenchForm : Form
     /// Reads root.hover.&lt;name&gt;; a missing section or property throws, and a non-boolean value
     /// throws InvalidOperationException.
     /// </summary>
-    private static bool ReadJsBool(string name, JsonElement root)
+    private static bool ReadHoverBool(string name, JsonElement root)
         => root.GetProperty("hover").GetProperty(name).GetBoolean();
 
     private static bool ReadSweepBool(string name, JsonElement root)

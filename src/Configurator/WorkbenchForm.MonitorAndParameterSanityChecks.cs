@@ -572,7 +572,7 @@ namespace LANSARIA.Configurator
                 var minFonts = root.GetProperty("minFonts");
                 var problems = root.GetProperty("problems").EnumerateArray()
                     .Select(element => element.GetString() ?? "").ToList();
-                var mins = new System.Collections.Generic.List<string>();
+                var mins = new List<string>();
                 // Each tuple holds a display label, a minimum font size in px and the key to read
                 // under minFonts. For example, weight text must be at least 34 px.
                 foreach (var (label, threshold, key) in new[]

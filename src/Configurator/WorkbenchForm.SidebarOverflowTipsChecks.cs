@@ -49,7 +49,7 @@ namespace LANSARIA.Configurator
                 int sidebarWidth = root.GetProperty("sidebarWidth").GetInt32();
                 int itemCount = root.GetProperty("items").GetArrayLength();
                 List<string> clipped = ReadStringArray(root, "clipped");
-                List<string> outOut = ReadStringArray(root, "outOfSidebar");
+                List<string> outOfSidebar = ReadStringArray(root, "outOfSidebar");
                 List<string> items = new List<string>();
                 foreach (JsonElement item in root.GetProperty("items").EnumerateArray())
                 {
@@ -74,16 +74,16 @@ namespace LANSARIA.Configurator
                 {
                     problems.Add("导航文字被裁断：" + string.Join(",", clipped));
                 }
-                if (outOut.Count > 0)
+                if (outOfSidebar.Count > 0)
                 {
-                    problems.Add("导航文字超出侧栏：" + string.Join(",", outOut));
+                    problems.Add("导航文字超出侧栏：" + string.Join(",", outOfSidebar));
                 }
                 // The screenshot is saved whether or not problems were found, and before the
                 // report line is built.
                 await SaveScreenshotAsync($"ui-sidebar-en-{viewport}.png");
                 string outcome = (problems.Count == 0 ? "PASS" : "FAIL");
                 string line = $"[{outcome}] sidebar-en {viewport} 侧栏宽={sidebarWidth}px " +
-                              $"导航项={itemCount} 裁字={clipped.Count} 越界={outOut.Count} 明细=[{string.Join(" ", items)}]";
+                              $"导航项={itemCount} 裁字={clipped.Count} 越界={outOfSidebar.Count} 明细=[{string.Join(" ", items)}]";
                 if (problems.Count > 0)
                 {
                     line += " problem=" + string.Join("；", problems);
