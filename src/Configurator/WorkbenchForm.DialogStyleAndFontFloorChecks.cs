@@ -8,12 +8,7 @@
  * escaping.
  */
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 namespace LANSARIA.Configurator;
 
 public sealed partial class WorkbenchForm : Form

@@ -10,16 +10,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Text.Unicode;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LANSARIA.Core;
 using LANSARIA.Protocol;
-using LANSARIA.Transport;
 using Microsoft.Web.WebView2.Core;
 
 namespace LANSARIA.Configurator;

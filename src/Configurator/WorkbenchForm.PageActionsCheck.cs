@@ -6,11 +6,7 @@
  * _languageFailures. Each page has its own try block, so a bad probe result marks only that page
  * as failed and the loop goes on.
  */
-using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace LANSARIA.Configurator;
 

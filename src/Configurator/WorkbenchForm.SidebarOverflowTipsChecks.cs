@@ -8,16 +8,10 @@
  */
 using System;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Mail;
-using System.Security.Cryptography;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace LANSARIA.Configurator
 {
