@@ -1,6 +1,6 @@
 /*
- * Helpers shared by the self-test and the device check, and the five self-test checks that had no
- * body. The Probe* readers never throw: a missing or mistyped property gives "", 0 or false. The
+ * Helpers shared by the self-test and the device check, and five of the self-test checks. The
+ * Probe* readers never throw: a missing or mistyped property gives "", 0 or false. The
  * scripts hand results back as JSON strings (JSON.stringify), which UnquoteScriptResult decodes
  * once. Each check below follows its neighbours: bring the page to a view, wait a fixed time,
  * read a probe, collect problems, and write one PASS/FAIL line (failures also go to

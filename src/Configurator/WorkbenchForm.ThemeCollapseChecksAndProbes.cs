@@ -428,7 +428,7 @@ public sealed partial class WorkbenchForm : Form
             // `ApplyUiAsync` already waits 240 ms, so the probe runs about 640 ms after the page
             // switch.
             var result = await RunLayoutProbeAsync("window.__lansariaLayoutProbe ? window.__lansariaLayoutProbe.diagnostics() : '{}'");
-            var problems = Enumerable.Select(result.GetProperty("problems").EnumerateArray(), item => item.GetString() ?? "").ToList();
+            var problems = result.GetProperty("problems").EnumerateArray().Select(item => item.GetString() ?? "").ToList();
             var cards = result.GetProperty("cards").GetInt32();
             var columns = result.GetProperty("columns").GetInt32();
             var rowsUsed = result.GetProperty("rowsUsed").GetInt32();
@@ -460,19 +460,19 @@ public sealed partial class WorkbenchForm : Form
             // Unlike the diagnostics check, there is no extra delay here beyond the 240 ms inside
             // `ApplyUiAsync`.
             var result = await RunLayoutProbeAsync("window.__lansariaLayoutProbe ? window.__lansariaLayoutProbe.calibration() : '{}'");
-            var problems = Enumerable.Select(result.GetProperty("problems").EnumerateArray(), item => item.GetString() ?? "").ToList();
-            var columns = Enumerable.Select(result.GetProperty("columns").EnumerateArray(), item => item.GetDouble()).ToList();
+            var problems = result.GetProperty("problems").EnumerateArray().Select(item => item.GetString() ?? "").ToList();
+            var columns = result.GetProperty("columns").EnumerateArray().Select(item => item.GetDouble()).ToList();
             var gap = result.GetProperty("gap").GetDouble();
             // Each control is rendered as "id:t=top,h=height" with values rounded to whole pixels
             // and joined by "/"; a missing top or height prints as -1.
             var controlsText = result.TryGetProperty("controls", out var controls) && controls.ValueKind == JsonValueKind.Array
-                ? string.Join("/", Enumerable.Select(controls.EnumerateArray(), item => (item.TryGetProperty("id", out var id) ? id.GetString() : "") + ":t=" + (item.TryGetProperty("top", out var tNode) ? tNode.GetDouble() : -1).ToString("F0") + ",h=" + (item.TryGetProperty("height", out var hNode) ? hNode.GetDouble() : -1).ToString("F0")))
+                ? string.Join("/", controls.EnumerateArray().Select(item => (item.TryGetProperty("id", out var id) ? id.GetString() : "") + ":t=" + (item.TryGetProperty("top", out var tNode) ? tNode.GetDouble() : -1).ToString("F0") + ",h=" + (item.TryGetProperty("height", out var hNode) ? hNode.GetDouble() : -1).ToString("F0")))
                 : "";
             // A pass needs exactly four column widths and a gap within 0.6 px of 12, so 11.5
             // passes and 12.7 fails.
             var ok = problems.Count == 0 && columns.Count == 4
                 && Math.Abs(gap - 12) <= 0.6;
-            var line = $"[{(ok ? "PASS" : "FAIL")}] calibration {viewport} 列宽=[{string.Join(",", Enumerable.Select(columns, value => value.ToString("F0")))}] "
+            var line = $"[{(ok ? "PASS" : "FAIL")}] calibration {viewport} 列宽=[{string.Join(",", columns.Select(value => value.ToString("F0")))}] "
                 + $"gap={gap:F0}px controls={controlsText}";
             AddLayoutResult(line, problems);
         }
