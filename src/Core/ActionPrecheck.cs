@@ -101,24 +101,24 @@ public static class ActionPrecheck
         }
         // The status bits are tested in priority order: closed (bit12), fault (bit8), then
         // over-range (bit9). Status 0x0301 is reported as a sampling fault, not over-range.
-        if ((status & 0x1000) != 0)
+        if ((status & ChannelStatus.ClosedBit) != 0)
         {
             return Deny($"该通道已关闭（状态字 0x{status:X4}，年龄 {age}ms），无法{label}",
                 channel, baseAddress, action, status, age, installed, enabled);
         }
-        if ((status & 0x0100) != 0)
+        if ((status & ChannelStatus.SamplingFaultBit) != 0)
         {
             return Deny($"该通道存在采样故障（状态字 0x{status:X4} 第 8 位，年龄 {age}ms），无法{label}",
                 channel, baseAddress, action, status, age, installed, enabled);
         }
-        if ((status & 0x0200) != 0)
+        if ((status & ChannelStatus.OverloadBit) != 0)
         {
             return Deny($"该通道超量程（状态字 0x{status:X4}，年龄 {age}ms），无法{label}",
                 channel, baseAddress, action, status, age, installed, enabled);
         }
         // A sample is fresh only if bit0 is set and the age is at most MaxDataAgeMs. Age 2000
         // passes, while 2001 is denied even with bit0 set.
-        if ((status & 0x0001) == 0 || age > MaxDataAgeMs)
+        if ((status & ChannelStatus.SamplingValidBit) == 0 || age > MaxDataAgeMs)
         {
             return Deny($"该通道无新鲜采样（状态字 0x{status:X4}，数据年龄 {age}ms），无法{label}",
                 channel, baseAddress, action, status, age, installed, enabled);

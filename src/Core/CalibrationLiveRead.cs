@@ -8,9 +8,9 @@ namespace LANSARIA.Core;
 public sealed record CalibrationLiveRead(int Channel, int RawCode, ushort Status, ushort AgeMs,
     int GrossWeight = 0, int NetWeight = 0, int RunTare = 0)
 {
-    public bool SamplingValid => (Status & 0x0001) != 0;
+    public bool SamplingValid => (Status & ChannelStatus.SamplingValidBit) != 0;
 
     public bool Stable => ChannelStatus.IsStable(Status, AgeMs);
 
-    public bool ZeroCalibrated => (Status & 0x4000) != 0;
+    public bool ZeroCalibrated => (Status & ChannelStatus.ZeroValidBit) != 0;
 }

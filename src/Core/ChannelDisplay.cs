@@ -88,7 +88,7 @@ public static class ChannelDisplay
             var usable = realtime.WeightUsable;
             // Usable being false forces stable to false, whatever the status bit with value 4
             // says.
-            var stable = usable && (realtime.Status & 4) != 0;
+            var stable = usable && (realtime.Status & ChannelStatus.StableBit) != 0;
             var unit = WeightFormatter.UnitName(parameter.Unit);
 
             // Net, gross and tare share the parameter's decimals and unit. Raw code appears only

@@ -115,7 +115,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
             if (!installed)
             {
                 channels.Add(new ChannelRealtime(channel, false, false, 0, 0, 0, 0,
-                    0x9000, 0xFFFF));
+                    ChannelStatus.NotInstalledStatus, 0xFFFF));
                 continue;
             }
             // Each installed channel costs one 16-word read at its RegisterMap base, so a
@@ -145,7 +145,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
             if (!installed)
             {
                 channels.Add(new ChannelRealtime(channel, false, false, 0, 0, 0, 0,
-                    0x9000, 0xFFFF));
+                    ChannelStatus.NotInstalledStatus, 0xFFFF));
                 continue;
             }
             // Each snapshot record holds net (2 words), status, age, gross (2 words) and raw (2
