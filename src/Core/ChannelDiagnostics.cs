@@ -46,7 +46,7 @@ public sealed record ChannelDiagnostics(
     {
         // Fewer than eight words throw ModbusProtocolException, and words after the eighth are
         // ignored.
-        if (words.Length < 8)
+        if (words.Length < RegisterMap.DiagnosticsWords)
             throw new ModbusProtocolException(
                 $"诊断块长度异常：期望 8 字，实际 {words.Length} 字");
 

@@ -37,7 +37,7 @@ public sealed record ChannelParameters(
     public static ChannelParameters Decode(ReadOnlySpan<ushort> words)
     {
         // Only a short block is rejected; words past index 21 are ignored.
-        if (words.Length < 22)
+        if (words.Length < Protocol.RegisterMap.ChannelParameterBlockWords)
         {
             throw new Protocol.ModbusProtocolException(
                 $"通道参数长度异常：期望 22 字，实际 {words.Length} 字");
@@ -148,9 +148,9 @@ public sealed record ChannelParameters(
         var tare = EncodePresetTare();
         // The result is always exactly 22 words: 18 from EncodePersist, then 2 tare words at
         // offset 18, then the coefficient and the rate.
-        var block = new ushort[22];
+        var block = new ushort[Protocol.RegisterMap.ChannelParameterBlockWords];
         basePart.CopyTo(block, 0);
-        tare.CopyTo(block, 18);
+        tare.CopyTo(block, Protocol.RegisterMap.ChannelParameterWords);
         block[20] = CorrectionCoefficient;
         // A legacy value such as 320 is written as code 3. After a round trip through the device,
         // Decode therefore returns 3 rather than 320.

@@ -45,7 +45,7 @@ public sealed class ChannelService
     {
         CheckChannel(channel);
         var baseAddress = RegisterMap.ChannelParameterBase(channel);
-        var words = _link.Read(baseAddress, 22, cancellationToken, TransactionKind.Command);
+        var words = _link.Read(baseAddress, RegisterMap.ChannelParameterBlockWords, cancellationToken, TransactionKind.Command);
         // The parameter block and the status come from two separate reads, so a snapshot is not
         // one atomic sample. rawWords keeps the undecoded 22 words alongside the decoded
         // parameters.
@@ -60,7 +60,7 @@ public sealed class ChannelService
     public ChannelParameters ReadParameters(int channel, CancellationToken cancellationToken)
     {
         CheckChannel(channel);
-        var words = _link.Read(RegisterMap.ChannelParameterBase(channel), 22, cancellationToken, TransactionKind.Command);
+        var words = _link.Read(RegisterMap.ChannelParameterBase(channel), RegisterMap.ChannelParameterBlockWords, cancellationToken, TransactionKind.Command);
         return ChannelParameters.Decode(words);
     }
 
@@ -209,7 +209,7 @@ public sealed class ChannelService
 
         // Unlike WriteParameters, there is no second decoded read here. The raw read-back must
         // match the block exactly, and the requested tareRaw is what gets returned.
-        var readBack = ReadOrThrow(baseAddress, 22, "预置皮重回读", cancellationToken);
+        var readBack = ReadOrThrow(baseAddress, RegisterMap.ChannelParameterBlockWords, "预置皮重回读", cancellationToken);
         if (readBack.AsSpan().SequenceEqual(afterWords))
         {
             return tareRaw;
@@ -222,7 +222,7 @@ public sealed class ChannelService
     public ChannelDiagnostics ReadDiagnostics(int channel, CancellationToken cancellationToken)
     {
         CheckChannel(channel);
-        var words = _link.Read(RegisterMap.DiagnosticsBase(channel), 8, cancellationToken, TransactionKind.Command);
+        var words = _link.Read(RegisterMap.DiagnosticsBase(channel), RegisterMap.DiagnosticsWords, cancellationToken, TransactionKind.Command);
         return ChannelDiagnostics.Decode(words);
     }
 

@@ -76,7 +76,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
             // For 4 channels this reads 32 words starting at register 25. Only timeouts, I/O
             // errors and Modbus exception code 2 count as an unsupported snapshot; cancellation
             // and every other exception propagate.
-            words = link.Read(25, (ushort)(channels * 8), cancellationToken, kind);
+            words = link.Read(RegisterMap.AddressRealtimeSnapshot, (ushort)(channels * RegisterMap.RealtimeSnapshotWordsPerChannel), cancellationToken, kind);
         }
         catch (Exception ex) when (ex is not OperationCanceledException && IsSnapshotUnsupported(ex))
         {
@@ -85,7 +85,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
         }
         // The header is read only after the snapshot succeeds, and an exception here is not
         // caught, so it reaches the caller without a fallback.
-        var header = link.Read(6, 3, cancellationToken, kind);
+        var header = link.Read(RegisterMap.AddressEnabledMask, 3, cancellationToken, kind);
         block = DecodeSnapshot(words, channels, header[0], header[1], header[2], identity.PhysicalMask);
         return true;
     }
@@ -102,7 +102,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
     {
         ArgumentNullException.ThrowIfNull(link);
         ArgumentNullException.ThrowIfNull(identity);
-        var header = link.Read(6, 3, cancellationToken, kind);
+        var header = link.Read(RegisterMap.AddressEnabledMask, 3, cancellationToken, kind);
         var enabledMask = header[0];
         var channels = new List<ChannelRealtime>(SlotCount);
         for (var channel = 0; channel < SlotCount; channel++)
@@ -120,7 +120,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
             }
             // Each installed channel costs one 16-word read at its RegisterMap base, so a
             // four-channel device makes five reads in total, counting the header.
-            var words = link.Read(RegisterMap.ChannelBase(channel), 16, cancellationToken, kind);
+            var words = link.Read(RegisterMap.ChannelBase(channel), RegisterMap.RealtimeWords, cancellationToken, kind);
             channels.Add(DecodeChannel(channel, words, installed, enabled));
         }
         return new RealtimeBlock(channels, header[0], header[1], header[2]);
@@ -133,7 +133,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
         // other length throws instead of being decoded partially.
         if (channelsRead is < 1 or > SlotCount)
             throw new ModbusProtocolException($"快照通道数异常：{channelsRead}");
-        var expected = channelsRead * 8;
+        var expected = channelsRead * RegisterMap.RealtimeSnapshotWordsPerChannel;
         if (words.Length != expected)
             throw new ModbusProtocolException($"快照长度异常：期望 {expected} 字，实际 {words.Length} 字");
 
@@ -151,7 +151,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
             // Each snapshot record holds net (2 words), status, age, gross (2 words) and raw (2
             // words). Run tare is not sent, so it is computed as gross minus net: gross 1500 and
             // net 1200 give 300.
-            var i = channel * 8;
+            var i = channel * RegisterMap.RealtimeSnapshotWordsPerChannel;
             var net = WordCodec.ToI32(words[i], words[i + 1]);
             var status = words[i + 2];
             var age = words[i + 3];
@@ -168,8 +168,8 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
     /// </summary>
     public static ChannelRealtime DecodeChannel(int channel, ReadOnlySpan<ushort> words, bool installed, bool enabled)
     {
-        if (words.Length < 16)
-            throw new ModbusProtocolException($"通道实时块长度异常：期望 {16} 字，实际 {words.Length} 字");
+        if (words.Length < RegisterMap.RealtimeWords)
+            throw new ModbusProtocolException($"通道实时块长度异常：期望 {RegisterMap.RealtimeWords} 字，实际 {words.Length} 字");
         return new ChannelRealtime(
             channel, installed, enabled,
             WordCodec.ToI32(words[0], words[1]),
@@ -187,7 +187,7 @@ public sealed record RealtimeBlock(IReadOnlyList<ChannelRealtime> Channels, usho
     public static RealtimeBlock Decode(ReadOnlySpan<ushort> words, ushort enabledMask, ushort unsavedMask, ushort totalStatus, ushort physicalMask)
     {
         if (words.Length != 128)
-            throw new ModbusProtocolException($"连续实时块长度异常：期望 {128} 字，实际 {words.Length} 字");
+            throw new ModbusProtocolException($"连续实时块长度异常：期望 128 字，实际 {words.Length} 字");
         var channels = new List<ChannelRealtime>(SlotCount);
         for (var channel = 0; channel < SlotCount; channel++)
         {

@@ -35,11 +35,11 @@ public sealed class SaveService(IModbusLink link)
     {
         // Reads two consecutive words from 0x000A, so words[0] is the status and words[1] is the
         // error code. Any other reply length throws instead of being indexed.
-        var words = _link.Read(0x000A, 2, cancellationToken, TransactionKind.Command);
+        var words = _link.Read(Protocol.RegisterMap.AddressSaveStatus, 2, cancellationToken, TransactionKind.Command);
         if (words.Length != 2)
         {
             throw new Protocol.ModbusProtocolException(
-                $"保存状态长度异常：期望 {2} 字，实际 {words.Length} 字");
+                $"保存状态长度异常：期望 2 字，实际 {words.Length} 字");
         }
 
         return (words[0], words[1]);
@@ -69,7 +69,7 @@ public sealed class SaveService(IModbusLink link)
             if (status == 1) observedWindow = true; // 正在保存
             if (status == 2)
             {
-                var persisted = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+                var persisted = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
                 // A short reply is treated as every bit set, so it can never pass as persisted.
                 var mask = persisted.Length == 1 ? persisted[0] : (ushort)0xFFFF;
                 if ((mask & bit) == 0) return new SaveResult(true, status, id, mask);
@@ -83,7 +83,7 @@ public sealed class SaveService(IModbusLink link)
         }
 
         // 已观测到成功状态并确认掩码为 0 才会在循环内返回；走到这里只有两种情形，均附带一次最终核对
-        var last = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+        var last = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
         // The loop ends either on the one-second timeout or on the 300 ms stale-result break. If
         // this channel's bit is still set, the error reports an unconfirmed flash write. If the
         // bit is clear, the plain timeout is thrown, because the loop never saw status 2 together
@@ -112,7 +112,7 @@ public sealed class SaveService(IModbusLink link)
             if (status == 2)
             {
                 // 成功状态还须核对 H0007 未保存掩码为 0
-                var remaining = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+                var remaining = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
                 // Unlike WaitForAutoSave, this requires the whole mask, covering every channel, to
                 // be zero, and a short reply also fails.
                 if (remaining.Length != 1 || remaining[0] != 0)
