@@ -86,7 +86,7 @@ public sealed class ActionService
         var completed = new Dictionary<int, ActionResult>();
         // At most 120 rounds with a 100 ms delay between incomplete rounds, about 12 s plus read
         // time.
-        for (int attempts = 0; attempts < 120 && completed.Count < selected.Count; attempts++)
+        for (int attempts = 0; attempts < DeviceTiming.MaxResultPolls && completed.Count < selected.Count; attempts++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             foreach (var item in selected)
@@ -114,7 +114,7 @@ public sealed class ActionService
                         $"最后动作 {status.LastAction}），本次结果未确认，未自动重发");
                 }
             }
-            if (completed.Count < selected.Count) _link.Delay(100, cancellationToken);
+            if (completed.Count < selected.Count) _link.Delay(DeviceTiming.PollIntervalMs, cancellationToken);
         }
         if (completed.Count < selected.Count)
         {

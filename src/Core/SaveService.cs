@@ -103,7 +103,7 @@ public sealed class SaveService(IModbusLink link)
     {
         // 120 polls at 100 ms apart bound the wait to about 12 seconds of delay, plus the time
         // spent reading.
-        for (var i = 0; i < 120; i++)
+        for (var i = 0; i < DeviceTiming.MaxSavePolls; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var (status, id) = ReadStatus(cancellationToken);
@@ -127,7 +127,7 @@ public sealed class SaveService(IModbusLink link)
                 throw new Protocol.ModbusProtocolException($"保存状态值 {status} 非法（应为 0/1/2/3）");
             // Only statuses 0 and 1 reach this pause, since 2 and 3 return or throw above and
             // larger values throw as illegal.
-            _link.Delay(100, cancellationToken);
+            _link.Delay(DeviceTiming.PollIntervalMs, cancellationToken);
         }
 
         throw new TimeoutException("保存结果等待超时（1 秒）；请读取 H000A/H000B 核对");
