@@ -58,13 +58,13 @@ public static class ChannelStatus
     public static bool WeightUsable(ushort status, ushort age) =>
         (status & (WeightValidBit | SamplingValidBit)) == (WeightValidBit | SamplingValidBit) &&
         (status & (SamplingFaultBit | OverloadBit | HardwareNotConfigured)) == 0 &&
-        age <= 2000;
+        age <= ActionPrecheck.MaxDataAgeMs;
 
     /// <summary>raw 可用 = bit0 且 bit8/bit15 清零 且 age≤2000ms（未标定也可用）。</summary>
     public static bool RawUsable(ushort status, ushort age) =>
         (status & SamplingValidBit) != 0 &&
         (status & (SamplingFaultBit | HardwareNotConfigured)) == 0 &&
-        age <= 2000;
+        age <= ActionPrecheck.MaxDataAgeMs;
 
     /// <summary>一行可读描述（用于表格与扫描结果）。</summary>
     public static string Describe(ushort status, ushort age)
@@ -88,7 +88,7 @@ public static class ChannelStatus
             {
                 parts.Add("采样故障");
             }
-            else if (age > 2000 || (status & SamplingValidBit) == 0)
+            else if (age > ActionPrecheck.MaxDataAgeMs || (status & SamplingValidBit) == 0)
             {
                 parts.Add("无新鲜采样");
             }

@@ -84,7 +84,7 @@ public sealed record TheoreticalCalibrationPlan(
 		var overRange = (status & ChannelStatus.OverloadBit) != 0;
 		// The limit of 2000 ms here matches the data-age check that adds an entry to Missing
 		// further down.
-		var outputStable = hasFreshInput && conversionOk && !overRange && age <= 2000;
+		var outputStable = hasFreshInput && conversionOk && !overRange && age <= ActionPrecheck.MaxDataAgeMs;
 
 		// 零点候选：已零点标定 + 输出稳定时取当前码值；否则置空并阻断
 		var canUseZeroCode = zeroCalibrated && outputStable;
@@ -145,7 +145,7 @@ public sealed record TheoreticalCalibrationPlan(
 		{
 			missing.Add("超量程");
 		}
-		else if (age > 2000)
+		else if (age > ActionPrecheck.MaxDataAgeMs)
 		{
 			missing.Add("无新鲜采样（数据年龄超时）");
 		}
