@@ -20,18 +20,18 @@ public sealed class SaveService(IModbusLink link)
     {
         // Begin and ReadProgress do the same single read, and both always set the first field of
         // the result to true.
-        var (status, id) = ReadStatus(cancellationToken);
-        return new SaveProgress(true, status, id);
+        var (status, errorCode) = ReadStatus(cancellationToken);
+        return new SaveProgress(true, status, errorCode);
     }
 
     /// <summary>只读两寄存器快照，供超时后以及慢保存窗口显式重试读取状态。</summary>
     public SaveProgress ReadProgress(CancellationToken cancellationToken)
     {
-        var (status, id) = ReadStatus(cancellationToken);
-        return new SaveProgress(true, status, id);
+        var (status, errorCode) = ReadStatus(cancellationToken);
+        return new SaveProgress(true, status, errorCode);
     }
 
-    private (ushort Status, ushort DeviceId) ReadStatus(CancellationToken cancellationToken)
+    private (ushort Status, ushort ErrorCode) ReadStatus(CancellationToken cancellationToken)
     {
         // Reads two consecutive words from 0x000A, so words[0] is the status and words[1] is the
         // error code. Any other reply length throws instead of being indexed.
@@ -59,11 +59,11 @@ public sealed class SaveService(IModbusLink link)
         while (sw.Elapsed < TimeSpan.FromSeconds(1))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var (status, id) = ReadStatus(cancellationToken);
+            var (status, errorCode) = ReadStatus(cancellationToken);
             if (status == 3)
             {
                 throw new ChannelActionException(
-                    $"保存失败：{Protocol.DeviceErrorText.Describe(id)}（H000B={id}）");
+                    $"保存失败：{Protocol.DeviceErrorText.Describe(errorCode)}（H000B={errorCode}）");
             }
 
             if (status == 1) observedWindow = true; // 正在保存
@@ -72,7 +72,7 @@ public sealed class SaveService(IModbusLink link)
                 var persisted = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
                 // A short reply is treated as every bit set, so it can never pass as persisted.
                 var mask = persisted.Length == 1 ? persisted[0] : (ushort)0xFFFF;
-                if ((mask & bit) == 0) return new SaveResult(true, status, id, mask);
+                if ((mask & bit) == 0) return new SaveResult(true, status, errorCode, mask);
                 // 掩码仍含本通道且未观测到保存进行中：视为旧结果残留，超过 300 ms 即停止等待
                 if (!observedWindow && sw.Elapsed > TimeSpan.FromMilliseconds(300)) break;
             }
@@ -106,9 +106,9 @@ public sealed class SaveService(IModbusLink link)
         for (var i = 0; i < DeviceTiming.MaxSavePolls; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var (status, id) = ReadStatus(cancellationToken);
+            var (status, errorCode) = ReadStatus(cancellationToken);
             if (status == 3)
-                throw new ChannelActionException("保存失败：" + Protocol.DeviceErrorText.Describe(id));
+                throw new ChannelActionException("保存失败：" + Protocol.DeviceErrorText.Describe(errorCode));
             if (status == 2)
             {
                 // 成功状态还须核对 H0007 未保存掩码为 0
@@ -119,7 +119,7 @@ public sealed class SaveService(IModbusLink link)
                 {
                     throw new IOException($"保存状态为成功，但未保存掩码 H0007=0x{(remaining.Length == 1 ? remaining[0] : 0):X4} 不为 0，不能确认保存成功");
                 }
-                return new SaveResult(true, status, id, remaining[0]);
+                return new SaveResult(true, status, errorCode, remaining[0]);
             }
 
             // H000A 超出 0..3：设备异常，不得视为成功
