@@ -76,10 +76,10 @@ public sealed record ParameterSanityReport(
             int suggestedDivision = SuggestDivision(parameters.RatedLoad);
             // This alternative rated load keeps the current division at 10,000 divisions. With
             // Division 1 and Decimals 2, it prints as 100.00.
-            long factor = Math.Max(1, (int)parameters.Division) * 10_000L;
+            long suggestedRatedLoad = Math.Max(1, (int)parameters.Division) * 10_000L;
             issues.Add(new ParameterSanityIssue(
                 "RESOLUTION_TOO_FINE",
-                $"分辨率过细（1:{divisions}），预计无法判稳：建议分度值改为 {suggestedDivision} 或额定载荷改为 {FormatWeight(factor, parameters.Decimals)}"));
+                $"分辨率过细（1:{divisions}），预计无法判稳：建议分度值改为 {suggestedDivision} 或额定载荷改为 {FormatWeight(suggestedRatedLoad, parameters.Decimals)}"));
             recommendation = recommendation with { Division = (ushort)Math.Clamp(suggestedDivision, 1, 10_000) };
             changes.Add($"分度值→{suggestedDivision}");
         }
@@ -158,7 +158,7 @@ public sealed record ParameterSanityReport(
     {
         // Decimals are capped at 6. For example, 12345 counts with 2 decimals gives "123.45",
         // using the current culture's separator.
-        int places = Math.Min((int)decimals, 6);
+        int places = Math.Min((int)decimals, WeightFormatter.MaxDecimals);
         decimal value = engineeringCounts / (decimal)Math.Pow(10, places);
         return value.ToString("F" + places);
     }
