@@ -6,7 +6,7 @@ namespace LANSARIA.Core;
 
 /// <summary>
 /// 一个采集通道某一时刻的完整快照：OEM 参数块 + 操作状态。
-/// 永远同时保留类型化视图和原始字序列（v1.3-R3）。
+/// 永远同时保留类型化视图和原始字序列。
 /// </summary>
 public sealed record ChannelSnapshot(
     int Channel,

@@ -2,7 +2,7 @@ namespace LANSARIA.Core;
 
 /// <summary>
 /// 一次通道参数写入的审计结果。
-/// 主参数块用多字写，gapless 区用单字写，绝不混合使用 FC16 与 FC06（v1.3-R2）。
+/// 主参数块用多字写，gapless 区用单字写，绝不混合使用 FC16 与 FC06。
 /// </summary>
 public sealed record ParameterWriteResult(
     ChannelParameters Previous,
