@@ -20,26 +20,26 @@ public sealed class SaveService(IModbusLink link)
     {
         // Begin and ReadProgress do the same single read, and both always set the first field of
         // the result to true.
-        var (status, id) = ReadStatus(cancellationToken);
-        return new SaveProgress(true, status, id);
+        var (status, errorCode) = ReadStatus(cancellationToken);
+        return new SaveProgress(true, status, errorCode);
     }
 
     /// <summary>只读两寄存器快照，供超时后以及慢保存窗口显式重试读取状态。</summary>
     public SaveProgress ReadProgress(CancellationToken cancellationToken)
     {
-        var (status, id) = ReadStatus(cancellationToken);
-        return new SaveProgress(true, status, id);
+        var (status, errorCode) = ReadStatus(cancellationToken);
+        return new SaveProgress(true, status, errorCode);
     }
 
-    private (ushort Status, ushort DeviceId) ReadStatus(CancellationToken cancellationToken)
+    private (ushort Status, ushort ErrorCode) ReadStatus(CancellationToken cancellationToken)
     {
         // Reads two consecutive words from 0x000A, so words[0] is the status and words[1] is the
         // error code. Any other reply length throws instead of being indexed.
-        var words = _link.Read(0x000A, 2, cancellationToken, TransactionKind.Command);
+        var words = _link.Read(Protocol.RegisterMap.AddressSaveStatus, 2, cancellationToken, TransactionKind.Command);
         if (words.Length != 2)
         {
             throw new Protocol.ModbusProtocolException(
-                $"保存状态长度异常：期望 {2} 字，实际 {words.Length} 字");
+                $"保存状态长度异常：期望 2 字，实际 {words.Length} 字");
         }
 
         return (words[0], words[1]);
@@ -59,20 +59,20 @@ public sealed class SaveService(IModbusLink link)
         while (sw.Elapsed < TimeSpan.FromSeconds(1))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var (status, id) = ReadStatus(cancellationToken);
+            var (status, errorCode) = ReadStatus(cancellationToken);
             if (status == 3)
             {
                 throw new ChannelActionException(
-                    $"保存失败：{Protocol.DeviceErrorText.Describe(id)}（H000B={id}）");
+                    $"保存失败：{Protocol.DeviceErrorText.Describe(errorCode)}（H000B={errorCode}）");
             }
 
             if (status == 1) observedWindow = true; // 正在保存
             if (status == 2)
             {
-                var persisted = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+                var persisted = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
                 // A short reply is treated as every bit set, so it can never pass as persisted.
                 var mask = persisted.Length == 1 ? persisted[0] : (ushort)0xFFFF;
-                if ((mask & bit) == 0) return new SaveResult(true, status, id, mask);
+                if ((mask & bit) == 0) return new SaveResult(true, status, errorCode, mask);
                 // 掩码仍含本通道且未观测到保存进行中：视为旧结果残留，超过 300 ms 即停止等待
                 if (!observedWindow && sw.Elapsed > TimeSpan.FromMilliseconds(300)) break;
             }
@@ -83,7 +83,7 @@ public sealed class SaveService(IModbusLink link)
         }
 
         // 已观测到成功状态并确认掩码为 0 才会在循环内返回；走到这里只有两种情形，均附带一次最终核对
-        var last = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+        var last = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
         // The loop ends either on the one-second timeout or on the 300 ms stale-result break. If
         // this channel's bit is still set, the error reports an unconfirmed flash write. If the
         // bit is clear, the plain timeout is thrown, because the loop never saw status 2 together
@@ -103,23 +103,23 @@ public sealed class SaveService(IModbusLink link)
     {
         // 120 polls at 100 ms apart bound the wait to about 12 seconds of delay, plus the time
         // spent reading.
-        for (var i = 0; i < 120; i++)
+        for (var i = 0; i < DeviceTiming.MaxSavePolls; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var (status, id) = ReadStatus(cancellationToken);
+            var (status, errorCode) = ReadStatus(cancellationToken);
             if (status == 3)
-                throw new ChannelActionException("保存失败：" + Protocol.DeviceErrorText.Describe(id));
+                throw new ChannelActionException("保存失败：" + Protocol.DeviceErrorText.Describe(errorCode));
             if (status == 2)
             {
                 // 成功状态还须核对 H0007 未保存掩码为 0
-                var remaining = _link.Read(0x0007, 1, cancellationToken, TransactionKind.Command);
+                var remaining = _link.Read(Protocol.RegisterMap.AddressUnsavedMask, 1, cancellationToken, TransactionKind.Command);
                 // Unlike WaitForAutoSave, this requires the whole mask, covering every channel, to
                 // be zero, and a short reply also fails.
                 if (remaining.Length != 1 || remaining[0] != 0)
                 {
                     throw new IOException($"保存状态为成功，但未保存掩码 H0007=0x{(remaining.Length == 1 ? remaining[0] : 0):X4} 不为 0，不能确认保存成功");
                 }
-                return new SaveResult(true, status, id, remaining[0]);
+                return new SaveResult(true, status, errorCode, remaining[0]);
             }
 
             // H000A 超出 0..3：设备异常，不得视为成功
@@ -127,7 +127,7 @@ public sealed class SaveService(IModbusLink link)
                 throw new Protocol.ModbusProtocolException($"保存状态值 {status} 非法（应为 0/1/2/3）");
             // Only statuses 0 and 1 reach this pause, since 2 and 3 return or throw above and
             // larger values throw as illegal.
-            _link.Delay(100, cancellationToken);
+            _link.Delay(DeviceTiming.PollIntervalMs, cancellationToken);
         }
 
         throw new TimeoutException("保存结果等待超时（1 秒）；请读取 H000A/H000B 核对");
