@@ -72,13 +72,13 @@ public sealed partial class WorkbenchForm : Form
             {
                 // Identity is read before the status words, and both use the same token; if either
                 // read throws, no partial payload is returned.
-                var id = _session.ReadIdentity(token);
-                var ch = _session.ReadChannelStatusWords(token);
+                var identity = _session.ReadIdentity(token);
+                var statusWords = _session.ReadChannelStatusWords(token);
                 return OkPayload(new Dictionary<string, object?>
                 {
-                    ["identity"] = BuildIdentityPayload(id),
-                    ["channelStatus"] = ch,
-                }, $"设备身份已刷新：{id.ModelName}，{id.Channels} 路");
+                    ["identity"] = BuildIdentityPayload(identity),
+                    ["channelStatus"] = statusWords,
+                }, $"设备身份已刷新：{identity.ModelName}，{identity.Channels} 路");
             }
 
             // —— 软件信息
@@ -127,7 +127,7 @@ public sealed partial class WorkbenchForm : Form
                     // The asynchronous disconnect is waited on synchronously with
                     // GetAwaiter().GetResult(), so its exception reaches the catch below unwrapped
                     // rather than as an AggregateException.
-                    var record = _session.DisconnectAsync("用户主动断开", 3000).GetAwaiter().GetResult();
+                    var record = _session.DisconnectAsync("用户主动断开", WorkbenchSession.PollStopTimeoutMs).GetAwaiter().GetResult();
                     WriteDiagnostic($"断开完成：{record.ToLogLine()}");
                 }
                 catch (Exception ex)
@@ -312,7 +312,7 @@ public sealed partial class WorkbenchForm : Form
                         }
                         else if (code > 0 && code <= 8 && ChannelActionText.IsSupported((ushort)code))
                         {
-                            actions[i] = (ChannelAction)(ushort)code;
+                            actions[i] = (ChannelAction)code;
                         }
                         else
                         {
@@ -348,7 +348,7 @@ public sealed partial class WorkbenchForm : Form
                     results.Add(new Dictionary<string, object?>
                     {
                         ["channel"] = r.Channel,
-                        ["action"] = (int)(ushort)r.Action,
+                        ["action"] = (int)r.Action,
                         ["acknowledged"] = r.Acknowledged,
                         ["sequence"] = r.Sequence,
                         ["errorCode"] = r.ErrorCode,
@@ -364,7 +364,7 @@ public sealed partial class WorkbenchForm : Form
                 // can match results to its own selection.
                 return OkPayload(new Dictionary<string, object?>
                 {
-                    ["actions"] = actions.Select(action => action.HasValue ? (int)(ushort)action.Value : 0).ToArray(),
+                    ["actions"] = actions.Select(action => action.HasValue ? (int)action.Value : 0).ToArray(),
                     ["results"] = results,
                     ["channelStatus"] = batch.StatusWords,
                     ["channelErrors"] = batch.ErrorWords,
@@ -541,9 +541,7 @@ public sealed partial class WorkbenchForm : Form
                     ? ptpElement.GetInt32()
                     : null;
                 var report = _session.ReadParameterSanity(channel, peakToPeak, token);
-                // The name payload2 keeps this dictionary separate from the request payload
-                // parameter.
-                var payload2 = new Dictionary<string, object?>
+                var sanityPayload = new Dictionary<string, object?>
                 {
                     ["channel"] = channel,
                     ["divisions"] = report.Divisions,
@@ -566,7 +564,7 @@ public sealed partial class WorkbenchForm : Form
                 };
                 // With no issues the fixed pass message is used; otherwise the recommendation
                 // summary from the report becomes the message.
-                return OkPayload(payload2, report.Issues.Count == 0 ? "参数合理性检查通过" : report.RecommendationSummaryZh);
+                return OkPayload(sanityPayload, report.Issues.Count == 0 ? "参数合理性检查通过" : report.RecommendationSummaryZh);
             }
 
             // —— 实时通道轻量读取
@@ -659,7 +657,7 @@ public sealed partial class WorkbenchForm : Form
                     {
                         // The pause is waited on synchronously, so the reply is sent only after
                         // polling has stopped or the wait ends.
-                        _session.PauseMonitoringAsync(3000).GetAwaiter().GetResult();
+                        _session.PauseMonitoringAsync(WorkbenchSession.PollStopTimeoutMs).GetAwaiter().GetResult();
                         WriteDiagnostic($"页面级轮询：切到 {page}，暂停实时监控轮询（按需读取）");
                     }
                 }
