@@ -251,7 +251,7 @@ public sealed partial class WorkbenchForm : Form
     {
         // The display rows format each weight with its channel's cached decimals and unit, as the
         // native grid does.
-        var rows = ChannelDisplay.Build(true, realtime.Block, Enumerable.Range(0, 8).Select(_session.GetParameters).ToArray()!);
+        var rows = ChannelDisplay.Build(true, realtime.Block, Enumerable.Range(0, ChannelDisplay.SlotCount).Select(_session.GetParameters).ToArray()!);
         return new()
         {
             ["sequence"] = realtime.Sequence,
