@@ -130,24 +130,24 @@ public sealed partial class WorkbenchForm : Form {
         // The board's own parameter table for the channel is compared against fixed default
         // literals. Average is only logged, because a board changed in the field may legitimately
         // differ.
-        ChannelSnapshot v4Snapshot = _session.ReadSnapshot(channel, CancellationToken.None);
-        ChannelParameters v4Parameters = v4Snapshot.Parameters;
-        line($"[信息] CH{channel} V4 参数：平均={v4Parameters.Average} τ={v4Parameters.SecondOrderTauMs} " +
-             $"蠕变={v4Parameters.CreepTracking}/{v4Parameters.CreepRange}/{v4Parameters.CreepCount} " +
-             $"稳定={v4Parameters.StableRange}/{v4Parameters.StableTime} 灵敏度={v4Parameters.Sensitivity} " +
-             $"额定载荷={v4Parameters.RatedLoad} 滤波参数支持={v4Parameters.FilterV4Supported}");
-        check(v4Parameters.FilterV4Supported, "固件参数表读取正常（τ/蠕变等字段）");
-        check(v4Parameters.SecondOrderTauMs == 50 && !v4Parameters.CreepTracking && v4Parameters.CreepRange == 50 && v4Parameters.CreepCount == 5,
+        ChannelSnapshot boardSnapshot = _session.ReadSnapshot(channel, CancellationToken.None);
+        ChannelParameters boardParameters = boardSnapshot.Parameters;
+        line($"[信息] CH{channel} V4 参数：平均={boardParameters.Average} τ={boardParameters.SecondOrderTauMs} " +
+             $"蠕变={boardParameters.CreepTracking}/{boardParameters.CreepRange}/{boardParameters.CreepCount} " +
+             $"稳定={boardParameters.StableRange}/{boardParameters.StableTime} 灵敏度={boardParameters.Sensitivity} " +
+             $"额定载荷={boardParameters.RatedLoad} 滤波参数支持={boardParameters.FilterV4Supported}");
+        check(boardParameters.FilterV4Supported, "固件参数表读取正常（τ/蠕变等字段）");
+        check(boardParameters.SecondOrderTauMs == 50 && !boardParameters.CreepTracking && boardParameters.CreepRange == 50 && boardParameters.CreepCount == 5,
             "τ 50 / 蠕变关 50 5 与默认值一致（平均次数按实板当前值记录）");
-        check(v4Parameters.StableRange == 100 && v4Parameters.StableTime == 500 && v4Parameters.Sensitivity == 2000 && v4Parameters.RatedLoad == 100000,
+        check(boardParameters.StableRange == 100 && boardParameters.StableTime == 500 && boardParameters.Sensitivity == 2000 && boardParameters.RatedLoad == 100000,
             "稳定范围 100 / 稳定时间 500 / 灵敏度 2000 / 额定载荷 100000 与默认值一致");
         // The sanity report must give exactly 10000 divisions and no issues. Any issue counts as a
         // false warning for these defaults.
-        ParameterSanityReport v4Sanity = _session.ReadParameterSanity(channel, null, CancellationToken.None);
-        line($"[信息] CH{channel} 真板参数自检：分度数=1:{v4Sanity.Divisions} " +
-             $"问题数={v4Sanity.Issues.Count} {v4Sanity.RecommendationSummaryZh}");
-        check(v4Sanity.Divisions == 10000, $"真板分度数为 1:10000（实际 1:{v4Sanity.Divisions}）");
-        check(v4Sanity.Issues.Count == 0, "真板 1:10000 参数自检不误报（无警告）");
+        ParameterSanityReport boardSanity = _session.ReadParameterSanity(channel, null, CancellationToken.None);
+        line($"[信息] CH{channel} 真板参数自检：分度数=1:{boardSanity.Divisions} " +
+             $"问题数={boardSanity.Issues.Count} {boardSanity.RecommendationSummaryZh}");
+        check(boardSanity.Divisions == 10000, $"真板分度数为 1:10000（实际 1:{boardSanity.Divisions}）");
+        check(boardSanity.Issues.Count == 0, "真板 1:10000 参数自检不误报（无警告）");
         // The parameters page shows its own channel's values, so its expected texts are separate
         // literals and not the board values read above. The page's average and the board's average
         // are only recorded in _languageAssertionLines, not checked.
@@ -155,7 +155,7 @@ public sealed partial class WorkbenchForm : Form {
         await Task.Delay(1000);
         JsonElement paramInfo = await RunLayoutProbeAsync("window.__lansariaLayoutProbe ? window.__lansariaLayoutProbe.parameterDefaults() : '{}'");
         _languageAssertionLines.Add($"[信息] 参数页(CH0)平均次数显示={ProbeInt(paramInfo, "average")}，" +
-                                    $"CH{channel} 实板平均次数={v4Parameters.Average}（板参数被现场改过时以读回为准）");
+                                    $"CH{channel} 实板平均次数={boardParameters.Average}（板参数被现场改过时以读回为准）");
         check(ProbeString(paramInfo, "tauText") == "25", "参数页 τ 显示 25");
         check(ProbeString(paramInfo, "ratedLoadText") == "1000.00", "参数页额定载荷显示 1000.00");
         check(ProbeString(paramInfo, "creepEnabledText") == "0" && ProbeString(paramInfo, "creepRangeText") == "50" && ProbeString(paramInfo, "creepCountText") == "5",
@@ -164,8 +164,8 @@ public sealed partial class WorkbenchForm : Form {
         check(!ProbeBool(paramInfo, "tauDisabled") && !ProbeBool(paramInfo, "creepDisabled"), "新固件下 τ/蠕变控件可编辑");
         // The delay text must contain both the expected-delay label and "ms". This shows it was
         // computed and not left as a bare label.
-        string age = ProbeString(paramInfo, "averageDelay");
-        check(age.Contains("预计延迟", StringComparison.Ordinal) && age.Contains("ms", StringComparison.Ordinal), "参数页预计延迟按当前采样率显示（" + age + "）");
+        string averageDelay = ProbeString(paramInfo, "averageDelay");
+        check(averageDelay.Contains("预计延迟", StringComparison.Ordinal) && averageDelay.Contains("ms", StringComparison.Ordinal), "参数页预计延迟按当前采样率显示（" + averageDelay + "）");
         line("[截图] " + await SaveCheckScreenshotAsync(screenshotDirectory, "calibration-v4-parameters.png"));
         // Newlines in probe text are replaced with '；' here and elsewhere, so each result stays on
         // one log line.
@@ -479,7 +479,7 @@ public sealed partial class WorkbenchForm : Form {
         DumpTransactionLog(line, 24);
         // ConfigureAwait(false) lets the rest run off the UI thread, and it only reads session
         // properties. After disconnect, both the device handle and the poll task must be gone.
-        await _session.DisconnectAsync("标定验收结束", 3000).ConfigureAwait(false);
+        await _session.DisconnectAsync("标定验收结束", WorkbenchSession.PollStopTimeoutMs).ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "验收结束后串口与轮询均已释放");
     }
 }
