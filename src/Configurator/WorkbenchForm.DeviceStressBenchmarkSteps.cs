@@ -122,7 +122,7 @@ public sealed partial class WorkbenchForm : Form
         line($"[信息] CH{channel} 参数 H00~H1B = " + string.Join(" ", channelWords.Select(word => word.ToString("X4"))));
         line($"[信息] CH{channel} 状态=0x{live.Status:X4}（{live.StatusText}） " +
              $"原始码={live.RawCode} 年龄={live.AgeMs}ms 未保存掩码=0x{unsaved:X4}");
-        var records = new Dictionary<string, object?>
+        var powerCycleRecord = new Dictionary<string, object?>
         {
             ["phase"] = options.Phase,
             ["time"] = DateTimeOffset.Now.ToString("O"),
@@ -137,17 +137,17 @@ public sealed partial class WorkbenchForm : Form
             ["ageMs"] = live.AgeMs,
             ["grossWeight"] = live.GrossWeight,
             ["netWeight"] = live.NetWeight,
-            ["zeroValid"] = (live.Status & 0x4000) != 0,
-            ["calibrated"] = (live.Status & 0x0400) == 0,
+            ["zeroValid"] = (live.Status & ChannelStatus.ZeroValidBit) != 0,
+            ["calibrated"] = (live.Status & ChannelStatus.UncalibratedBit) == 0,
             ["unsavedMask"] = unsaved
         };
         var directory = options.ReportPath == null
             ? AppContext.BaseDirectory
             : Path.GetDirectoryName(Path.GetFullPath(options.ReportPath)) ?? AppContext.BaseDirectory;
         var snapshotPath = Path.Combine(directory, "断电保持-" + options.Phase + ".json");
-        await File.WriteAllTextAsync(snapshotPath, JsonSerializer.Serialize(records, new JsonSerializerOptions { WriteIndented = true }));
+        await File.WriteAllTextAsync(snapshotPath, JsonSerializer.Serialize(powerCycleRecord, new JsonSerializerOptions { WriteIndented = true }));
         line("[快照] " + snapshotPath);
-        check(header.Length >= 4 && header[0] == 0x5754, "H0000 产品签名 5754 正确");
+        check(header.Length >= 4 && header[0] == RegisterMap.ProductSignature, "H0000 产品签名 5754 正确");
         check(header.Length >= 3 && header[2] == RegisterMap.ProductProtocol, $"H0002 协议号 {RegisterMap.ProductProtocol:X4} 正确");
         await _session.DisconnectAsync("断电保持取证结束").ConfigureAwait(false);
         check(!_session.HasDeviceHandle && !_session.PollTaskAlive, "取证结束串口与轮询均已释放");
@@ -234,7 +234,7 @@ public sealed partial class WorkbenchForm : Form
              $"命令事务 +{busA1.CommandTransactions - busA0.CommandTransactions}，" +
              $"超时 +{busA1.TimeoutTransactions - busA0.TimeoutTransactions}，" +
              $"迟到丢弃事件 +{busA1.LateDiscardEvents - busA0.LateDiscardEvents}");
-        var paused = await _session.PauseMonitoringAsync(3000);
+        var paused = await _session.PauseMonitoringAsync(WorkbenchSession.PollStopTimeoutMs);
         await Task.Delay(400);
         check(paused && !_session.PollTaskAlive, "B 组开始前实时监控轮询已暂停（连接保持）");
         var busB0 = TransportMetrics.Snapshot();
@@ -302,12 +302,12 @@ public sealed partial class WorkbenchForm : Form
             };
 
             // (a) 故意注入 2ms 超时写命令（写入当前采样率码相同值，不改变设备配置）。
-            var original = device.Read(9, 1, CancellationToken.None, TransactionKind.Command)[0];
+            var original = device.Read(RegisterMap.AddressSamplingRate, 1, CancellationToken.None, TransactionKind.Command)[0];
             line($"[信息] 读取当前采样率码=0x{original:X4}（用于写回同值制造写应答超时）");
             device.TimeoutOverrideMs = 2;
             try
             {
-                device.Write(9, [original], CancellationToken.None, TransactionKind.Command);
+                device.Write(RegisterMap.AddressSamplingRate, [original], CancellationToken.None, TransactionKind.Command);
                 line("[信息] 注入 2ms 写超时未能触发（设备应答过快）");
             }
             catch (ModbusTimeoutException ex)
@@ -325,7 +325,7 @@ public sealed partial class WorkbenchForm : Form
             try
             {
                 var probe = device.Read(0, 8, CancellationToken.None, TransactionKind.Command);
-                recovered = probe.Length == 8 && probe[0] == 0x5754;
+                recovered = probe.Length == 8 && probe[0] == RegisterMap.ProductSignature;
                 line($"[信息] 超时后下一条命令恢复正常：签名=0x{probe[0]:X4}，型号=0x{probe[1]:X4}");
             }
             catch (Exception ex)
