@@ -120,14 +120,14 @@ public sealed partial class WorkbenchForm : Form
             // from 179 to 261. For example, "120px 160px 240px 120px 120px" passes at 1024x640. At
             // any other viewport it fails, because |240−260| = 20 > 1, so only a middle column of
             // about 260 is accepted there.
-            bool apply = columnParts.Length == 5
+            bool columnsMatch = columnParts.Length == 5
                 && columnParts[0] == "120px"
                 && columnParts[1] == "160px"
                 && columnParts[3] == "120px"
                 && columnParts[4] == "120px"
                 && double.TryParse(columnParts[2].Replace("px", ""), out middle)
                 && middle >= 179 && middle <= 261;
-            if (!(apply && (viewport == "1024x640" || Math.Abs(middle - 260) <= 1)))
+            if (!(columnsMatch && (viewport == "1024x640" || Math.Abs(middle - 260) <= 1)))
             {
                 problems.Add("列宽应 120/160/(180~260)/120/120（实际 " + columns + "）");
             }
@@ -253,23 +253,23 @@ public sealed partial class WorkbenchForm : Form
             await ExecuteScriptTrackedAsync("window.LANSARIA.demo.setCommApplyOutcome(1)");
             await ExecuteScriptTrackedAsync("document.getElementById('commApply')?.click();");
             await Task.Delay(450);
-            using (JsonDocument unsupportedDocument = JsonDocument.Parse(
+            using (JsonDocument unconfirmedDocument = JsonDocument.Parse(
                 UnquoteScriptResult(await ExecuteScriptTrackedAsync("window.__lansariaCommLayoutProbe()"))))
             {
-                JsonElement unsupportedRoot = unsupportedDocument.RootElement;
-                string unsupportedText = unsupportedRoot.GetProperty("stagedText").GetString() ?? "";
-                string unsupportedClass = unsupportedRoot.GetProperty("stagedClass").GetString() ?? "";
+                JsonElement unconfirmedRoot = unconfirmedDocument.RootElement;
+                string unconfirmedText = unconfirmedRoot.GetProperty("stagedText").GetString() ?? "";
+                string unconfirmedClass = unconfirmedRoot.GetProperty("stagedClass").GetString() ?? "";
                 // The unconfirmed outcome must not show the saved wording, and its class must
                 // include "warn".
-                if (!unsupportedText.Contains("未确认", StringComparison.Ordinal)
-                    || unsupportedText.Contains("设备内已保存", StringComparison.Ordinal))
+                if (!unconfirmedText.Contains("未确认", StringComparison.Ordinal)
+                    || unconfirmedText.Contains("设备内已保存", StringComparison.Ordinal))
                 {
-                    problems.Add("未确认状态文案错误（不得提示已保存）：" + unsupportedText);
+                    problems.Add("未确认状态文案错误（不得提示已保存）：" + unconfirmedText);
                 }
 
-                if (!unsupportedClass.Contains("warn", StringComparison.Ordinal))
+                if (!unconfirmedClass.Contains("warn", StringComparison.Ordinal))
                 {
-                    problems.Add("未确认状态未使用警告样式：" + unsupportedClass);
+                    problems.Add("未确认状态未使用警告样式：" + unconfirmedClass);
                 }
             }
 
