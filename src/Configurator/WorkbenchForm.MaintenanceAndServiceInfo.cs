@@ -12,6 +12,7 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
+using LANSARIA.Protocol;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -567,7 +568,7 @@ public sealed partial class WorkbenchForm : Form
         var start = select.TryGetProperty("start", out var s) && s.ValueKind == JsonValueKind.Number ? s.GetInt32() : -1;
         var count = select.TryGetProperty("count", out var c) && c.ValueKind == JsonValueKind.Number ? c.GetInt32() : -1;
         var value = select.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : -1;
-        if (start != 0x0631)
+        if (start != RegisterMap.ServiceCalibrationSelect)
         {
             problems.Add($"{what} H0631 写帧地址错误：0x{start:X4}");
         }
@@ -582,6 +583,6 @@ public sealed partial class WorkbenchForm : Form
         // The work is synchronous and wrapped with Task.FromResult. The result is true only when
         // all three fields match, and the callers in this class use only the messages added to
         // problems.
-        return Task.FromResult(start == 0x0631 && count == 1 && value == expectedChannel);
+        return Task.FromResult(start == RegisterMap.ServiceCalibrationSelect && count == 1 && value == expectedChannel);
     }
 }
