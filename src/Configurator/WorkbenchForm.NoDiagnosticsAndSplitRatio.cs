@@ -34,7 +34,7 @@ public sealed partial class WorkbenchForm : Form
             var problems = new List<string>();
             await EnsureWindowNormalAsync();
             // A fixed client size keeps the layout and screenshot the same from run to run.
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(350);
 
             // A failed connection is recorded but does not stop the run, so the later checks still
@@ -187,7 +187,7 @@ public sealed partial class WorkbenchForm : Form
         {
             var problems = new List<string>();
             await EnsureWindowNormalAsync();
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(400);
 
             await ApplyUiAsync("monitor");
@@ -254,7 +254,7 @@ public sealed partial class WorkbenchForm : Form
 
             foreach (var (name, w, h) in bounds)
             {
-                ClientSize = new System.Drawing.Size(w, h);
+                ClientSize = new Size(w, h);
                 await Task.Delay(450);
                 await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.monitorResetSplitter()");
                 await Task.Delay(350);
@@ -276,7 +276,7 @@ public sealed partial class WorkbenchForm : Form
 
             // Reset and then drag by -80 to get a non-default ratio; the resize below runs without
             // a reset, so that ratio must carry over within 0.03.
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(450);
             await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.monitorResetSplitter()");
             await Task.Delay(300);
@@ -286,7 +286,7 @@ public sealed partial class WorkbenchForm : Form
             var keptRatio = ProbeDouble(dragged, "ratio");
 
             // 缩窄窗口：比例应保持已拖出的比例而不是重置回 50%。
-            ClientSize = new System.Drawing.Size(1280, 800);
+            ClientSize = new Size(1280, 800);
             await Task.Delay(500);
             var resized = await RunSplitProbeAsync();
             var resizedRatio = ProbeDouble(resized, "ratio");
@@ -298,7 +298,7 @@ public sealed partial class WorkbenchForm : Form
                 problems.Add("缩放后低于下限（" + resizedCard + "/" + resizedChart + "）");
 
             // ---------------- 5) 折叠卡片与展开卡片后比例记忆 ----------------
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(450);
             await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.monitorResetSplitter()");
             await Task.Delay(300);
@@ -331,7 +331,7 @@ public sealed partial class WorkbenchForm : Form
 
             // 恢复默认比例，避免影响后续检查。
             await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.monitorResetSplitter()");
-            ClientSize = new System.Drawing.Size(1480, 920);
+            ClientSize = new Size(1480, 920);
             await Task.Delay(300);
 
             // Keeps the measured values from each stage, so a FAIL line still shows what the
