@@ -60,12 +60,12 @@ public sealed partial class WorkbenchForm : Form
             // 点 CH4 添加
             await ExecuteScriptTrackedAsync("document.querySelector('#chartToggles [data-toggle=\"4\"]').click();");
             await Task.Delay(600);
-            var s4 = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
-            var ch4Visible = ReadIntArray(s4, "visible");
-            var ch4Legend = ReadIntArray(s4, "legend");
-            var history4 = ReadIntArray(s4, "history");
-            var count4 = s4.GetProperty("count").GetString() ?? "";
-            var range4 = s4.GetProperty("range");
+            var ch4State = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
+            var ch4Visible = ReadIntArray(ch4State, "visible");
+            var ch4Legend = ReadIntArray(ch4State, "legend");
+            var history4 = ReadIntArray(ch4State, "history");
+            var count4 = ch4State.GetProperty("count").GetString() ?? "";
+            var range4 = ch4State.GetProperty("range");
             var range4Low = range4.GetProperty("low").GetDouble();
             var range4High = range4.GetProperty("high").GetDouble();
             if(!ch4Visible.Contains(4))problems.Add("点 CH4 后 visible 不含 CH4");
@@ -78,12 +78,12 @@ public sealed partial class WorkbenchForm : Form
             // 再点 CH4 移除
             await ExecuteScriptTrackedAsync("document.querySelector('#chartToggles [data-toggle=\"4\"]').click();");
             await Task.Delay(500);
-            var s4off = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
-            var visOff = ReadIntArray(s4off, "visible");
+            var ch4OffState = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
+            var visOff = ReadIntArray(ch4OffState, "visible");
             // A second click on CH4 should remove it again, so visible must lack 4 and the count
             // must return to 2/8.
-            if(visOff.Contains(4) || s4off.GetProperty("count").GetString() != "2/8")
-                problems.Add($"再次点 CH4 后未恢复 2/8（visible=[{string.Join(",", visOff)}] 计数={s4off.GetProperty("count")}）");
+            if(visOff.Contains(4) || ch4OffState.GetProperty("count").GetString() != "2/8")
+                problems.Add($"再次点 CH4 后未恢复 2/8（visible=[{string.Join(",", visOff)}] 计数={ch4OffState.GetProperty("count")}）");
 
             // 再点 CH4，并隐藏前两通道以验证自动量程跟随
             await ExecuteScriptTrackedAsync("document.querySelector('#chartToggles [data-toggle=\"4\"]').click();");
@@ -94,11 +94,11 @@ public sealed partial class WorkbenchForm : Form
                 "document.querySelector('#chartToggles [data-toggle=\"0\"]').click();"
                 + "document.querySelector('#chartToggles [data-toggle=\"1\"]').click();");
             await Task.Delay(600);
-            var sAuto = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
-            var autoRange = sAuto.GetProperty("range");
+            var autoState = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
+            var autoRange = autoState.GetProperty("range");
             var autoLow = autoRange.GetProperty("low").GetDouble();
             var autoHigh = autoRange.GetProperty("high").GetDouble();
-            if(ReadIntArray(sAuto, "visible").Count != 1 || !ReadIntArray(sAuto, "visible").Contains(4))
+            if(ReadIntArray(autoState, "visible").Count != 1 || !ReadIntArray(autoState, "visible").Contains(4))
                 problems.Add("隐藏 CH0/CH1 后应只剩 CH4 可见");
             // Fails only when both bounds stayed within 0.5 of the three-channel range. For
             // example, 0~100 before and 0.2~100.3 after counts as not recalculated, while 0~100
@@ -131,15 +131,15 @@ public sealed partial class WorkbenchForm : Form
                 var expectedSize = before.Count + (wasVisible ? -1 : 1);
                 await ExecuteScriptTrackedAsync($"document.querySelector('#chartToggles [data-toggle=\"{ch}\"]').click();");
                 await Task.Delay(260);
-                var sb = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
-                var afterVisible = ReadIntArray(sb, "visible");
-                var afterLegend = ReadIntArray(sb, "legend");
-                var afterHistory = ReadIntArray(sb, "history");
-                var afterCount = sb.GetProperty("count").GetString() ?? "";
+                var clickedState = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
+                var afterVisible = ReadIntArray(clickedState, "visible");
+                var afterLegend = ReadIntArray(clickedState, "legend");
+                var afterHistory = ReadIntArray(clickedState, "history");
+                var afterCount = clickedState.GetProperty("count").GetString() ?? "";
                 // ButtonOffState returns true when a button is drawn as off. A channel expected to
                 // be visible must therefore report false, and equality with expectVisible means
                 // the button state is wrong.
-                var buttonOff = ButtonOffState(sb, ch);
+                var buttonOff = ButtonOffState(clickedState, ch);
                 var expectVisible = !wasVisible;
                 if (afterVisible.Contains(ch) != expectVisible)
                     channelProblems.Add($"visible 期望 {(expectVisible ? "含" : "不含")} CH{ch}");
@@ -158,12 +158,12 @@ public sealed partial class WorkbenchForm : Form
                 // 再点恢复
                 await ExecuteScriptTrackedAsync($"document.querySelector('#chartToggles [data-toggle=\"{ch}\"]').click();");
                 await Task.Delay(200);
-                var sc = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
-                if (ReadIntArray(sc, "visible").Contains(ch) != wasVisible)
+                var reclickedState = await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorChartState()");
+                if (ReadIntArray(reclickedState, "visible").Contains(ch) != wasVisible)
                     channelProblems.Add("再次点击未恢复到点击前状态");
                 // Recomputes the same comparison as the check above, only so the log line can show
                 // it.
-                var restored = ReadIntArray(sc, "visible").Contains(ch) == wasVisible;
+                var restored = ReadIntArray(reclickedState, "visible").Contains(ch) == wasVisible;
                 var channelLine = $"[{(channelProblems.Count == 0 ? "PASS" : "FAIL")}] chart-toggle-ch{ch} " +
                            $"点击后visible含={afterVisible.Contains(ch)}(期望={expectVisible}) " +
                            $"图例含={afterLegend.Contains(ch)} 计数={afterCount} " +
@@ -464,13 +464,13 @@ public sealed partial class WorkbenchForm : Form
 
             // The label text is fixed. It describes the full set of checks whether or not problems
             // were found.
-            var okLine = $"[{(problems.Count == 0 ? "PASS" : "FAIL")}] language-mix 7 页×2 尺寸×中英 + 4 弹窗 + 串口占位/折叠按钮";
+            var line = $"[{(problems.Count == 0 ? "PASS" : "FAIL")}] language-mix 7 页×2 尺寸×中英 + 4 弹窗 + 串口占位/折叠按钮";
             if (problems.Count > 0)
             {
-                okLine += " problem=" + string.Join("；", problems);
-                _languageFailures.Add(okLine);
+                line += " problem=" + string.Join("；", problems);
+                _languageFailures.Add(line);
             }
-            _languageAssertionLines.Add(okLine);
+            _languageAssertionLines.Add(line);
         }
         catch (Exception ex)
         {
