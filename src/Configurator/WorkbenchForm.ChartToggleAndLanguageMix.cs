@@ -107,7 +107,7 @@ public sealed partial class WorkbenchForm : Form
                 problems.Add($"自动量程未按可见通道重算（CH0/CH1/CH4 {range4Low}~{range4High}，仅 CH4 {autoLow}~{autoHigh}）");
             await SaveScreenshotAsync("ui-monitor-auto-range.png");
 
-            // 8 个按钮逐通道切换（A）；先恢复 CH0/CH1，避免受上一步影响
+            // 8 个按钮逐通道切换；先恢复 CH0/CH1，避免受上一步影响
             await ExecuteScriptTrackedAsync(
                 "document.querySelector('#chartToggles [data-toggle=\"4\"]').click();"
                 + "document.querySelector('#chartToggles [data-toggle=\"0\"]').click();"
@@ -180,7 +180,7 @@ public sealed partial class WorkbenchForm : Form
                 _languageAssertionLines.Add(channelLine);
             }
 
-            // 全开 8/8，随后全关：0/8 + 默认量程 + 提示（C）
+            // 全开 8/8，随后全关：0/8 + 默认量程 + 提示
             await RunJsonProbeAsync("window.__lansariaLayoutProbe.monitorSetVisible([])");
             await Task.Delay(200);
             for (var ch = 0; ch < 8; ch++)

@@ -297,7 +297,6 @@ public sealed partial class WorkbenchForm : Form {
                 break;
             }
         }
-        _ = ProbeString(afterClick, "calStatus");
         string dialogSummary = ProbeString(afterClick, "dialogSummary");
         if (dialogOpen) {
             line("[信息] 无砝码量标确认框：" + dialogSummary.Replace('\n', '；'));
