@@ -259,10 +259,10 @@ public sealed partial class WorkbenchForm : Form
                 await ExecuteScriptTrackedAsync("window.__lansariaLayoutProbe.monitorResetSplitter()");
                 await Task.Delay(350);
 
-                var s = await RunSplitProbeAsync();
-                var card = ProbeInt(s, "cardHeight");
-                var chart = ProbeInt(s, "chartHeight");
-                var ratio = ProbeDouble(s, "ratio");
+                var sizeSnapshot = await RunSplitProbeAsync();
+                var card = ProbeInt(sizeSnapshot, "cardHeight");
+                var chart = ProbeInt(sizeSnapshot, "chartHeight");
+                var ratio = ProbeDouble(sizeSnapshot, "ratio");
                 if (card < 120 || chart < 200)
                     problems.Add(name + " 低于下限（卡片 " + card + "px / 曲线 " + chart + "px）");
                 if (Math.Abs(card - chart) > 4)

@@ -673,8 +673,8 @@ public sealed partial class WorkbenchForm : Form
             {
                 // A missing or non-numeric timeoutMs sets the override to null, which returns the
                 // session to its automatic timeout.
-                int? milliseconds = payload.TryGetProperty("timeoutMs", out var toElement) && toElement.ValueKind == JsonValueKind.Number
-                    ? toElement.GetInt32()
+                int? milliseconds = payload.TryGetProperty("timeoutMs", out var timeoutElement) && timeoutElement.ValueKind == JsonValueKind.Number
+                    ? timeoutElement.GetInt32()
                     : null;
                 _session.TransactionTimeoutOverrideMs = milliseconds;
                 WriteDiagnostic($"通信层：单事务超时覆盖设置为 {(milliseconds is null ? "默认" : $"{milliseconds.Value} ms")}");
