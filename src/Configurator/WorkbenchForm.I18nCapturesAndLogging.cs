@@ -327,7 +327,7 @@ public sealed partial class WorkbenchForm : Form
     /// Posts the action with BeginInvoke and returns without waiting for it. If the handle does not
     /// exist yet or the form is disposed, the action is dropped without any error.
     /// </summary>
-    private void Invoke(Action action)
+    private void TryBeginInvoke(Action action)
     {
         if (IsHandleCreated && !IsDisposed)
         {

@@ -177,7 +177,7 @@ public sealed partial class WorkbenchForm : Form
     }
 
     /// <summary>投递到 UI 线程执行，不等待；窗口句柄不存在或已释放时丢弃。</summary>
-    private void PostToUi(Action action) => Invoke(action);
+    private void PostToUi(Action action) => TryBeginInvoke(action);
 
     private void WriteDiagnostic(string message)
     {
