@@ -1537,7 +1537,7 @@ public sealed partial class MainForm : Form
             _channelService = result.Identity.CanWriteBusiness ? new ChannelService(_device, result.Identity.Channels) : null;
             _actionService = result.Identity.CanWriteBusiness ? new ActionService(_device, result.Identity.Channels) : null;
             _saveService = result.Identity.CanWriteBusiness ? new SaveService(_device) : null;
-            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs) : null;
+            _commService = result.Identity.CanWriteBusiness ? new CommunicationService(_device) : null;
             _lastSettings = settings;
             _currentComm = result.CurrentComm;
             // _connected is set before PopulateConnectionUi and StartPolling, because both check
@@ -1625,7 +1625,7 @@ public sealed partial class MainForm : Form
                 // and they leave currentComm null. Any other exception fails the connect.
                 try
                 {
-                    currentComm = new CommunicationService(device, CommunicationService.DefaultPollIntervalMs, CommunicationService.DefaultResultTimeoutMs, CommunicationService.UnconfirmedGraceMs).ReadCurrent(cancellationToken);
+                    currentComm = new CommunicationService(device).ReadCurrent(cancellationToken);
                 }
                 catch (Exception error) when (error is System.IO.IOException or TimeoutException)
                 {
